@@ -23,7 +23,7 @@ public static class PythonPath
     {
         // Only a line listed in PythonKit.Lines is looked up.
         if (!PythonKit.Lines.Contains(line)) return null;
-        var entry = PythonKit.Pythons(machine: true).FirstOrDefault(p => p.Version == line);
+        var entry = PythonKit.Pythons(machineOnly: true).FirstOrDefault(p => p.Version == line);
         var folder = entry?.Path;
         // Relative and UNC paths are refused, so the machine PATH only gets a folder on a local
         // drive.

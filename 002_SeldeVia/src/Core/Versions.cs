@@ -100,14 +100,15 @@ public static class Versions
         {
             ("pwsh", PowerShellKit.LatestAsync),
             ("terminal", TerminalKit.LatestAsync),
-            ("python.exe", c => PythonKit.LatestAsync("exe", c)),
-            ("python.zip", c => PythonKit.LatestAsync("zip", c)),
+            ("terminal.winget", TerminalKit.WingetLatestAsync),
             ("vscode.system", c => VsCodeKit.LatestAsync("system", c)),
             ("vscode.user", c => VsCodeKit.LatestAsync("user", c)),
             ("vscode.zip", c => VsCodeKit.LatestAsync("zip", c)),
             ("git", GitKit.LatestAsync),
             ("gh", GhKit.LatestAsync),
-        }.Concat(AiKit.Agents.Select(a => ("ai." + a.Id, (Func<CancellationToken, Task<Latest?>>)
+        }.Concat(PythonKit.Lines.SelectMany(line => new[] { "exe", "zip" }.Select(kind => (id: PythonKit.VersionKey(kind, line),
+              ask: (Func<CancellationToken, Task<Latest?>>)(c => PythonKit.LatestAsync(kind, line, c))))))
+         .Concat(AiKit.Agents.Select(a => (id: "ai." + a.Id, ask: (Func<CancellationToken, Task<Latest?>>)
               (c => AiKit.LatestAsync(a, c)))));
         // параллельно: каждый канал идёт своим хостом
         var rows = await Task.WhenAll(jobs.Select(async j =>

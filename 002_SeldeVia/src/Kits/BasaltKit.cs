@@ -139,7 +139,7 @@ namespace SeldeVia.Kits
                 // later requires them.
                 if (!File.Exists(Path.Combine(stage, "cublas64_13.dll")) || !File.Exists(Path.Combine(stage, "cublasLt64_13.dll")))
                     throw new InvalidDataException("NVIDIA cuBLAS libraries");
-            }, Cuda, "cudart64_13.dll");
+            }, Cuda, "cudart64_13.dll", []);
         }
         /// <summary>
         /// The bundled CUDA folder is searched ahead of the inherited PATH entries when the engine

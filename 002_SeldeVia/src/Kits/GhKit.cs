@@ -86,7 +86,7 @@ public static class GhKit
             if (Exec.RunningFrom(dir, "gh").Count > 0)
                 throw new InvalidOperationException(Lang.T("портативный GitHub CLI запущен — закройте его и повторите"));
 
-            await Task.Run(() => Kit.Deploy(file, dir, Path.Combine("bin", "gh.exe"), false, null, progress: progress, cancel: cancel), cancel);
+            await Task.Run(() => Kit.Deploy(file, dir, Path.Combine("bin", "gh.exe"), false, null, [], progress: progress, cancel: cancel), cancel);
         }
         else
         {

@@ -118,7 +118,7 @@ public static class GitKit
         // The location reported is the folder in portable mode and git.exe in system mode. It is
         // empty when nothing is installed.
         return new KitState(Id, mode, have.Length > 0, have, have.Length > 0 ? (mode == "portable" ? PortableDir(s) : exe) : "",
-            Versions.Of(Id), archive.Name ?? "", archive.File ?? "");
+            Versions.Of(Id), archive.Path ?? "", archive.Version ?? "");
     }
 
     /// <summary>Latest GitHub release. Digests of the release files are separately in <see cref="DigestAsync"/>.</summary>
@@ -223,7 +223,7 @@ public static class GitKit
         // Unpacking over a folder whose git, bash or mintty processes are running is refused.
         var alive = Exec.RunningFrom(dir, "git", "bash", "mintty", "git-bash");
         if (alive.Count > 0) throw new InvalidOperationException(
-            Lang.F("портативный Git запущен (PID {0}) — закройте его и повторите", alive[0].Pid));
+            Lang.F("портативный Git запущен (PID {0}) — закройте его и повторите", alive[0].Id));
         var archive = await Kit.TakeOrDownloadAsync(Pattern("portable"), Versions.Of(Id), () => DownloadAsync("portable", progress, cancel));
         Kit.RefuseOlder("Git", VersionOf(PortableExe(s)), Net.Number(Path.GetFileName(archive)));
         progress("unpack", 0, 0);
@@ -233,7 +233,7 @@ public static class GitKit
             // Self-extracting 7z: -o is the target folder, -y answers yes to everything.
             var r = Exec.RunAsync(archive, $"-o\"{stage}\" -y", null, cancel, null, null, null, 1200_000).GetAwaiter().GetResult();
             if (r.Code != 0) throw new InvalidOperationException(Lang.F("самораспаковка вернула код {0}", r.Code));
-        }, dir, "git-bash.exe"), cancel);
+        }, dir, "git-bash.exe", []), cancel);
         Log.Ok(Lang.F("Портативный Git {0}: {1}", VersionOf(PortableExe(s)), dir));
         if (s.Option("git.settings", true)) ApplySettings(PortableExe(s), true);
         Log.Info(Lang.T("Портативный Git не в PATH: запуск — git-bash.exe в его папке или полным путём к cmd\\git.exe. Глобальные настройки (~\\.gitconfig) у него общие с установленным."));

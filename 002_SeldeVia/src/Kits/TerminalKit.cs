@@ -131,7 +131,7 @@ public static class TerminalKit
         // version WinGet reported.
         string version = mode == "portable" ? Versions.Of(Id) : Versions.Of(WingetKey);
         return new KitState(Id, mode, current.Length > 0, current, location, version,
-            mode == "portable" ? inbox.File ?? "" : "", mode == "portable" ? inbox.Path ?? "" : "");
+            mode == "portable" ? inbox.Path ?? "" : "", mode == "portable" ? inbox.Version ?? "" : "");
     }
 
     // ── определение свежей версии ────────────────────────────────────────────

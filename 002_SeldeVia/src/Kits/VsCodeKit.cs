@@ -213,7 +213,7 @@ public static class VsCodeKit
         // "user" means "system".
         var kind = mode == "portable" ? "zip" : exe.Length > 0 ? InstalledKind(exe) : s.VsCodeKind == "user" ? "user" : "system";
         var packet = Kit.Downloaded(Pattern(kind)).FirstOrDefault();
-        return new KitState(Id, mode, ver.Length > 0, ver, ver.Length > 0 ? exe : "", Core.Versions.Of("vscode." + kind), packet.Name ?? "", packet.Days ?? "");
+        return new KitState(Id, mode, ver.Length > 0, ver, ver.Length > 0 ? exe : "", Core.Versions.Of("vscode." + kind), packet.Path ?? "", packet.Version ?? "");
     }
 
     /// <summary>Меню «Открыть с помощью Code»: меню Windows 11 (PackagedCom) или классическое — для всех или для пользователя.</summary>

@@ -44,7 +44,7 @@ namespace SeldeVia.Views
                     Signed = (Ui.Dot("CrumbInk", 9), Ui.Text("")),
                 };
                 row.Install = Btn("УСТАНОВИТЬ", () => Session.RunAsync(Lang.F("{0}: установить", a.Name),
-                    (p, set, cancel) => AiKit.InstallAsync(a, update: false, cancel: cancel)),
+                    (p, set, cancel) => AiKit.InstallAsync(a, force: false, cancel: cancel)),
                     "run", Lang.F("Ставит {0} установщиком его авторов ({1} | iex: в профиль пользователя, папка программы — в PATH пользователя, без прав администратора) или обновляет стоящий его собственной командой. Последняя версия уже стоит — ничего не делает.", a.Name, "irm " + a.Script));
                 row.SignIn = Btn("ВОЙТИ", () =>
                 {
@@ -70,14 +70,14 @@ namespace SeldeVia.Views
                 {
                     // The stored key is "ai." plus the agent Id. The default is on unless the
                     // agent is Exotic.
-                    s.SetOption("ai." + a.Id, row.Pick.IsChecked == true, defaultOn: !a.Exotic);
+                    s.SetOption("ai." + a.Id, row.Pick.IsChecked == true, fallback: !a.Exotic);
                     Session.Changed();
                 };
 
                 // A logo starting with "icon:" names an icon after that 5-character prefix. Any
                 // other value is passed to Ui.Logo unchanged.
                 Control mark = a.Logo.StartsWith("icon:", StringComparison.Ordinal)
-                    ? Ui.Icon(a.Logo[5..], 22, pair: false)
+                    ? Ui.Icon(a.Logo[5..], 22, filled: false)
                     : Ui.Logo(a.Logo, 22);
                 mark.VerticalAlignment = VerticalAlignment.Top;
                 mark.Margin = new Thickness(0, 2, 0, 0);

@@ -21,6 +21,8 @@ public sealed class Columns:Panel{
     public double Gutter{get;set;}
     public double Breakpoint{get;set;}
     private readonly Avalonia.Controls.Border _line;
+    // The divider between the columns is a child of its own, skipped by Shown.
+    public Columns(){_line=new Avalonia.Controls.Border{Classes={"rule"}};Children.Add(_line);}
     /// <summary>
     /// Infinite width never counts as wide, so a column width is never derived from infinity.
     /// </summary>

@@ -15,7 +15,7 @@ public sealed class DownloadsView : UserControl
     public DownloadsView()
     {
         _rows = new StackPanel { Spacing = 0 };
-        _total = Ui.Text();
+        _total = Ui.Text("");
         var folder = Ui.Btn("ПАПКА ЗАГРУЗОК", () => Exec.Open(Paths.Downloads), "small", "Открыть папку Download в Проводнике.");
         _clear = Ui.Btn("ВСЁ В КОРЗИНУ", () => _ = ClearAsync(), "small danger",
             "Переместить всё, что лежит в Download, в Корзину. Нужное скачается снова при установке.");
@@ -70,7 +70,7 @@ public sealed class DownloadsView : UserControl
         foreach (var it in items)
         {
             // значок раздела; чужой файл — нейтральный значок файла
-            var icon = it.Kit.Length > 0 ? (Control)Actions.Icon(it.Kit, 15) : Ui.Icon("file-text", 15, color: "TextMuted");
+            var icon = it.Kit.Length > 0 ? (Control)Actions.Icon(it.Kit, 15) : Ui.Icon("file-text", 15, ink: "TextMuted");
             var name = Ui.Text(it.Name, "mono");
             var info = Ui.Text(Lang.F("{0} · {1:dd.MM.yyyy HH:mm}", Kits.Kit.Size(it.Size), it.Changed), "caption");
             var show = Ui.Btn("ПОКАЗАТЬ", () => Exec.Reveal(it.Path), "small", "Показать файл в Проводнике.", icon: "folder-open");

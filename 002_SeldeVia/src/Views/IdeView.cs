@@ -61,10 +61,10 @@ public sealed class IdeView : ScrollViewer
         {
             var version = IdeKit.Installed(product);
             // An empty version string means the product is not installed.
-            state.Text = version.Version.Length == 0
+            state.Text = version.version.Length == 0
                 ? Lang.T("не установлен")
-                : Lang.F("Установлен {0} {1}.", product.Name, version.Version);
-            var newest = IdeKit.LatestVersion(product);
+                : Lang.F("Установлен {0} {1}.", product.Name, version.version);
+            var newest = IdeKit.LatestVersion(product, false);
             latest.Text = Lang.F("Последняя версия: {0}",
                 newest.Length == 0 ? Lang.T("не проверена") : newest);
             // Jobs are disabled while any Session job runs, so this page cannot start a second
@@ -72,8 +72,8 @@ public sealed class IdeView : ScrollViewer
             check.IsEnabled = install.IsEnabled = download.IsEnabled = !Session.Busy;
             // The label shows ОБНОВИТЬ only when a version is installed and the checked version is
             // newer. Otherwise a fresh install is offered.
-            Ui.SetLabel(install, Lang.T(version.Version.Length > 0 &&
-                Net.IsNewer(newest, version.Version)
+            Ui.SetLabel(install, Lang.T(version.version.Length > 0 &&
+                Net.IsNewer(newest, version.version)
                     ? "ОБНОВИТЬ"
                     : "УСТАНОВИТЬ"));
             if (archive is not null) archive.IsEnabled = !Session.Busy;

@@ -132,8 +132,9 @@ public sealed partial class LocalAiView : ScrollViewer
 					if (_basaltModel.SelectedItem is BasaltKit.Model model) Exec.Open(model.Site);
 					return Task.CompletedTask;
 				}, "small"))), icon: ProductMarks.Icon("basalt"));
-		var strataTab = Ui.Chip("Strata", isChecked: true);
-		var basaltTab = Ui.Chip("Basalt", isChecked: true);
+		var strataTab = Ui.Chip("Strata");
+		var basaltTab = Ui.Chip("Basalt");
+		strataTab.IsChecked = basaltTab.IsChecked = true;
 		strataTab.Click += (_, _) => ShowAi(false);
 		basaltTab.Click += (_, _) => ShowAi(true);
 		// Both chips are created checked, and this call leaves exactly one checked, with only the

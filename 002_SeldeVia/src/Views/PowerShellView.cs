@@ -11,6 +11,7 @@ using SeldeVia.Core;
 using SeldeVia.Kits;
 using static SeldeVia.Core.Lang;
 using Button = Avalonia.Controls.Button;
+using Path = System.IO.Path;
 
 namespace SeldeVia.Views;
 

@@ -57,11 +57,11 @@ public sealed class PythonView : KitView
 
     public PythonView()
         : base(Id,
-               subtitle: "установщик python.org для всех",
-               body: "Каждая версия Python ставится в свою папку. В PATH автоматически добавляется только основная версия. " +
+               systemHint: "установщик python.org для всех",
+               systemTip: "Каждая версия Python ставится в свою папку. В PATH автоматически добавляется только основная версия. " +
                      "При установке Windows спросит права администратора.",
-               restoreTip: "полный zip python.org в папку",
-               portableNote: "Портативный Python: полный архив python.org (тот, что берёт установщик Python Install Manager) распаковывается в папку своей версии — " +
+               portableHint: "полный zip python.org в папку",
+               portableTip: "Портативный Python: полный архив python.org (тот, что берёт установщик Python Install Manager) распаковывается в папку своей версии — " +
                              "весь Python с pip, ничего не ставится и не пишется в реестр.")
     {
         var s = Session.Settings;
@@ -147,13 +147,13 @@ public sealed class PythonView : KitView
             options2.Children.Add(chip);
         }
 
-        _install = BusyButton("УСТАНОВИТЬ", () => Actions.InstallAsync(Id, repair: false), "run",
+        _install = BusyButton("УСТАНОВИТЬ", () => Actions.InstallAsync(Id, force: false), "run",
             "Ставит Python выбранной версии из самого свежего её установщика в Download " +
             "(нет его — сначала скачивает), проверяет, какой python отвечает, и обновляет pip. " +
             "Эта версия уже стоит — установщик не запускается, остальное делается. " +
             "Другие версии рядом не трогаются. Windows спросит права администратора.");
 
-        _reinstall = BusyButton("ПЕРЕУСТАНОВИТЬ", () => Actions.InstallAsync(Id, repair: true), "warn",
+        _reinstall = BusyButton("ПЕРЕУСТАНОВИТЬ", () => Actions.InstallAsync(Id, force: true), "warn",
             "То же, но установщик запускается и тогда, когда эта версия уже стоит.");
 
         SystemPanel.Children.Add(Right(Ui.Card("УСТАНОВКА", Ui.VStack(8,
@@ -200,7 +200,7 @@ public sealed class PythonView : KitView
         _chips.Add(docChip);
         _chips.Add(pipChip);
 
-        _deploy = BusyButton("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, repair: false), "run",
+        _deploy = BusyButton("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, force: false), "run",
             "Распаковывает самый свежий архив выбранной версии из Download (нет его — сначала скачивает) в её папку выше. " +
             "При обновлении ваши пакеты (Lib\\site-packages и Scripts) переходят в новую сборку: выпуски одной версии совместимы между собой.");
         _pipPortable = BusyButton("ОБНОВИТЬ PIP",
@@ -238,7 +238,7 @@ public sealed class PythonView : KitView
         var s = Session.Settings;
         var group = new Ui.ChipGroup(
             PythonKit.Lines.Select(l => (l, l, LineTip(l))),
-            PythonKit.Line(s), useIcons: true);
+            PythonKit.Line(s), pick: true);
         group.Changed += id =>
         {
             s.PythonLine = id; // общий на обе установки: версия устанавливаемая, не стоящая

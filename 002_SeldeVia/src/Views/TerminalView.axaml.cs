@@ -3,6 +3,7 @@ using SeldeVia.Kits;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = System.IO.Path;
 
 namespace SeldeVia.Views;
 
@@ -20,7 +21,7 @@ public sealed class TerminalView : KitView
         // The lambdas below capture this same settings object and read options at click time, not
         // at construction.
         var s = Session.Settings;
-        var check = Ui.Btn("ПРОВЕРИТЬ", () => Versions.CheckAsync(deep: true), "small",
+        var check = Ui.Btn("ПРОВЕРИТЬ", () => Versions.CheckAsync(force: true), "small",
             "Спросить WinGet, какая версия последняя. Ответ хранится шесть часов.");
         var links = Links(("РЕЛИЗЫ", "https://github.com/microsoft/terminal/releases", "Релизы Windows Terminal на GitHub.", "brand:github"));
 
@@ -66,7 +67,7 @@ public sealed class TerminalView : KitView
             "Папка портативного Windows Terminal. Подходит пустая папка или папка, где он уже развёрнут. Пусто — Portable\\Terminal рядом с программой.")));
 
         _porStart = Ui.Btn("ЗАПУСТИТЬ", () => Actions.Start(Id), "small", "Открыть портативный Windows Terminal.");
-        var porCheck = Ui.Btn("ПРОВЕРИТЬ", () => Versions.CheckAsync(deep: true), "small", "Спросить GitHub, какая версия последняя.");
+        var porCheck = Ui.Btn("ПРОВЕРИТЬ", () => Versions.CheckAsync(force: true), "small", "Спросить GitHub, какая версия последняя.");
         // Downloading happens only when Portable is true. Otherwise the click is a no-op.
         var zip = Run("СКАЧАТЬ ZIP", () => { if (Portable) Actions.DownloadAsync(Id); }, "small", "Скачать zip последней версии (x64) с GitHub в папку Download.");
         var folder = Ui.Btn("ПАПКА ЗАГРУЗОК", () => Exec.Open(Paths.Downloads), "small", "Открыть папку Download.");
@@ -139,7 +140,7 @@ public sealed class TerminalView : KitView
         // copy is checked on its own terms.
         var sys = TerminalKit.State(PowerShellView.Clone(s, "system"));
         var portable = TerminalKit.State(PowerShellView.Clone(s, "portable"));
-        var others = TerminalKit.Targets().Select(t => Look(t.Kind, t.Path)).ToList();
+        var others = TerminalKit.Targets().Select(t => Look(t.Name, t.Path)).ToList();
         // Preview is true if any package entry has Item1 set. It only adds a suffix to the
         // installed text.
         var preview = TerminalKit.Packages().Any(p => p.Item1);
@@ -218,7 +219,7 @@ public sealed class TerminalView : KitView
         Ui.SetLabel(_deploy, Lang.T(portable.Installed ? (portable.Newer == true ? "ОБНОВИТЬ" : "РАЗВЕРНУТЬ ЗАНОВО") : "РАЗВЕРНУТЬ"));
         // An empty id means the current console host matches none of the chips. The chips are then
         // cleared, and the note below explains why.
-        if (def.Length > 0) _default.Select(def, sync: false);
+        if (def.Length > 0) _default.Select(def, raise: false);
         else _default.Clear();
         _default.SetEnabled(Free);
         _defaultNote.Text = def.Length > 0 ? "" : Lang.T("Сейчас выбран другой терминал (например, Windows Terminal Preview).");

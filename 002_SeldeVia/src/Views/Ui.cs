@@ -7,6 +7,7 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -393,14 +394,16 @@ public static class Ui
     }
 
     public static Border Card(string title, Control body, string? tip = null,
-        Control? right = null)
+        Control? right = null, Control? icon = null)
     {
         var head = Text(title, "cardtitle");
         if (tip != null) ToolTip.SetTip(head, tip);
+        // Знак продукта, если есть, стоит перед заголовком.
+        Control heading = icon == null ? head : new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { icon, head } };
         var panel = new StackPanel { Spacing = 8 };
         if (right == null)
         {
-            panel.Children.Add(head);
+            panel.Children.Add(heading);
         }
         else
         {
@@ -413,9 +416,9 @@ public static class Ui
                 ColumnSpacing = 12 };
             row.Classes.Add("hrow");
             PixelGrid.Word(head);
-            Grid.SetColumn(head, 0);
+            Grid.SetColumn(heading, 0);
             Grid.SetColumn(right, 1);
-            row.Children.Add(head);
+            row.Children.Add(heading);
             row.Children.Add(right);
             panel.Children.Add(row);
         }
