@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Avalonia.Headless.XUnit;
 using SeldeVia.Core;
 using Xunit;
 
@@ -57,7 +58,8 @@ public sealed class LangTests
         Assert.True(faults.Count == 0, string.Join("\n", faults));
     }
 
-    [Fact]
+    // On the UI thread: switching the language re-sets the text of blocks that other tests' windows left following.
+    [AvaloniaFact]
     public void TranslatesInEnglishAndPassesThroughInRussian()
     {
         var settings = new Settings { Language = "en" };
