@@ -193,7 +193,7 @@ public sealed class PowerShellView : KitView
         foreach (var (kit, kitMode) in s.Modes) copy.Modes[kit] = kitMode;
         // Every kit's mode on the copy is forced to the probed edition, so State reads that
         // edition whatever the real settings say. The user's own modes stay untouched.
-        copy.Modes["pwsh"] = copy.Modes["terminal"] = copy.Modes["python"] = copy.Modes["vscode"] = mode;
+        copy.Modes["pwsh"] = copy.Modes["terminal"] = copy.Modes["python"] = copy.Modes["vscode"] = copy.Modes["git"] = mode;
         return copy;
     }
 
