@@ -99,6 +99,7 @@ public static class Versions
         var jobs = new (string id, Func<CancellationToken, Task<Latest?>> ask)[]
         {
             ("pwsh", PowerShellKit.LatestAsync),
+            ("pwsh.msi", PowerShellKit.LtsAsync),
             ("terminal", TerminalKit.LatestAsync),
             ("terminal.winget", TerminalKit.WingetLatestAsync),
             ("vscode.system", c => VsCodeKit.LatestAsync("system", c)),
