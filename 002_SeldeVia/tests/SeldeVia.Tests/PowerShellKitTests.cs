@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using SeldeVia.Core;
 using SeldeVia.Kits;
 using Xunit;
@@ -7,15 +6,6 @@ namespace SeldeVia.Tests;
 
 public class PowerShellKitTests
 {
-    /// <summary>The profile lives in Documents: the home folder of every test is a temp one, never the real one
-    /// (Documents must exist, or the folder reads as empty).</summary>
-    [ModuleInitializer]
-    internal static void Home()
-    {
-        Directory.CreateDirectory(Path.Combine(TestRoot.Dir, "home", "Documents"));
-        Environment.SetEnvironmentVariable("HOME", Path.Combine(TestRoot.Dir, "home"));
-    }
-
     static PowerShellKit.Option Option(string id) => PowerShellKit.Options.First(o => o.Id == id);
 
     [Theory]
