@@ -78,7 +78,8 @@ public static class LocalAiKit
             using var json = JsonDocument.Parse(result.Out);
             answer = json.RootElement.Clone();
         }
-        catch (JsonException) { throw new InvalidDataException(Lang.F("Strata ответила не JSON · код {0}", result.Code)); }
+        // The first line of what it printed instead, for example the reason it did not start.
+        catch (JsonException) { throw new InvalidDataException(Lang.F("Strata ответила не JSON · код {0}: {1}", result.Code, result.Out.Trim().Split('\n')[0])); }
         if (!result.Ok)
             throw new InvalidOperationException(answer.ValueKind == JsonValueKind.Object && answer.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String
                 ? error.GetString() : Lang.F("Strata завершилась с кодом {0}.", result.Code));

@@ -105,10 +105,10 @@ public class LocalAiTests
     }
 
     [Theory]
-    [InlineData("echo \"{\\\"args\\\":\\\"$*\\\"}\"", null)]
-    [InlineData("echo '{\"error\":\"preset is not running\"}'; exit 1", typeof(InvalidOperationException))]
-    [InlineData("echo 'not json'", typeof(InvalidDataException))]
-    public async Task StrataAsyncReadsTheJsonStrataPrints(string script, Type? error)
+    [InlineData("echo \"{\\\"args\\\":\\\"$*\\\"}\"", null, "--models-dir /data/models --host 127.0.0.1 --port 8080")]
+    [InlineData("echo '{\"error\":\"preset is not running\"}'; exit 1", typeof(InvalidOperationException), "preset is not running")]
+    [InlineData("echo 'not json'", typeof(InvalidDataException), "not json")]
+    public async Task StrataAsyncReadsTheJsonStrataPrints(string script, Type? error, string expected)
     {
         if (OperatingSystem.IsWindows()) return;
         var exe = Path.Combine(Paths.PortableDefault("Strata Terminal"), "strata.exe");
@@ -120,11 +120,11 @@ public class LocalAiTests
         {
             var thrown = await Assert.ThrowsAnyAsync<Exception>(() => LocalAiKit.StrataAsync(args, TestContext.Current.CancellationToken, 10000));
             Assert.IsType(error, thrown);
-            if (error == typeof(InvalidOperationException)) Assert.Equal("preset is not running", thrown.Message);
+            Assert.Contains(expected, thrown.Message);
             return;
         }
         var answer = await LocalAiKit.StrataAsync(args, TestContext.Current.CancellationToken, 10000);
-        Assert.Contains("--models-dir " + Path.Combine("/data", "models") + " --host 127.0.0.1 --port 8080", answer.GetProperty("args").GetString());
+        Assert.Contains(expected, answer.GetProperty("args").GetString());
     }
 
     static HttpListener Listen(out Uri api)
