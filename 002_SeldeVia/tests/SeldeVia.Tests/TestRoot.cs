@@ -15,5 +15,7 @@ static class TestRoot
     {
         Directory.CreateDirectory(Dir);
         Environment.SetEnvironmentVariable("BRITEREL_SYSTEM_ROOT", Dir);
+        // The user's profile (HOME on Linux) too: files kept there, such as .wslconfig, stay in the temp folder.
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Dir, "home")).FullName);
     }
 }
