@@ -115,12 +115,12 @@ ct=>WslKit.InstallAsync(_settings,source,name,ct));
 }),Button("ИМПОРТИРОВАТЬ ФАЙЛ",ImportAsync)))),
 Ui.Card("УСТАНОВЛЕННЫЕ ДИСТРИБУТИВЫ",Ui.VStack(8,_distro,_allowShutdown,Ui.Wrap(
 Button("КОПИЯ TAR",()=>Selected("КОПИЯ TAR",async(d,ct)=>Log.Ok(await WslKit.ExportAsync(_settings,d,false,ct)))),
-Button("КОПИЯ VHDX",()=>Selected("КОПИЯ VHDX",async(d,ct)=>Log.Ok(await WslKit.ExportAsync(_settings,d,true,ct,_allowShutdown.IsChecked==true)),"Остановить выбранный дистрибутив и создать копию VHDX?")),
+Button("КОПИЯ VHDX",()=>{var allow=_allowShutdown.IsChecked==true;return Selected("КОПИЯ VHDX",async(d,ct)=>Log.Ok(await WslKit.ExportAsync(_settings,d,true,ct,allow)),"Остановить выбранный дистрибутив и создать копию VHDX?");}),
 Button("КЛОНИРОВАТЬ",()=>{var n=NewName();return Selected("КЛОНИРОВАТЬ",(d,ct)=>WslKit.CloneAsync(_settings,d,n,ct));}),
-Button("ПЕРЕНЕСТИ В ПАПКУ WSL",()=>Selected("ПЕРЕНЕСТИ В ПАПКУ WSL",(d,ct)=>WslKit.MoveAsync(_settings,d,ct,_allowShutdown.IsChecked==true),"Переместить диск и остановить выбранный дистрибутив?")),
+Button("ПЕРЕНЕСТИ В ПАПКУ WSL",()=>{var allow=_allowShutdown.IsChecked==true;return Selected("ПЕРЕНЕСТИ В ПАПКУ WSL",(d,ct)=>WslKit.MoveAsync(_settings,d,ct,allow),"Переместить диск и остановить выбранный дистрибутив?");}),
 Button("ОСТАНОВИТЬ",()=>Selected("ОСТАНОВИТЬ",(d,ct)=>WslKit.RunAsync(ct,"--terminate",d.Name))),
 Button("ПО УМОЛЧАНИЮ",()=>Selected("ПО УМОЛЧАНИЮ",(d,ct)=>WslKit.RunAsync(ct,"--set-default",d.Name))),
-Button("УДАЛИТЬ ПОСЛЕ КОПИИ",()=>Selected("УДАЛИТЬ ПОСЛЕ КОПИИ",(d,ct)=>WslKit.RemoveAsync(_settings,d,ct,_allowShutdown.IsChecked==true),"Создать копию VHDX и удалить зарегистрированный дистрибутив?"),"danger"))))
+Button("УДАЛИТЬ ПОСЛЕ КОПИИ",()=>{var allow=_allowShutdown.IsChecked==true;return Selected("УДАЛИТЬ ПОСЛЕ КОПИИ",(d,ct)=>WslKit.RemoveAsync(_settings,d,ct,allow),"Создать копию VHDX и удалить зарегистрированный дистрибутив?");},"danger"))))
 );
 }
 
