@@ -16,8 +16,7 @@ public static class WslKit
 
     /// <summary>Suggestions for the install box; --list --online gives the whole catalog.</summary>
     public static string[] OnlineDistros { get; } =
-        ["Debian", "Ubuntu", "Ubuntu-24.04", "Ubuntu-22.04", "kali-linux", "archlinux", "FedoraLinux-42",
-         "openSUSE-Tumbleweed", "AlmaLinux-9", "OracleLinux_9_5"];
+        ["Debian", "Ubuntu", "Ubuntu-24.04", "Ubuntu-22.04", "kali-linux", "archlinux", "openSUSE-Tumbleweed"];
 
     /// <summary>System32 is on PATH on Windows; elsewhere PATH finds a stand-in.</summary>
     static string Exe => Exec.Which("wsl.exe") ?? Path.Combine(Environment.SystemDirectory, "wsl.exe");
