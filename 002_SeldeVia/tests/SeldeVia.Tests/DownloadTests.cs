@@ -1,0 +1,78 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using SeldeVia.Core;
+using SeldeVia.Kits;
+using Xunit;
+
+namespace SeldeVia.Tests;
+
+/// <summary>
+/// The stand-in for the internet (stubs/net/standin.py) on a free loopback port, serving the releases written here.
+/// Net.Client is one HttpClient built on first use with the default proxy, so the proxy and the trusted CA are set
+/// before any request: HttpClient.DefaultProxy directly, and SSL_CERT_FILE in the process's native environment, which
+/// is where .NET's OpenSSL reads it (Environment.SetEnvironmentVariable does not reach it on Linux).
+/// </summary>
+public sealed class NetStandIn : IDisposable
+{
+    public const string Releases = """
+        {"github": {"git-for-windows/git": [{"tag": "v2.49.1.windows.2", "assets": {"Git-2.49.1.2-64-bit.exe": null, "PortableGit-2.49.1.2-64-bit.7z.exe": null}}]}}
+        """;
+
+    readonly Process _process;
+
+    public NetStandIn()
+    {
+        var dir = Path.Combine(TestRoot.Dir, "net");
+        Directory.CreateDirectory(dir);
+        var data = Path.Combine(dir, "releases.json");
+        File.WriteAllText(data, Releases);
+        var script = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(script, "stubs", "net", "standin.py"))) script = Path.GetDirectoryName(script)!;
+        var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { Path.Combine(script, "stubs", "net", "standin.py"), "--port", "0", "--data", data, "--state", dir })
+            start.ArgumentList.Add(a);
+        _process = Process.Start(start)!;
+        _process.ErrorDataReceived += (_, _) => { };
+        _process.BeginErrorReadLine();
+        var said = _process.StandardOutput.ReadLine() + " " + _process.StandardOutput.ReadLine();
+        var port = Regex.Match(said, @"127\.0\.0\.1:(\d+)").Groups[1].Value;
+        setenv("SSL_CERT_FILE", Regex.Match(said, @"SSL_CERT_FILE=(\S+)").Groups[1].Value, 1);
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + port);
+    }
+
+    public void Dispose() { _process.Kill(); _process.Dispose(); }
+
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
+}
+
+public sealed class DownloadTests : IClassFixture<NetStandIn>
+{
+    /// <summary>
+    /// Git's download job: the latest tag from the GitHub redirect (v2.49.1.windows.2 is version 2.49.1.2), the
+    /// digest from the release JSON, the file into Download/ and checked. A stale file of the same name already
+    /// there is replaced, not handed out.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task GitDownloadFetchesTheLatestReleaseAndChecksItsDigest(bool stale)
+    {
+        var cancel = TestContext.Current.CancellationToken;
+        var target = Path.Combine(Paths.Downloads, "Git-2.49.1.2-64-bit.exe");
+        if (stale) File.WriteAllText(target, "changed after download");
+
+        var file = await GitKit.DownloadAsync("system", (_, _, _) => { }, cancel);
+
+        Assert.Equal(target, file);
+        Assert.Equal("2.49.1.2", Versions.Of("git"));
+        using var release = JsonDocument.Parse(await Net.GetTextAsync("https://api.github.com/repos/git-for-windows/git/releases/tags/v2.49.1.windows.2", cancel: cancel));
+        var digest = release.RootElement.GetProperty("assets").EnumerateArray()
+            .Single(a => a.GetProperty("name").GetString() == "Git-2.49.1.2-64-bit.exe").GetProperty("digest").GetString();
+        Assert.Equal(digest, "sha256:" + await Net.Sha256Async(file, cancel));
+    }
+}
