@@ -1,14 +1,14 @@
 #!/usr/bin/env python3
 # A stand-in for the internet: an HTTP proxy on 127.0.0.1 that answers CONNECT with TLS under a
 # certificate for the asked host, signed by its own CA, and serves the release servers the program
-# asks (GitHub and its API, python.org, the VS Code update service, herdr, the AI agents' version
-# answers, Hugging Face, NVIDIA's CUDA redist). Used here because this machine reaches no release
-# server. Every answer (versions, listings, JSON, digests, sums, archives) is computed from the data
-# file given with --data; nothing here connects anywhere else.
+# asks (GitHub, its API and PowerShell's metadata.json, python.org, the VS Code update service,
+# herdr, the AI agents' version answers, Hugging Face, NVIDIA's CUDA redist). Used here because
+# this machine reaches no release server. Every answer (versions, listings, JSON, digests, sums,
+# archives) is computed from the data file given with --data; nothing here connects anywhere else.
 #
 #   python3 stubs/net/standin.py --port 8899 --data stubs/net/releases.json
 #
-# prints the CA and the variables that point the program at it (HTTPS_PROXY, HTTP_PROXY,
+# prints the CA and the variables that point the program at it (HTTPS_PROXY, HTTP_PROXY, NO_PROXY,
 # SSL_CERT_FILE). Needs python3 and the openssl command.
 
 import argparse
@@ -51,16 +51,18 @@ class Data:
 
 # ── asset bytes ───────────────────────────────────────────────────────────────────────────────
 # An asset spec is: a list of paths (a zip or tar.gz holding those files), a number (that many
-# bytes), "sums" (sha256 lines of the other assets beside it), or null (a small file).
+# bytes), "sums" (sha256 lines of the other assets beside it), or null (a small file). "where" (a
+# release, a version) goes into the bytes too, so a new version of a same-named file is new bytes.
 
 def content(name, path):
     return f"stand-in {path} from {name}\n".encode()
 
 
-def build(name, spec, siblings):
+def build(name, spec, siblings, where):
     if spec == "sums":
-        return "".join(f"{sha256(build(n, s, siblings))}  {n}\n"
+        return "".join(f"{sha256(build(n, s, siblings, where))}  {n}\n"
                        for n, s in siblings.items() if s != "sums").encode()
+    name = f"{where}/{name}"
     if isinstance(spec, int):
         return hashlib.shake_256(name.encode()).digest(spec)
     if isinstance(spec, list):
@@ -131,7 +133,7 @@ def latest(found):
 def release_json(repo, r):
     assets = []
     for i, (name, spec) in enumerate(r["assets"].items()):
-        body = build(name, spec, r["assets"])
+        body = build(name, spec, r["assets"], repo + "/" + r["tag"])
         assets.append({"url": f"https://api.github.com/repos/{repo}/releases/assets/{i + 1}", "id": i + 1, "name": name,
                        "content_type": "application/octet-stream", "state": "uploaded", "size": len(body),
                        "digest": "sha256:" + sha256(body),
@@ -161,7 +163,7 @@ def github(data, method, path, query):
     if m[5]:
         rows = []
         for name, spec in r["assets"].items():
-            body = build(name, spec, r["assets"])
+            body = build(name, spec, r["assets"], repo + "/" + r["tag"])
             rows.append(f'  <li class="Box-row d-flex flex-column flex-md-row">\n'
                         f'    <div class="d-flex flex-justify-start col-12 col-lg-9">\n'
                         f'      <a href="/{repo}/releases/download/{tag}/{urllib.parse.quote(name)}" rel="nofollow" data-turbo="false" class="Truncate">\n'
@@ -176,7 +178,7 @@ def github(data, method, path, query):
     name = urllib.parse.unquote(m[7])
     if name not in r["assets"]:
         return missing(name)
-    return Answer(200, build(name, r["assets"][name], r["assets"]))
+    return Answer(200, build(name, r["assets"][name], r["assets"], repo + "/" + r["tag"]))
 
 
 def api_github(data, method, path, query):
@@ -195,6 +197,21 @@ def api_github(data, method, path, query):
     return as_json(release_json(repo, r)) if r else as_json({"message": "Not Found"}, 404)
 
 
+def raw_github(data, method, path, query):
+    """PowerShell's tools/metadata.json, from its releases: "lts": true marks the LTS ones."""
+    m = re.match(r"^/([^/]+)/([^/]+)/[^/]+/tools/metadata\.json$", path)
+    repo, found = releases(data, f"{m[1]}/{m[2]}") if m else (path, None)
+    if found is None:
+        return missing(path)
+    stable = latest(found)
+    preview = next((r for r in found if r.get("prerelease")), None)
+    lts = [r["tag"] for r in found if r.get("lts")]
+    return as_json({"StableReleaseTag": stable and stable["tag"], "PreviewReleaseTag": preview and preview["tag"],
+                    "ReleaseTag": stable and stable["tag"], "LTSReleaseTag": lts,
+                    "LTSRelease": {"Latest": bool(stable and stable.get("lts")), "Package": bool(lts)},
+                    "StableRelease": {"Latest": True, "Package": bool(stable)}})
+
+
 def python_org(data, method, path, query):
     versions = data.get("python", {})
     if path == "/ftp/python/":
@@ -205,7 +222,7 @@ def python_org(data, method, path, query):
     files = versions[m[1]]
     if not m[2]:
         return listing(path, sorted(files))
-    return Answer(200, build(m[2], files[m[2]], files)) if m[2] in files else missing(m[2])
+    return Answer(200, build(m[2], files[m[2]], files, m[1])) if m[2] in files else missing(m[2])
 
 
 def vscode(data, method, path, query):
@@ -222,7 +239,7 @@ def vscode(data, method, path, query):
         name, spec = file_of(m[1])
         if name is None:
             return Answer(204)
-        body = build(name, spec, {})
+        body = build(name, spec, {}, version)
         return as_json({"url": f"https://update.code.visualstudio.com/stable/{commit}/{name}", "name": version,
                         "version": commit, "productVersion": version, "hash": hashlib.sha1(body).hexdigest(),
                         "timestamp": 1767225600000, "sha256hash": sha256(body), "supportsFastUpdate": True})
@@ -234,7 +251,7 @@ def vscode(data, method, path, query):
     if m:
         for files in code.get("assets", {}).values():
             if m[1] in files:
-                return Answer(200, build(m[1], files[m[1]], files))
+                return Answer(200, build(m[1], files[m[1]], files, version))
     return missing(path)
 
 
@@ -248,13 +265,14 @@ def herdr(data, method, path, query):
         targets = {}
         for target, files in component["assets"].items():
             name, spec = next(iter(files.items()))
-            targets[target] = {"url": f"https://releases.herdr.dev/{m[1]}/{version}/{name}", "sha256": sha256(build(name, spec, files))}
+            targets[target] = {"url": f"https://releases.herdr.dev/{m[1]}/{version}/{name}",
+                               "sha256": sha256(build(name, spec, files, m[1] + "/" + version))}
         return as_json({"version": version, "targets": targets})
     if m[3] != version:
         return missing(path)
     for files in component["assets"].values():
         if m[4] in files:
-            return Answer(200, build(m[4], files[m[4]], files))
+            return Answer(200, build(m[4], files[m[4]], files, m[1] + "/" + version))
     return missing(m[4])
 
 
@@ -279,7 +297,7 @@ def huggingface(data, method, path, query):
             return as_json({"error": "Repository not found"}, 404)
         siblings = []
         for name, spec in files.items():
-            body = build(name, spec, files)
+            body = build(name, spec, files, m[1])
             row = {"rfilename": name, "blobId": hashlib.sha1(body).hexdigest(), "size": len(body)}
             if isinstance(spec, int):
                 row["lfs"] = {"sha256": sha256(body), "size": len(body), "pointerSize": 134}
@@ -290,7 +308,7 @@ def huggingface(data, method, path, query):
     if files is None or m[2] not in ("main", revision(m[1], files)):
         return missing(path)
     name = urllib.parse.unquote(m[3])
-    return Answer(200, build(name, files[name], files)) if name in files else missing(name)
+    return Answer(200, build(name, files[name], files, m[1])) if name in files else missing(name)
 
 
 def revision(repo, files):
@@ -307,18 +325,18 @@ def nvidia(data, method, path, query):
         manifest = {"release_date": "2026-01-01", "release_label": m[1], "release_product": "cuda"}
         for component, part in release.items():
             name, spec = cuda_archive(component, part)
-            body = build(name, spec, {})
+            body = build(name, spec, {}, m[1])
             manifest[component] = {"name": component, "license": "CUDA Toolkit", "version": part["version"],
                                    "windows-x86_64": {"relative_path": f"{component}/windows-x86_64/{name}", "sha256": sha256(body),
                                                       "md5": hashlib.md5(body).hexdigest(), "size": str(len(body))}}
         return as_json(manifest)
     m = re.match(r"^/compute/cuda/redist/([^/]+)/windows-x86_64/([^/]+)$", path)
     if m:
-        for release in releases_.values():
+        for label, release in releases_.items():
             if m[1] in release:
                 name, spec = cuda_archive(m[1], release[m[1]])
                 if name == m[2]:
-                    return Answer(200, build(name, spec, {}))
+                    return Answer(200, build(name, spec, {}, label))
     return missing(path)
 
 
@@ -330,6 +348,7 @@ def cuda_archive(component, part):
 HOSTS = {
     "github.com": github,
     "api.github.com": api_github,
+    "raw.githubusercontent.com": raw_github,
     "www.python.org": python_org,
     "update.code.visualstudio.com": vscode,
     "releases.herdr.dev": herdr,
@@ -476,7 +495,9 @@ def main():
     server.certificates = Certificates(args.state)
     address = f"http://127.0.0.1:{server.server_address[1]}"
     print(f"net stand-in on {address}, CA {server.certificates.ca}, data {os.path.abspath(args.data)}")
-    print(f"export HTTPS_PROXY={address} HTTP_PROXY={address} SSL_CERT_FILE={server.certificates.ca}", flush=True)
+    # NO_PROXY keeps the program's own loopback calls (local AI servers) off the proxy.
+    print(f"export HTTPS_PROXY={address} HTTP_PROXY={address} NO_PROXY=127.0.0.1,localhost SSL_CERT_FILE={server.certificates.ca}",
+          flush=True)
     try:
         server.serve_forever()
     except KeyboardInterrupt:
