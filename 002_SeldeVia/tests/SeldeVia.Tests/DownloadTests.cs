@@ -8,13 +8,16 @@ using SeldeVia.Core;
 using SeldeVia.Kits;
 using Xunit;
 
+[assembly: AssemblyFixture(typeof(SeldeVia.Tests.NetStandIn))]
+
 namespace SeldeVia.Tests;
 
 /// <summary>
-/// The stand-in for the internet (stubs/net/standin.py) on a free loopback port, serving the releases written here.
-/// Net.Client is one HttpClient built on first use with the default proxy, so the proxy and the trusted CA are set
-/// before any request: HttpClient.DefaultProxy directly, and SSL_CERT_FILE in the process's native environment, which
-/// is where .NET's OpenSSL reads it (Environment.SetEnvironmentVariable does not reach it on Linux).
+/// The stand-in for the internet (stubs/net/standin.py) on a free loopback port, serving the releases written here,
+/// for the whole test run. Net.Client is one HttpClient that takes the default proxy at its first request, whichever
+/// test makes it, so the proxy and the trusted CA are set before any test runs: HttpClient.DefaultProxy (loopback
+/// addresses bypass it, for tests of local servers), and SSL_CERT_FILE in the process's native environment, which is
+/// where .NET's OpenSSL reads it (Environment.SetEnvironmentVariable does not reach it on Linux).
 /// </summary>
 public sealed class NetStandIn : IDisposable
 {
@@ -41,7 +44,7 @@ public sealed class NetStandIn : IDisposable
         var said = _process.StandardOutput.ReadLine() + " " + _process.StandardOutput.ReadLine();
         var port = Regex.Match(said, @"127\.0\.0\.1:(\d+)").Groups[1].Value;
         setenv("SSL_CERT_FILE", Regex.Match(said, @"SSL_CERT_FILE=(\S+)").Groups[1].Value, 1);
-        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + port);
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + port, BypassOnLocal: true);
     }
 
     public void Dispose() { _process.Kill(); _process.Dispose(); }
@@ -50,7 +53,7 @@ public sealed class NetStandIn : IDisposable
     static extern int setenv(string name, string value, int overwrite);
 }
 
-public sealed class DownloadTests : IClassFixture<NetStandIn>
+public sealed class DownloadTests
 {
     /// <summary>
     /// Git's download job: the latest tag from the GitHub redirect (v2.49.1.windows.2 is version 2.49.1.2), the
