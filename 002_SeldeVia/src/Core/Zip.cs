@@ -37,7 +37,7 @@ public static class Zip
         string top = stripTop ? TopFolder(zip) : "";
         // The trailing separator keeps a sibling such as "target2" from passing the prefix check
         // below.
-        var root = Path.GetFullPath(target).TrimEnd('\\') + '\\';
+        var root = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         Directory.CreateDirectory(root);
 
         var entries = zip.Entries.ToList();
@@ -53,7 +53,7 @@ public static class Zip
             if (skip != null && skip.Any(s => name.StartsWith(s.TrimEnd('/') + "/",
                                                               StringComparison.OrdinalIgnoreCase)))
                 continue;
-            var dest = Path.GetFullPath(Path.Combine(root, name.Replace('/', '\\')));
+            var dest = Path.GetFullPath(Path.Combine(root, name.Replace('/', Path.DirectorySeparatorChar)));
             // Entries that resolve outside root through ".." or an absolute path abort the whole
             // extraction.
             if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
