@@ -52,7 +52,7 @@ public static class BasaltServerKit
     public static State Status()
     {
         try { return JsonSerializer.Deserialize<State>(File.ReadAllText(StatusFile)) ?? new("stopped", null); }
-        catch (Exception error) when (error is IOException or JsonException) { return new("stopped", null); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return new("stopped", null); }
     }
 
     /// <summary>

@@ -79,8 +79,12 @@ public class BasaltServerKitTests
     [Fact]
     public async Task WorkerGatewayAdmitsListedClientsWithTheKey()
     {
+        // Only the GPU stand-in goes on PATH, so other tests still find no other program there.
         var stubs = Stubs();
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        var gpu = Path.Combine(TestRoot.Dir, "gpu");
+        Directory.CreateDirectory(gpu);
+        File.Copy(Path.Combine(stubs, "bin", "nvidia-smi.exe"), Path.Combine(gpu, "nvidia-smi.exe"), true);
+        Environment.SetEnvironmentVariable("PATH", gpu + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Copy(Path.Combine(stubs, "basalt"), Paths.PortableDefault("Basalt"));
         var data = Path.Combine(TestRoot.Dir, "basalt-data");
         SafeFile.WriteAllText(Path.Combine(data, "Basalt", Model), "weights");
