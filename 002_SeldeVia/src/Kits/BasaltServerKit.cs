@@ -113,7 +113,7 @@ public static class BasaltServerKit
 
     /// <summary>
     /// Engine (only when not yet deployed), weights, key (kept once made), plan, then the firewall rule and the
-    /// task at logon as the plan and the previous plan ask, then the worker and one generation through it.
+    /// task at logon as the plan and the previous plan ask, then the worker and one answer from its engine.
     /// </summary>
     public static async Task ApplyAsync(Plan plan, Settings settings, Progress progress, Action<bool> stoppable, CancellationToken cancel)
     {
