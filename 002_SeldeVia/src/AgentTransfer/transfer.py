@@ -44,6 +44,8 @@ APPS = {
         "settings": ["config.json"], "extras": ["Local Storage/**/*"], "cache": ["Cache/**/*"]}),
 }
 OFF_BY_DEFAULT = {"extras", "cache"}
+# Поля сессии, которых может не быть в описи копии старого формата.
+CHAT_DEFAULTS = {"title": "", "cwd": "", "version": "", "updated": 0, "archived": False, "size": 0, "files": []}
 # Сессии этих CLI могут не открыться в более старой версии, чем та, что их записала.
 VERSIONED = {"codex", "grok"}
 
@@ -117,7 +119,7 @@ def local():
                     files += rel_files(root, [beside.relative_to(root).as_posix() + "/**/*"])
                 try:
                     info = describe(root / rel)
-                    bytes_ = size(root, files)
+                    total = size(root, files)
                 except OSError:
                     info = None
                 if info is None:
@@ -126,7 +128,7 @@ def local():
                 count += 1
                 chats.append({"key": f"{app}:{rel}", "app": app, "title": info[0], "cwd": info[1], "version": info[2],
                               "updated": (root / rel).stat().st_mtime, "archived": flag, "complete": True,
-                              "restore": "native", "size": bytes_, "files": files})
+                              "restore": "native", "size": total, "files": files})
         for name, patterns in kinds.items():
             files = rel_files(root, patterns)
             if files:
@@ -163,11 +165,11 @@ class Copy:
     def inspect(self):
         chats, sources, warnings = [], {}, 0
         for entry in self.manifest.get("chats", []):
+            entry = {**CHAT_DEFAULTS, **entry}
             app = entry["app"]
-            complete = app in APPS and self.has(app, entry.get("files", []))
+            complete = app in APPS and self.has(app, entry["files"])
             warnings += not complete
-            chats.append(dict(entry, complete=complete, restore="native" if app in APPS and APPS[app][1] else "archive",
-                              archived=entry.get("archived", False)))
+            chats.append(dict(entry, complete=complete, restore="native" if app in APPS and APPS[app][1] else "archive"))
             source = sources.setdefault(app, {"app": app, "state": "found" if app in APPS else "unsupported", "chats": 0})
             source["chats"] += 1
             if not complete and app in APPS:

@@ -103,12 +103,26 @@ public sealed class AiTransferTests : IDisposable
     }
 
     [Fact]
+    public async Task AnUnpackedCopyIsReadAndItsMissingFilesMakeSessionsArchiveOnly()
+    {
+        await ExportToNewHome();
+        var folder = Path.Combine(_temp, "unpacked");
+        System.IO.Compression.ZipFile.ExtractToDirectory(_zip, folder);
+        File.Delete(Path.Combine(folder, "files/codex/sessions/2026/01/02/rollout-1.jsonl"));
+
+        var copy = await Run("inspect", folder, true);
+
+        var complete = copy.GetProperty("chats").EnumerateArray()
+            .ToDictionary(c => c.GetProperty("key").GetString()!, c => c.GetProperty("complete").GetBoolean());
+        Assert.Equal(new Dictionary<string, bool> { [Session] = true, [Codex] = false }, complete);
+        Assert.Equal(1, copy.GetProperty("warnings").GetInt32());
+        Assert.Equal("partial", copy.GetProperty("sources").EnumerateArray().Single(s => s.GetProperty("app").GetString() == "codex").GetProperty("state").GetString());
+    }
+
+    [Fact]
     public async Task ImportMapsProjectPathsAndRollbackUndoesIt()
     {
         var home = await ExportToNewHome();
-        var copy = await Run("inspect", _zip, true);
-        Assert.Equal(2, copy.GetProperty("chats").GetArrayLength());
-        Assert.Equal(0, copy.GetProperty("warnings").GetInt32());
         var mapping = new Dictionary<string, string> { [Old] = Path.Combine(_temp, "New") };
         var job = Guid.NewGuid();
 

@@ -128,6 +128,25 @@ public sealed class PresetTests : IDisposable
     }
 
     [Fact]
+    public async Task WslPackageScriptTakesTheOptionsInOrderAndSkipsPackagesTheReleaseLacks()
+    {
+        // The distribution's APT, recorded: apt-cache knows only git.
+        var log = Path.Combine(_temp, "apt.log");
+        File.WriteAllText(Path.Combine(_temp, "apt-get"), $"#!/bin/sh\necho \"$*\" >> '{log}'\n");
+        File.WriteAllText(Path.Combine(_temp, "apt-cache"), "#!/bin/sh\n[ \"$2\" = git ]\n");
+        foreach (var tool in new[] { "apt-get", "apt-cache" })
+            File.SetUnixFileMode(Path.Combine(_temp, tool), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var script = Path.Combine(Paths.Presets, "WSL", "briterel-packages.sh");
+
+        var run = await Exec.RunAsync("/bin/sh", [script, "full-upgrade", "1", "5", "30", "", "0", "git", "no-such"],
+            environment: new Dictionary<string, string> { ["PATH"] = _temp + ":/usr/bin:/bin" });
+
+        Assert.True(run.Ok, run.Out);
+        var options = "-o Acquire::Retries=5 -o Acquire::http::Timeout=30 -o Acquire::https::Timeout=30 -o Acquire::ForceIPv4=true --no-install-recommends";
+        Assert.Equal([options + " update", options + " -y full-upgrade", options + " -y install git"], File.ReadAllLines(log));
+    }
+
+    [Fact]
     public void ProviderGuideReadsEveryProvider()
     {
         var type = typeof(AiKit).Assembly.GetType("SeldeVia.Views.ProviderGuideView")!;
