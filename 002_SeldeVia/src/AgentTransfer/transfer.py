@@ -254,8 +254,7 @@ VERSIONS = {}
 
 def version_of(app):
     """Версия CLI на этой машине (app --version); пусто - CLI не найден."""
-    cache = VERSIONS
-    if app not in cache:
+    if app not in VERSIONS:
         exe = shutil.which(app)
         out = ""
         if exe:
@@ -264,8 +263,8 @@ def version_of(app):
             except (OSError, subprocess.SubprocessError):
                 out = ""
         match = re.search(r"\d+(?:\.\d+)+", out)
-        cache[app] = match.group(0) if match else ""
-    return cache[app]
+        VERSIONS[app] = match.group(0) if match else ""
+    return VERSIONS[app]
 
 
 def newer(version, installed):
