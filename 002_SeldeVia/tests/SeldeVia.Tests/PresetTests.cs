@@ -146,7 +146,7 @@ public sealed class PresetTests : IDisposable
         Assert.Equal([options + " update", options + " -y full-upgrade", options + " -y install git"], File.ReadAllLines(log));
     }
 
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact]
     public void ProviderGuideReadsEveryProvider()
     {
         var type = typeof(AiKit).Assembly.GetType("SeldeVia.Views.ProviderGuideView")!;
