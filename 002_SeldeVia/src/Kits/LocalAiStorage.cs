@@ -37,7 +37,7 @@ public static class LocalAiStorage
     }, cancel);
 
     /// <summary>
-    /// The drive of a folder for weights: a full path, not a drive root or a file, on a ready fixed
+    /// The drive of a folder or file for weights: a full path, not a drive root, on a ready fixed
     /// drive. The folder itself need not exist yet.
     /// </summary>
     public static DriveInfo DataDrive(string? path)
@@ -48,7 +48,6 @@ public static class LocalAiStorage
         var root = Path.GetPathRoot(full)!;
         if (root.TrimEnd('\\').Equals(full.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             throw new IOException(Lang.T("корень диска не годится: выберите папку"));
-        if (File.Exists(full)) throw new IOException(Lang.F("{0} — файл, а нужна папка.", full));
         DriveInfo? drive = null;
         // A network share has no drive letter, and DriveInfo rejects it with ArgumentException.
         try { drive = new DriveInfo(root); }

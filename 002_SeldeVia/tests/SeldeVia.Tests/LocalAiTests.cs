@@ -48,10 +48,8 @@ public class LocalAiTests
     [InlineData("  ")]
     [InlineData("relative/models")]
     [InlineData("/")]
-    [InlineData("file")]
     public void DataDriveRefusesWhatIsNotAFolderPath(string? path)
     {
-        if (path == "file") File.WriteAllText(path = Path.Combine(TestRoot.Dir, "weights.gguf"), "");
         Assert.Throws<IOException>(() => LocalAiStorage.DataDrive(path));
     }
 
