@@ -8,7 +8,12 @@ using Xunit;
 namespace SeldeVia.Tests;
 
 [CollectionDefinition("Lang", DisableParallelization = true)]
-public sealed class LangCollection { }
+public sealed class LangCollection
+{
+    // The tests read the code's own (Russian) texts: the language would otherwise follow this machine's, English.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Russian() => Lang.Language = "ru";
+}
 
 /// <summary>The English table (Core/Lang.en.json, embedded) against the Russian texts the built code hands to Lang.</summary>
 [Collection("Lang")]
