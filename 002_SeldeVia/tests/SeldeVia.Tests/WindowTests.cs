@@ -1,0 +1,156 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media.Fonts;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using SeldeVia.Core;
+using SeldeVia.Views;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(SeldeVia.Tests.WindowTests))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+
+namespace SeldeVia.Tests;
+
+/// <summary>The window under Avalonia's headless platform, with the program's own App (App.axaml).</summary>
+public class WindowTests
+{
+    /// <summary>As Program.BuildAvaloniaApp, on the headless platform with Skia drawing.</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
+        .UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+        .WithInterFont()
+        .ConfigureFonts(fonts => fonts.AddFontCollection(new EmbeddedFontCollection(
+            new Uri("fonts:JetBrainsMono"), new Uri("avares://SeldeVia/Assets/Fonts/JetBrainsMono"))));
+
+    private static MainWindow OpenWindow()
+    {
+        // No version check against the network from a test.
+        Session.Settings.CheckOnStart = false;
+        var window = new MainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static ToggleButton Chip(Window window, string name) => window.GetVisualDescendants().OfType<ToggleButton>()
+        .First(b => AutomationProperties.GetName(b) == name);
+
+    /// <summary>These pages need nothing of Windows nor of another kit to be built.</summary>
+    private static readonly string[] Portable = ["python", "vscode", "git", "ai", "downloads", "scenario-install",
+        "provider-guide", "ai-transfer", "about"];
+
+    [AvaloniaFact]
+    public void EveryPageOpensOrSaysWhyInTheStatusLine()
+    {
+        var window = OpenWindow();
+        var failed = new List<string>();
+        void Note(string text, Level level) { if (level == Level.Bad) failed.Add(text); }
+        Session.Notice += Note;
+        try
+        {
+            foreach (var id in window.Pages)
+            {
+                failed.Clear();
+                window.Open(id);
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal(id, window.Current);
+                Assert.Equal(id, Session.Settings.Section);
+                Assert.True(window.IsVisible);
+                if (Portable.Contains(id)) Assert.Empty(failed);
+            }
+        }
+        finally { Session.Notice -= Note; window.Close(); }
+        // The ids the pages' own buttons pass are all pages of the window.
+        Assert.Subset(window.Pages.ToHashSet(), new HashSet<string> { "ai", "scenario-install", "dev-tools", "basalt-server",
+            "wsl-engine", "wsl-distros", "ai-transfer" });
+    }
+
+    [AvaloniaFact]
+    public void KeysNavigateAndToggleTheJournal()
+    {
+        var window = OpenWindow();
+        try
+        {
+            window.KeyPress(Key.D2, RawInputModifiers.Control, PhysicalKey.Digit2, "2");
+            Assert.Equal("terminal", window.Current);
+            window.KeyPress(Key.D8, RawInputModifiers.Control, PhysicalKey.Digit8, "8");
+            Assert.Equal("about", window.Current);
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Assert.Equal("terminal", window.Current);
+            var journal = Session.Settings.JournalOpen;
+            window.KeyPress(Key.J, RawInputModifiers.Control, PhysicalKey.J, "j");
+            Assert.Equal(!journal, Session.Settings.JournalOpen);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public void ThemeAndLanguageSwitchesTakeEffect()
+    {
+        var window = OpenWindow();
+        try
+        {
+            Chip(window, "СВЕТЛАЯ").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal(ThemeVariant.Light, Application.Current!.ActualThemeVariant);
+            Assert.Equal("light", Session.Settings.Theme);
+            var other = Lang.Language == "en" ? "RU" : "EN";
+            Chip(window, other).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal(other.ToLowerInvariant(), Lang.Language);
+            Assert.Equal(other.ToLowerInvariant(), Session.Settings.Language);
+        }
+        finally
+        {
+            Chip(window, "ТЁМНАЯ").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            window.Close();
+        }
+    }
+
+    [AvaloniaTheory]
+    [InlineData(1.0, 13, 13.0)]
+    [InlineData(1.5, 13, 20 / 1.5)]
+    [InlineData(2.0, 0.2, 0.5)]
+    public void MarkersSitOnWholeDevicePixels(double scale, double size, double expected)
+    {
+        PixelGrid.Apply(scale);
+        var mark = new Border();
+        PixelGrid.Marker(mark, size);
+        PixelGrid.Apply(1);
+        Assert.Equal(expected, mark.Width, 6);
+        Assert.Equal(expected, mark.Height, 6);
+    }
+
+    [AvaloniaTheory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task ExtensionsWindowSavesTicksOnlyOnConfirm(bool confirm)
+    {
+        var lists = Directory.CreateDirectory(Path.Combine(Paths.Presets, "VSCode")).FullName;
+        File.WriteAllLines(Path.Combine(lists, "extensions.txt"), ["# --- Editor ---", "acme.one", "acme.two"]);
+        var s = Session.Settings;
+        s.ExtensionsOff.Clear();
+        s.ExtensionsOn.Clear();
+        var owner = new Window();
+        owner.Show();
+        var ask = ExtensionsWindow.AskAsync(owner, "СОХРАНИТЬ", true, false);
+        Dispatcher.UIThread.RunJobs();
+        var dialog = owner.OwnedWindows.Single();
+        // Both core extensions start ticked; untick the second.
+        var box = dialog.GetVisualDescendants().OfType<CheckBox>().Last();
+        box.IsChecked = false;
+        if (confirm)
+            dialog.GetVisualDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "СОХРАНИТЬ")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        else dialog.Close();
+        Assert.Equal(confirm, await ask);
+        Assert.Equal(confirm ? ["acme.two"] : Array.Empty<string>(), s.ExtensionsOff);
+        owner.Close();
+    }
+}
