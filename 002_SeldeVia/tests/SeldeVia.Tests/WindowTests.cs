@@ -47,10 +47,30 @@ public class WindowTests
     private static readonly string[] Portable = ["python", "vscode", "git", "ai", "downloads", "scenario-install",
         "provider-guide", "ai-transfer", "about"];
 
+    /// <summary>
+    /// Stop first: a page that fails half-built here (IDE pages, dev tools: the Windows registry) leaves its
+    /// Session handlers behind, and they throw on every later Session event.
+    /// </summary>
     [AvaloniaFact]
-    public void EveryPageOpensOrSaysWhyInTheStatusLine()
+    public async Task StopEndsTheRunThenEveryPageOpensOrSaysWhyInTheStatusLine()
     {
         var window = OpenWindow();
+        var stop = window.GetVisualDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "СТОП");
+        Assert.False(stop.IsVisible);
+        var run = Session.RunAsync("проба", async (progress, _, cancel) =>
+        {
+            progress("download", 1, 4);
+            await Task.Delay(Timeout.Infinite, cancel);
+        });
+        await Task.Delay(300);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(stop.IsVisible);
+        Assert.Equal(0.25, window.GetVisualDescendants().OfType<ProgressBar>().Single(p => p.IsVisible).Value);
+        stop.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.False(await run);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(stop.IsVisible);
+
         var failed = new List<string>();
         void Note(string text, Level level) { if (level == Level.Bad) failed.Add(text); }
         Session.Notice += Note;
