@@ -7,7 +7,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using SeldeVia.Core;
@@ -172,7 +171,7 @@ public sealed class MainWindow : Window
         Session.BusyChanged += () => { ShowProgress(); _ = ShowBarAsync(); };
         Session.Refresh += () => _ = ShowBarAsync();
         Versions.Changed += () => Session.UI(() => _ = ShowBarAsync());
-        AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
+        KeyDown += OnKey;
         // A second launch of this install brings this window forward.
         SingleInstance.Listen(() => Session.UI(() =>
         {
