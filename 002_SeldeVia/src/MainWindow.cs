@@ -39,6 +39,7 @@ public sealed class MainWindow : Window
     private readonly TextBlock _status = new() { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
     private readonly ProgressBar _progress = new() { Width = 180, Minimum = 0, Maximum = 1, IsVisible = false, VerticalAlignment = VerticalAlignment.Center };
     private readonly Button _stop;
+    private readonly ToggleButton _journalChip;
     private string _current = "", _previous = "";
 
     public MainWindow()
@@ -111,9 +112,8 @@ public sealed class MainWindow : Window
         // Status line: the notice or the running operation, its progress, Stop, then the window's switches.
         _stop = Ui.Btn("СТОП", Session.CancelOperation, "small danger", "Остановить текущую операцию");
         _stop.IsVisible = false;
-        var journalChip = Ui.Chip("ЖУРНАЛ", "Журнал: всё, что программа делает (Ctrl+J)");
-        journalChip.IsChecked = s.JournalOpen;
-        journalChip.Click += (_, _) => ToggleJournal();
+        _journalChip = Ui.Chip("ЖУРНАЛ", "Журнал: всё, что программа делает (Ctrl+J)");
+        _journalChip.Click += (_, _) => ToggleJournal();
         var language = new Ui.ChipGroup([("ru", "RU", "Русский интерфейс"), ("en", "EN", "English interface")], s.LanguageInUse);
         language.Changed += id =>
         {
@@ -128,7 +128,7 @@ public sealed class MainWindow : Window
         var docs = Ui.Btn("F1 DOCS", OpenDocs, "small link", "Документация (F1)");
         var statusRow = new DockPanel { Margin = new Thickness(10, 6, 10, 0) };
         var switches = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
-            Children = { journalChip, language.Panel, theme.Panel, docs } };
+            Children = { _journalChip, language.Panel, theme.Panel, docs } };
         DockPanel.SetDock(switches, Dock.Right);
         var busy = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(0, 0, 10, 6),
             Children = { _progress, _stop } };
@@ -274,6 +274,7 @@ public sealed class MainWindow : Window
     {
         var open = Session.Settings.JournalOpen;
         _journal.IsVisible = _splitter.IsVisible = open;
+        _journalChip.IsChecked = open;
         _root.RowDefinitions[2].Height = open ? new GridLength(Math.Max(80, Session.Settings.JournalHeight)) : new GridLength(0);
     }
 

@@ -108,6 +108,7 @@ public class WindowTests
             var journal = Session.Settings.JournalOpen;
             window.KeyPress(Key.J, RawInputModifiers.Control, PhysicalKey.J, "j");
             Assert.Equal(!journal, Session.Settings.JournalOpen);
+            Assert.Equal(!journal, Chip(window, "ЖУРНАЛ").IsChecked);
         }
         finally { window.Close(); }
     }
