@@ -73,7 +73,7 @@ public static class Lang
         finally { _setting = false; }
     }
 
-    /// <summary>Translates a freshly built tree: its text blocks (which then follow), plain-text contents and tips.</summary>
+    /// <summary>Translates a freshly built tree: its text blocks (which then follow), plain-text contents, tips and placeholders.</summary>
     public static void Walk(Control root)
     {
         foreach (var node in new ILogical[] { root }.Concat(root.GetLogicalDescendants()))
@@ -81,6 +81,8 @@ public static class Lang
             if (node is TextBlock block) Follow(block);
             else if (node is ContentControl { Content: string text } content) content.Content = T(text);
             if (node is Control control && ToolTip.GetTip(control) is string tip) ToolTip.SetTip(control, T(tip));
+            if (node is TextBox { PlaceholderText: { } hint } box) box.PlaceholderText = T(hint);
+            if (node is ComboBox { PlaceholderText: { } pick } combo) combo.PlaceholderText = T(pick);
         }
     }
 }

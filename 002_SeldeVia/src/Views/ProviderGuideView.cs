@@ -99,6 +99,6 @@ sealed class ProviderGuideView : ScrollViewer
         /// <summary>
         /// The combo box shows each provider by this text.
         /// </summary>
-        public override string ToString() => Name;
+        public override string ToString() => Core.Lang.T(Name);
     }
 }

@@ -71,16 +71,24 @@ public sealed class LangTests
         var before = Lang.Language;
         try
         {
-            Lang.Language = settings.LanguageInUse;
+            Switch(settings.LanguageInUse);
             Assert.Equal("INSTALL", Lang.T("УСТАНОВИТЬ"));
             Assert.Equal("Busy: Git: unpacking", Lang.F("Занято: {0}", Lang.F("{0}: распаковка", "Git")));
             Assert.Equal("строка, которой нет в таблице", Lang.T("строка, которой нет в таблице"));
             settings.Language = "ru";
-            Lang.Language = settings.LanguageInUse;
+            Switch(settings.LanguageInUse);
             Assert.Equal("УСТАНОВИТЬ", Lang.T("УСТАНОВИТЬ"));
             Assert.Equal("Занято: Git", Lang.F("Занято: {0}", "Git"));
         }
-        finally { Lang.Language = before; }
+        finally { Switch(before); }
+    }
+
+    /// <summary>Pages other tests left open re-read their state on Lang.Changed; on this machine some of them fail
+    /// (the Windows registry), which the window's own switch reports and passes over as well.</summary>
+    private static void Switch(string language)
+    {
+        try { Lang.Language = language; }
+        catch (PlatformNotSupportedException) { }
     }
 
     private static IEnumerable<string> Items(string text) => FormatItem.Matches(text).Select(m => m.Value).Order();

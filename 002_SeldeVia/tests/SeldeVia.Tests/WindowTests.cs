@@ -20,6 +20,7 @@ using Xunit;
 namespace SeldeVia.Tests;
 
 /// <summary>The window under Avalonia's headless platform, with the program's own App (App.axaml).</summary>
+[Collection("Lang")] // switches the language: other tests must not read texts meanwhile
 public class WindowTests
 {
     /// <summary>As Program.BuildAvaloniaApp, on the headless platform with Skia drawing.</summary>
@@ -117,12 +118,13 @@ public class WindowTests
     public void ThemeAndLanguageSwitchesTakeEffect()
     {
         var window = OpenWindow();
+        var before = "";
         try
         {
             Chip(window, "СВЕТЛАЯ").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Assert.Equal(ThemeVariant.Light, Application.Current!.ActualThemeVariant);
             Assert.Equal("light", Session.Settings.Theme);
-            var other = Lang.Language == "en" ? "RU" : "EN";
+            var other = (before = Lang.Language) == "en" ? "RU" : "EN";
             Chip(window, other).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Assert.Equal(other.ToLowerInvariant(), Lang.Language);
             Assert.Equal(other.ToLowerInvariant(), Session.Settings.Language);
@@ -130,6 +132,7 @@ public class WindowTests
         finally
         {
             Chip(window, "ТЁМНАЯ").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            if (before.Length > 0) Chip(window, before.ToUpperInvariant()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             window.Close();
         }
     }
@@ -163,8 +166,8 @@ public class WindowTests
         var ask = ExtensionsWindow.AskAsync(owner, "СОХРАНИТЬ", true, false);
         Dispatcher.UIThread.RunJobs();
         var dialog = owner.OwnedWindows.Single();
-        // Both core extensions start ticked; untick the second.
-        var box = dialog.GetVisualDescendants().OfType<CheckBox>().Last();
+        // Both core extensions start ticked; untick the second (lists other tests laid in Presets show too).
+        var box = dialog.GetVisualDescendants().OfType<CheckBox>().Last(b => b.Content is TextBlock { Text: "acme.two" });
         box.IsChecked = false;
         if (confirm)
             dialog.GetVisualDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "СОХРАНИТЬ")
