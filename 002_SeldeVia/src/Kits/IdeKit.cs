@@ -34,6 +34,8 @@ public static class IdeKit
     {
         // Herdr has no registry entry to read, so its state comes from the exe in its own folder.
         if (product.Id == "herdr") return FileState(Path.Combine(LocalProgram("herdr-app"), "herdr-app.exe"));
+        // Without the Windows registry no installer has left an entry to find.
+        if (!OperatingSystem.IsWindows()) return ("", "");
 
         // The current user is searched before the machine, and the 64-bit view before the 32-bit
         // one. The first DisplayName equal to the product name, ignoring case, wins.

@@ -82,7 +82,7 @@ public sealed class DevToolsView : ScrollViewer
     /// </summary>
     private static string SmartAppControl()
     {
-        using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+        using var key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(
             @"SYSTEM\CurrentControlSet\Control\CI\Policy");
         var value = key?.GetValue("VerifiedAndReputablePolicyState");
         return value is int state

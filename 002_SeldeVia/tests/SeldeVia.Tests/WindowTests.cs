@@ -43,14 +43,7 @@ public class WindowTests
     private static ToggleButton Chip(Window window, string name) => window.GetVisualDescendants().OfType<ToggleButton>()
         .First(b => AutomationProperties.GetName(b) == name);
 
-    /// <summary>These pages need nothing of Windows nor of another kit to be built.</summary>
-    private static readonly string[] Portable = ["python", "vscode", "git", "ai", "downloads", "scenario-install",
-        "provider-guide", "ai-transfer", "about"];
-
-    /// <summary>
-    /// Stop first: a page that fails half-built here (IDE pages, dev tools: the Windows registry) leaves its
-    /// Session handlers behind, and they throw on every later Session event.
-    /// </summary>
+    /// <summary>Stop ends a running job; then every page opens without a failure in the status line.</summary>
     [AvaloniaFact]
     public async Task StopEndsTheRunThenEveryPageOpensOrSaysWhyInTheStatusLine()
     {
@@ -84,7 +77,7 @@ public class WindowTests
                 Assert.Equal(id, window.Current);
                 Assert.Equal(id, Session.Settings.Section);
                 Assert.True(window.IsVisible);
-                if (Portable.Contains(id)) Assert.Empty(failed);
+                Assert.Empty(failed);
             }
         }
         finally { Session.Notice -= Note; window.Close(); }
