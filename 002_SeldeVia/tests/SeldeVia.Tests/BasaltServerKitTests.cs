@@ -13,7 +13,7 @@ namespace SeldeVia.Tests;
 /// </summary>
 public class BasaltServerKitTests
 {
-    static readonly string Server = Path.Combine(Paths.State, "basalt-server");
+    static readonly string Server = Directory.CreateDirectory(Path.Combine(Paths.State, "basalt-server")).FullName;
     static readonly string Model = BasaltKit.Models[0].File;
 
     static string WritePlan(string json, string name = "plan.json")
