@@ -164,7 +164,8 @@ public sealed class MainWindow : Window
         ShowCompact();
         Lang.Walk(this);
 
-        Log.Line += (_, level, text) => Session.UI(() => AddLine(level, text));
+        // Every line is queued, so a line logged on the UI thread cannot overtake earlier lines of another thread.
+        Log.Line += (at, level, text) => Avalonia.Threading.Dispatcher.UIThread.Post(() => AddLine(at, level, text));
         Session.Notice += (text, level) => { _status.Text = text; Ui.Ink(_status, Ui.LevelInk(level)); };
         Session.Started += () => _status.Text = "";
         Session.ProgressChanged += ShowProgress;
@@ -283,9 +284,9 @@ public sealed class MainWindow : Window
         foreach (var word in _navWords) word.IsVisible = !Session.Settings.CompactNavigation;
     }
 
-    private void AddLine(LogLevel level, string text)
+    private void AddLine(DateTime at, LogLevel level, string text)
     {
-        var line = new SelectableTextBlock { Text = $"{DateTime.Now:HH:mm:ss}  {text}", TextWrapping = TextWrapping.Wrap, Classes = { "mono" } };
+        var line = new SelectableTextBlock { Text = $"{at:HH:mm:ss}  {text}", TextWrapping = TextWrapping.Wrap, Classes = { "mono" } };
         Ui.Ink(line, level switch
         {
             LogLevel.Ok => "Run", LogLevel.Warn => "AmberInk", LogLevel.Error => "BurnInk", LogLevel.Step => "SeaInk",

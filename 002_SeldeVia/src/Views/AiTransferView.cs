@@ -18,6 +18,7 @@ namespace SeldeVia.Views;
 
 public sealed class AiTransferView : ScrollViewer
 {
+    protected override Type StyleKeyOverride => typeof(ScrollViewer);
     private const int PageSize = 40;
     private readonly Selection _export = new();
     private readonly Selection _import = new();

@@ -21,6 +21,7 @@ namespace SeldeVia.Views;
 /// </summary>
 internal sealed class BasaltServerView:ScrollViewer
 {
+    protected override Type StyleKeyOverride => typeof(ScrollViewer);
     private Window? Owner=>TopLevel.GetTopLevel(this) as Window;
     private readonly ComboBox _model;private readonly TextBox _data,_port,_networkPort;private readonly ComboBox _address;private readonly TextBox _clients;private readonly CheckBox _network,_autoStart;private readonly TextBlock _plan,_status;private readonly StackPanel _networkFields;private readonly Button _apply,_start,_stop,_export,_key,_panel;private readonly DispatcherTimer _timer=new(){Interval=TimeSpan.FromSeconds(2)};private bool _suggested,_loaded,_hasConfig;
     public BasaltServerView(){_model=new(){ItemsSource=BasaltKit.Models,SelectedIndex=0,MinWidth=250};_data=new(){Classes={"field"}};_port=new(){Text="8081",Width=66,Classes={"field"}};_networkPort=new(){Text="8080",Width=66,Classes={"field"}};_address=new(){MinWidth=138};_clients=new(){MinWidth=200,Classes={"field"}};_network=new();_autoStart=new();_plan=Ui.Note("");_status=Ui.Note("");AutomationProperties.SetName(_data,T("ПАПКА МОДЕЛЕЙ"));AutomationProperties.SetName(_model,T("МОДЕЛИ"));_plan.TextWrapping=_status.TextWrapping=TextWrapping.Wrap;_plan.IsVisible=false;_network.Content=Ui.Text("ДОСТУП В LAN / VPN");_autoStart.Content=Ui.Text("ЗАПУСКАТЬ ПРИ ВХОДЕ В WINDOWS");

@@ -11,6 +11,7 @@ namespace SeldeVia.Views;
 // Установка инструментов разработки через WinGet и состояние Smart App Control.
 public sealed class DevToolsView : ScrollViewer
 {
+    protected override Type StyleKeyOverride => typeof(ScrollViewer);
     /// <summary>
     /// Default both pre-ticks a package and puts it in the left card. Id must match a winget id
     /// exactly because install passes --exact.

@@ -10,6 +10,7 @@ namespace SeldeVia.Views;
 
 public sealed class IdeView : ScrollViewer
 {
+    protected override Type StyleKeyOverride => typeof(ScrollViewer);
     public IdeView(IdeKit.Product product)
     {
         var state = Ui.Note("");

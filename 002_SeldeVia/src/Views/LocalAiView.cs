@@ -13,6 +13,7 @@ namespace SeldeVia.Views;
 
 public sealed partial class LocalAiView : ScrollViewer
 {
+	protected override Type StyleKeyOverride => typeof(ScrollViewer);
 	private readonly List<Button> _commands = [];
 	private readonly ComboBox _model = new()
 	{

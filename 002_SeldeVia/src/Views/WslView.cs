@@ -18,6 +18,7 @@ namespace SeldeVia.Views;
 
 public sealed class WslView:ScrollViewer
 {
+protected override Type StyleKeyOverride => typeof(ScrollViewer);
 public WslView(string page)
 {
 _settings=Session.Settings;
