@@ -9,6 +9,7 @@ namespace SeldeVia.Views;
 
 internal sealed class ScenarioInstallView : ScrollViewer
 {
+    protected override Type StyleKeyOverride => typeof(ScrollViewer);
     private readonly Button _install;
     private bool _running;
     /// <summary>
@@ -19,6 +20,10 @@ internal sealed class ScenarioInstallView : ScrollViewer
     public ScenarioInstallView(Action<string> open)
     {
         _install = Ui.Btn("УСТАНОВИТЬ ВЫБРАННОЕ ПО ПОРЯДКУ", () => _ = InstallAsync(), "run");
+        // The environment card's steps are added first, as the page shows them first.
+        var environment = Ui.Card("СРЕДА", Ui.Wrap(
+            Standard("PowerShell 7", "pwsh"), Standard("Windows Terminal", "terminal"), Standard("Python", "python"),
+            Standard("Git", "git"), Ui.Btn("ИНСТРУМЕНТЫ", () => open("dev-tools"))));
         var ides = new List<Control> { Standard("VS Code", "vscode") };
         ides.AddRange(Kits.IdeKit.Products.Select(product => Add(product.Name, () => Run(
             product.Name,
@@ -31,9 +36,7 @@ internal sealed class ScenarioInstallView : ScrollViewer
         ides.Add(Standard("AI CLI", "ai"));
         ides.Add(Add("OpenCode", () => Run("OpenCode", Kits.LocalAiKit.InstallOpenCodeAsync)));
         var root = Ui.VStack(10, Ui.Text("УСТАНОВКА ПО ШАГАМ", "big"), _install,
-            Ui.Card("СРЕДА", Ui.Wrap(
-                Standard("PowerShell 7", "pwsh"), Standard("Windows Terminal", "terminal"), Standard("Python", "python"),
-                Standard("Git", "git"), Ui.Btn("ИНСТРУМЕНТЫ", () => open("dev-tools")))),
+            environment,
             Ui.Card("IDE И AI-АГЕНТЫ", Ui.Wrap(ides.ToArray())),
             Ui.Card("LOCAL AI", Ui.Wrap(
                 Add("Strata Desktop", () => Run("Strata Desktop", (p, stop, ct) =>
