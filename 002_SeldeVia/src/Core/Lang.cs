@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -13,10 +14,11 @@ namespace SeldeVia.Core;
 /// </summary>
 public static class Lang
 {
-    private static Dictionary<string, string>? _english;
+    private static Dictionary<string, string>? _english, _russian;
     private static string? _language;
-    private static readonly ConditionalWeakTable<TextBlock, string> Sources = new();
-    private static readonly List<WeakReference<TextBlock>> Followed = new();
+    /// <summary>The source text of each followed property, per control.</summary>
+    private static readonly ConditionalWeakTable<AvaloniaObject, Dictionary<AvaloniaProperty, string>> Sources = new();
+    private static readonly List<WeakReference<AvaloniaObject>> Followed = new();
     private static bool _setting;
 
     /// <summary>The language switched: views rebuild or re-read their texts.</summary>
@@ -31,13 +33,23 @@ public static class Lang
             if (_language == value) return;
             _language = value;
             foreach (var weak in Followed.ToArray())
-                if (weak.TryGetTarget(out var block) && Sources.TryGetValue(block, out var source)) Show(block, source);
+                if (weak.TryGetTarget(out var target) && Sources.TryGetValue(target, out var texts))
+                    foreach (var (property, source) in texts.ToArray()) Show(target, property, source);
                 else Followed.Remove(weak);
-            Changed?.Invoke();
+            // Every view follows the switch, even when another one fails; the first failure is raised after.
+            Exception? failed = null;
+            foreach (var follow in Changed?.GetInvocationList() ?? [])
+                try { ((Action)follow)(); }
+                catch (Exception error) { failed ??= error; }
+            if (failed != null) ExceptionDispatchInfo.Throw(failed);
         }
     }
 
     private static Dictionary<string, string> English => _english ??= Load();
+
+    /// <summary>English → Russian: a text a view translated itself is followed by its Russian source.</summary>
+    private static Dictionary<string, string> Russian => _russian ??= English
+        .GroupBy(pair => pair.Value).ToDictionary(group => group.Key, group => group.First().Key);
 
     private static Dictionary<string, string> Load()
     {
@@ -52,24 +64,34 @@ public static class Lang
         => string.Format(CultureInfo.CurrentCulture, T(format), args);
 
     /// <summary>Keeps the block in the interface language: now, whenever its text is set, and on a switch.</summary>
-    public static void Follow(TextBlock block)
+    public static void Follow(TextBlock block) => Follow(block, TextBlock.TextProperty, block.Text ?? "");
+
+    /// <summary>Keeps a text property in the interface language: a text set since is its new source, anything
+    /// else ends the following.</summary>
+    private static void Follow(AvaloniaObject target, AvaloniaProperty property, string text)
     {
-        if (!Sources.TryGetValue(block, out _))
+        if (!Sources.TryGetValue(target, out var texts))
         {
-            Followed.Add(new WeakReference<TextBlock>(block));
-            block.PropertyChanged += (_, e) =>
+            Sources.Add(target, texts = new());
+            Followed.Add(new WeakReference<AvaloniaObject>(target));
+            target.PropertyChanged += (_, e) =>
             {
-                if (e.Property == TextBlock.TextProperty && !_setting) Show(block, block.Text ?? "");
+                if (_setting || !texts.ContainsKey(e.Property)) return;
+                if (e.NewValue is string changed) Show(target, e.Property, changed);
+                else if (e.Property == TextBlock.TextProperty) Show(target, e.Property, "");
+                else texts.Remove(e.Property);
             };
         }
-        Show(block, block.Text ?? "");
+        // A property already followed shows what it shows from its kept source.
+        Show(target, property, texts.TryGetValue(property, out var source) ? source : text);
     }
 
-    private static void Show(TextBlock block, string source)
+    private static void Show(AvaloniaObject target, AvaloniaProperty property, string source)
     {
-        Sources.AddOrUpdate(block, source);
+        if (!English.ContainsKey(source)) source = Russian.GetValueOrDefault(source, source);
+        Sources.GetOrCreateValue(target)[property] = source;
         _setting = true;
-        try { block.Text = T(source); }
+        try { target.SetValue(property, T(source)); }
         finally { _setting = false; }
     }
 
@@ -79,10 +101,10 @@ public static class Lang
         foreach (var node in new ILogical[] { root }.Concat(root.GetLogicalDescendants()))
         {
             if (node is TextBlock block) Follow(block);
-            else if (node is ContentControl { Content: string text } content) content.Content = T(text);
-            if (node is Control control && ToolTip.GetTip(control) is string tip) ToolTip.SetTip(control, T(tip));
-            if (node is TextBox { PlaceholderText: { } hint } box) box.PlaceholderText = T(hint);
-            if (node is ComboBox { PlaceholderText: { } pick } combo) combo.PlaceholderText = T(pick);
+            else if (node is ContentControl { Content: string text } content) Follow(content, ContentControl.ContentProperty, text);
+            if (node is Control control && ToolTip.GetTip(control) is string tip) Follow(control, ToolTip.TipProperty, tip);
+            if (node is TextBox { PlaceholderText: { } hint } box) Follow(box, TextBox.PlaceholderTextProperty, hint);
+            if (node is ComboBox { PlaceholderText: { } pick } combo) Follow(combo, ComboBox.PlaceholderTextProperty, pick);
         }
     }
 }

@@ -12,6 +12,7 @@ namespace SeldeVia.Views;
 
 sealed class ProviderGuideView : ScrollViewer
 {
+    protected override Type StyleKeyOverride => typeof(ScrollViewer);
     public ProviderGuideView(Action<string> open)
     {
         var choices = new ComboBox { MinWidth = 212 };
@@ -70,6 +71,7 @@ sealed class ProviderGuideView : ScrollViewer
                         else open("scenario-install");
                     }));
                 }
+                Core.Lang.Walk(actions);
                 details.Content = Ui.VStack(10,
                     Ui.Card("ШТАТНЫЙ ВХОД", Note(provider.Native)),
                     Ui.Card("API И ОПЛАТА", Note(provider.Api)),

@@ -83,6 +83,29 @@ public sealed class LangTests
         finally { Switch(before); }
     }
 
+    /// <summary>A view that fails to follow a switch leaves the others following it; its failure is raised after.</summary>
+    [AvaloniaFact]
+    public void SwitchReachesEveryViewWhenOneFails()
+    {
+        var before = Lang.Language;
+        var followed = false;
+        void Fail() => throw new InvalidOperationException("страница не перестроена");
+        void Follow() => followed = true;
+        Lang.Changed += Fail;
+        Lang.Changed += Follow;
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => Lang.Language = before == "en" ? "ru" : "en");
+            Assert.True(followed);
+        }
+        finally
+        {
+            Lang.Changed -= Fail;
+            Lang.Changed -= Follow;
+            Switch(before);
+        }
+    }
+
     /// <summary>Pages other tests left open re-read their state on Lang.Changed; on this machine some of them fail
     /// (the Windows registry), which the window's own switch reports and passes over as well.</summary>
     private static void Switch(string language)

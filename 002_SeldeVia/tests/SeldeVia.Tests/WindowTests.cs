@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -79,6 +80,9 @@ public class WindowTests
                 Assert.Equal(id, Session.Settings.Section);
                 Assert.True(window.IsVisible);
                 Assert.Empty(failed);
+                // Pages that derive from ScrollViewer scroll as the others do: each scroller has its template.
+                Assert.All(window.GetVisualDescendants().OfType<ScrollViewer>().Where(scroller => scroller.IsEffectivelyVisible),
+                    scroller => Assert.IsType<ScrollContentPresenter>(scroller.Presenter));
             }
         }
         finally { Session.Notice -= Note; window.Close(); }
@@ -99,6 +103,14 @@ public class WindowTests
             Assert.Equal("about", window.Current);
             window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             Assert.Equal("terminal", window.Current);
+            // A line logged on the UI thread comes after a line another thread logged before it.
+            var thread = new Thread(() => Log.Info("строка из потока"));
+            thread.Start();
+            thread.Join();
+            Log.Info("строка из окна");
+            Dispatcher.UIThread.RunJobs();
+            var lines = window.GetVisualDescendants().OfType<SelectableTextBlock>().Select(line => line.Text ?? "").ToList();
+            Assert.True(lines.FindIndex(line => line.EndsWith("строка из потока")) < lines.FindIndex(line => line.EndsWith("строка из окна")));
             var journal = Session.Settings.JournalOpen;
             window.KeyPress(Key.J, RawInputModifiers.Control, PhysicalKey.J, "j");
             Assert.Equal(!journal, Session.Settings.JournalOpen);
@@ -107,25 +119,48 @@ public class WindowTests
         finally { window.Close(); }
     }
 
+    /// <summary>Pages built before a switch follow it both ways: plain contents, texts a page translated itself,
+    /// and the provider guide's buttons built after the switch.</summary>
     [AvaloniaFact]
     public void ThemeAndLanguageSwitchesTakeEffect()
     {
         var window = OpenWindow();
-        var before = "";
+        var before = Lang.Language;
+        T Find<T>(Func<T, bool> match) where T : Control => window.GetVisualDescendants().OfType<T>().First(match);
+        static object? Shown(ContentControl control) => control.Content is TextBlock block ? block.Text : control.Content;
         try
         {
             Chip(window, "СВЕТЛАЯ").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Assert.Equal(ThemeVariant.Light, Application.Current!.ActualThemeVariant);
             Assert.Equal("light", Session.Settings.Theme);
-            var other = (before = Lang.Language) == "en" ? "RU" : "EN";
-            Chip(window, other).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            Assert.Equal(other.ToLowerInvariant(), Lang.Language);
-            Assert.Equal(other.ToLowerInvariant(), Session.Settings.Language);
+
+            Chip(window, "RU").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            window.Open("pwsh");
+            Dispatcher.UIThread.RunJobs();
+            var author = Find<CheckBox>(box => box.Content is "Настройки автора: профиль Briterel");
+            Chip(window, "EN").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal(("en", "en"), (Lang.Language, Session.Settings.Language));
+            Assert.Equal("The maker's settings: the Briterel profile", author.Content);
+
+            window.Open("provider-guide");
+            Dispatcher.UIThread.RunJobs();
+            Find<ComboBox>(_ => true).SelectedIndex = 1;
+            var install = Find<Button>(button => AutomationProperties.GetName(button) == "УСТАНОВИТЬ CLI");
+            Assert.Equal("INSTALL CLI", Shown(install));
+            window.Open("wsl-linux");
+            Dispatcher.UIThread.RunJobs();
+            var recommends = Find<CheckBox>(box => box.Content is "Recommended packages");
+
+            Chip(window, "RU").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal(("ru", "ru"), (Lang.Language, Session.Settings.Language));
+            Assert.Equal("Рекомендуемые пакеты", recommends.Content);
+            Assert.Equal("УСТАНОВИТЬ CLI", Shown(install));
+            Assert.Equal("Настройки автора: профиль Briterel", author.Content);
         }
         finally
         {
             Chip(window, "ТЁМНАЯ").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            if (before.Length > 0) Chip(window, before.ToUpperInvariant()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Chip(window, before.ToUpperInvariant()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             window.Close();
         }
     }
