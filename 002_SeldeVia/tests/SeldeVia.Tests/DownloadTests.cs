@@ -22,8 +22,12 @@ namespace SeldeVia.Tests;
 public sealed class NetStandIn : IDisposable
 {
     public const string Releases = """
-        {"github": {"git-for-windows/git": [{"tag": "v2.49.1.windows.2", "assets": {"Git-2.49.1.2-64-bit.exe": null, "PortableGit-2.49.1.2-64-bit.7z.exe": null}}]}}
+        {"github": {"git-for-windows/git": [{"tag": "v2.49.1.windows.2", "assets": {"Git-2.49.1.2-64-bit.exe": null, "PortableGit-2.49.1.2-64-bit.7z.exe": null}}],
+                    "Zaneris/passenger": [{"tag": "v0.9.2", "assets": {"Passenger-windows-x64-portable.zip": ["Passenger/Passenger.exe"]}}]}}
         """;
+
+    /// <summary>The variables the stand-in prints for a program run as a process: its proxy and its CA.</summary>
+    public static Dictionary<string, string> Variables { get; private set; } = [];
 
     readonly Process _process;
 
@@ -42,9 +46,9 @@ public sealed class NetStandIn : IDisposable
         _process.ErrorDataReceived += (_, _) => { };
         _process.BeginErrorReadLine();
         var said = _process.StandardOutput.ReadLine() + " " + _process.StandardOutput.ReadLine();
-        var port = Regex.Match(said, @"127\.0\.0\.1:(\d+)").Groups[1].Value;
-        setenv("SSL_CERT_FILE", Regex.Match(said, @"SSL_CERT_FILE=(\S+)").Groups[1].Value, 1);
-        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + port, BypassOnLocal: true);
+        Variables = Regex.Matches(said, @"(\w+)=(\S+)").ToDictionary(match => match.Groups[1].Value, match => match.Groups[2].Value);
+        setenv("SSL_CERT_FILE", Variables["SSL_CERT_FILE"], 1);
+        HttpClient.DefaultProxy = new WebProxy(Variables["HTTPS_PROXY"], BypassOnLocal: true);
     }
 
     public void Dispose() { _process.Kill(); _process.Dispose(); }
@@ -77,5 +81,49 @@ public sealed class DownloadTests
         var digest = release.RootElement.GetProperty("assets").EnumerateArray()
             .Single(a => a.GetProperty("name").GetString() == "Git-2.49.1.2-64-bit.exe").GetProperty("digest").GetString();
         Assert.Equal(digest, "sha256:" + await Net.Sha256Async(file, cancel));
+    }
+
+    /// <summary>
+    /// The command line: a download into Download/, a portable install into Portable/, then the state and the latest
+    /// versions it prints. The stand-in serves no other kit, so --latest knows Git and fails for the keys left unknown.
+    /// </summary>
+    [Fact]
+    public void CommandLineDownloadsInstallsAndPrintsStateAndLatest()
+    {
+        var target = Path.Combine(Paths.Downloads, "Git-2.49.1.2-64-bit.exe");
+        File.Delete(target);
+        var (exit, printed) = RunCommandLine("--run", "git", "download");
+        Assert.Equal(0, exit);
+        Assert.True(File.Exists(target));
+        Assert.Contains("[OK]    done", printed);
+
+        var passenger = Paths.PortableDefault("Passenger");
+        (exit, printed) = RunCommandLine("--run", "passenger", "install", "--mode", "portable");
+        Assert.Equal((0, "0.9.2"), (exit, File.ReadAllText(Path.Combine(passenger, ".briterel-version"))));
+        Assert.True(File.Exists(Path.Combine(passenger, "Passenger.exe")));
+        Assert.Contains("[OK]    " + passenger, printed);
+
+        (exit, printed) = RunCommandLine("--state");
+        Assert.Equal(0, exit);
+        Assert.Matches(@"git +system +installed=- +latest=2\.49\.1\.2 +downloaded=Git-2\.49\.1\.2-64-bit\.exe", printed);
+
+        (exit, printed) = RunCommandLine("--latest");
+        Assert.Equal(1, exit);
+        Assert.Matches(@"(?m)^git +2\.49\.1\.2$", printed);
+        Assert.Matches(@"(?m)^vscode\.zip +\?$", printed);
+    }
+
+    /// <summary>Cli.TryRun with what it prints to the console.</summary>
+    static (int Exit, string Printed) RunCommandLine(params string[] args)
+    {
+        var console = Console.Out;
+        var printed = new StringWriter();
+        Console.SetOut(printed);
+        try
+        {
+            Assert.True(Cli.TryRun(args, out var exit));
+            return (exit, printed.ToString());
+        }
+        finally { Console.SetOut(console); }
     }
 }
