@@ -196,8 +196,9 @@ public static class BasaltServerKit
                 if (worker.HasExited) throw new InvalidOperationException(Lang.F("Basalt не запустился · код {0}", worker.ExitCode));
             }
         }
-        // A start given up here, a stop among them, leaves no worker behind.
-        catch { SafeFile.WriteAllText(StopFile, ""); throw; }
+        // A start given up here, a stop among them, asks a worker still starting to stop. A worker that failed or
+        // exited has ended by itself: a stop file left for it would stop the next worker at once.
+        catch (OperationCanceledException) when (!worker.HasExited) { SafeFile.WriteAllText(StopFile, ""); throw; }
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
@@ -8,8 +9,9 @@ using Xunit;
 namespace SeldeVia.Tests;
 
 /// <summary>
-/// The Basalt server kit: plan files, the client markdown, and the worker with the stand-in engine (stubs/basalt)
-/// behind the gateway on 127.0.0.1. The saved plan and key sit where apply leaves them, under ._runtime.
+/// The Basalt server kit: plan files, the client markdown, the worker with the stand-in engine (stubs/basalt)
+/// behind the gateway on 127.0.0.1, and the command line that plans, applies, starts and stops it. The saved plan
+/// and key sit where apply leaves them, under ._runtime.
 /// </summary>
 public class BasaltServerKitTests
 {
@@ -110,6 +112,60 @@ public class BasaltServerKitTests
         Assert.Equal(0, await worker);
         Assert.Equal("stopped", BasaltServerKit.Status().Phase);
         Assert.False(BasaltServerKit.Running);
+    }
+
+    /// <summary>
+    /// The command line of the built program on a root of its own, with stubs/basalt deployed there: the plan's checks,
+    /// apply (the weights from the internet stand-in, then the worker as a second copy of the program), status, stop.
+    /// A start whose worker fails (the weights are gone) ends with exit 1 and leaves no stop file, which would stop
+    /// the next worker at once.
+    /// </summary>
+    [Fact]
+    public async Task CommandLinePlansAppliesReportsStopsAndFailsAStartCleanly()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(TestRoot.Dir, "basalt-cli")).FullName;
+        Copy(Path.Combine(Stubs(), "basalt"), Path.Combine(root, "Portable", "Basalt"));
+        var data = Path.Combine(root, "data");
+        var port = FreePort();
+        var plan = Path.Combine(root, "plan.json");
+        File.WriteAllText(plan, Json(data, port: port));
+
+        var (exit, printed) = await ServerAsync(root, "plan", plan);
+        Assert.Equal(0, exit);
+        Assert.Contains("\"download\":4096,", printed);
+        Assert.Contains($"\"api\":\"http://127.0.0.1:{port}/v1\"", printed);
+        try
+        {
+            (exit, printed) = await ServerAsync(root, "apply", plan);
+            Assert.True(exit == 0, printed);
+            Assert.Equal(4096, new FileInfo(Path.Combine(data, "Basalt", Model)).Length);
+            Assert.Contains("{\"Running\":true,\"Phase\":\"ready\",\"Error\":null}", (await ServerAsync(root, "status")).Printed);
+        }
+        finally { (exit, printed) = await ServerAsync(root, "stop"); }
+        Assert.Equal(0, exit);
+        Assert.Contains("{\"Running\":false,\"Phase\":\"stopped\",\"Error\":null}", (await ServerAsync(root, "status")).Printed);
+
+        File.Delete(Path.Combine(data, "Basalt", Model));
+        Assert.Equal(1, (await ServerAsync(root, "start")).Exit);
+        Assert.Contains("\"Phase\":\"failed\"", (await ServerAsync(root, "status")).Printed);
+        Assert.False(File.Exists(Path.Combine(root, "._runtime", "basalt-server", "stop")));
+    }
+
+    /// <summary>
+    /// "dotnet SeldeVia.dll --basalt-server ..." with the GPU and internet stand-ins. What it prints goes to a file, not
+    /// a pipe: the worker it starts keeps its output open.
+    /// </summary>
+    static async Task<(int Exit, string Printed)> ServerAsync(string root, params string[] args)
+    {
+        var printed = Path.Combine(root, args[0] + ".txt");
+        var start = new ProcessStartInfo("/bin/sh", ["-c", "exec \"$@\" > \"$0\" 2>&1", printed, "dotnet",
+            Path.Combine(AppContext.BaseDirectory, "SeldeVia.dll"), "--basalt-server", .. args]);
+        start.Environment["BRITEREL_SYSTEM_ROOT"] = root;
+        start.Environment["PATH"] = Path.Combine(Stubs(), "bin") + Path.PathSeparator + start.Environment["PATH"];
+        foreach (var (name, value) in NetStandIn.Variables) start.Environment[name] = value;
+        using var process = Process.Start(start)!;
+        await process.WaitForExitAsync(TestContext.Current.CancellationToken);
+        return (process.ExitCode, await File.ReadAllTextAsync(printed));
     }
 
     /// <summary>A GET sent from the given loopback address, with one header when named.</summary>

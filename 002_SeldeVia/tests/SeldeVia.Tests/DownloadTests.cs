@@ -23,7 +23,8 @@ public sealed class NetStandIn : IDisposable
 {
     public const string Releases = """
         {"github": {"git-for-windows/git": [{"tag": "v2.49.1.windows.2", "assets": {"Git-2.49.1.2-64-bit.exe": null, "PortableGit-2.49.1.2-64-bit.7z.exe": null}}],
-                    "Zaneris/passenger": [{"tag": "v0.9.2", "assets": {"Passenger-windows-x64-portable.zip": ["Passenger/Passenger.exe"]}}]}}
+                    "Zaneris/passenger": [{"tag": "v0.9.2", "assets": {"Passenger-windows-x64-portable.zip": ["Passenger/Passenger.exe"]}}]},
+         "huggingface": {"talveria/Inkling-2-Mini-Basalt": {"Inkling-2-Mini-NVFP4-MX8.basalt": 4096}}}
         """;
 
     /// <summary>The variables the stand-in prints for a program run as a process: its proxy and its CA.</summary>
