@@ -64,10 +64,14 @@ public class LocalAiTests
     public async Task SuggestedFolderIsOnADriveWithRoom()
     {
         var volume = await LocalAiStorage.SuggestAsync(TestContext.Current.CancellationToken);
-        // A machine without 50 GB free anywhere gets no suggestion.
-        if (volume is null) return;
-        Assert.Equal("LocalAI", Path.GetFileName(volume.Folder));
-        Assert.True(LocalAiStorage.DataDrive(volume.Folder).AvailableFreeSpace >= 50_000_000_000);
+        // A machine without 50 GB free on a fixed drive gets no suggestion.
+        var room = DriveInfo.GetDrives().Any(drive => drive is { DriveType: DriveType.Fixed, IsReady: true, AvailableFreeSpace: >= 50_000_000_000 });
+        Assert.Equal(room, volume is not null);
+        if (volume is not null)
+        {
+            Assert.Equal("LocalAI", Path.GetFileName(volume.Folder));
+            Assert.True(LocalAiStorage.DataDrive(volume.Folder).AvailableFreeSpace >= 50_000_000_000);
+        }
     }
 
     [Fact]
@@ -108,7 +112,6 @@ public class LocalAiTests
     [InlineData("echo 'not json'", typeof(InvalidDataException), "not json")]
     public async Task StrataAsyncReadsTheJsonStrataPrints(string script, Type? error, string expected)
     {
-        if (OperatingSystem.IsWindows()) return;
         var exe = Path.Combine(Paths.PortableDefault("Strata Terminal"), "strata.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
         await File.WriteAllTextAsync(exe, "#!/bin/sh\n" + script + "\n", TestContext.Current.CancellationToken);
