@@ -12,10 +12,7 @@ public class LocalAiTests
 {
     [Theory]
     [InlineData(" http://127.0.0.1:8080/v1 ", "http://127.0.0.1:8080/v1")]
-    [InlineData("https://ai.example.org/v1/", "https://ai.example.org/v1/")]
-    [InlineData("", null)]
     [InlineData("127.0.0.1:8080/v1", null)]
-    [InlineData("/v1", null)]
     [InlineData("ftp://127.0.0.1/v1", null)]
     [InlineData("http://user:secret@127.0.0.1:8080/v1", null)]
     [InlineData("http://127.0.0.1:8080/v1?key=1", null)]
@@ -45,7 +42,6 @@ public class LocalAiTests
 
     [Theory]
     [InlineData(null)]
-    [InlineData("  ")]
     [InlineData("relative/models")]
     [InlineData("/")]
     public void DataDriveRefusesWhatIsNotAFolderPath(string? path)

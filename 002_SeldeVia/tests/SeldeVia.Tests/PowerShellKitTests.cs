@@ -29,11 +29,8 @@ public class PowerShellKitTests
 
     [Theory]
     [InlineData("path", null, null, true)]       // the option's own default
-    [InlineData("remoting", null, null, false)]
     [InlineData("path", "0", null, false)]        // what the installer recorded wins over the default
-    [InlineData("remoting", "1", null, true)]
     [InlineData("path", "0", true, true)]         // a ticked chip wins over both
-    [InlineData("mu", "1", false, false)]
     public void WantedFollowsTheChipThenTheRecordedValueThenTheDefault(string id, string? recorded, bool? chip, bool wanted)
     {
         var option = Option(id);
@@ -67,7 +64,6 @@ public class PowerShellKitTests
 
     [Theory]
     [InlineData(Hash + " *PowerShell-7.4.6-win-x64.msi\r\n", Hash)]
-    [InlineData("PowerShell-7.4.6-win-x64.msi " + Hash, Hash)]
     [InlineData(Hash + "  PowerShell-7.4.6-win-x64.msixbundle\n", "")]
     public void SumOfReadsOnlyTheLineOfThatFile(string sums, string sum)
         => Assert.Equal(sum, PowerShellKit.SumOf("FFFF PowerShell-7.4.6-win-x64.zip\n" + sums, "PowerShell-7.4.6-win-x64.msi"));

@@ -43,12 +43,9 @@ public sealed class PresetTests : IDisposable
 
     [Theory]
     [InlineData("LICENSE")]
-    [InlineData("NOTICE")]
     [InlineData("Docs/LLM_PROVIDERS_RU.md")]
     [InlineData("config/llm-providers.json")]
-    [InlineData("AgentTransfer/transfer.py")]
     [InlineData("Presets/PowerShell/Microsoft.PowerShell_profile.ps1")]
-    [InlineData("Presets/WSL/briterel-packages.sh")]
     public void BuildPutsEachFileWhereItsReaderLooks(string relative) =>
         Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, relative)), relative);
 

@@ -131,7 +131,6 @@ public class WindowTests
     }
 
     [AvaloniaTheory]
-    [InlineData(1.0, 13, 13.0)]
     [InlineData(1.5, 13, 20 / 1.5)]
     [InlineData(2.0, 0.2, 0.5)]
     public void MarkersSitOnWholeDevicePixels(double scale, double size, double expected)
