@@ -43,6 +43,7 @@ public class BasaltServerKitTests
     [InlineData("/d", null, 0, "", "")]                                   // port out of range
     [InlineData("/d", null, 8081, "10.0.0.5", "")]                        // LAN address without clients
     [InlineData("/d", null, 8081, "1", "\"10.0.0.9\"")]                   // not written as dotted IPv4
+    [InlineData("/d", null, 8081, "10.0.0.5", "\"10.0.0.9\",\"fe80::1\"")] // an IPv6 client
     [InlineData("/d", null, 8081, "10.0.0.5", "\"10.0.0.9 & calc\"")]      // text that would reach netsh
     public void ReadPlanRefusesWhatCannotRun(string data, string? model, int port, string address, string clients) =>
         Assert.Throws<InvalidDataException>(() => BasaltServerKit.ReadPlan(WritePlan(Json(data, model, port, address, 8080, clients), "bad.json")));
