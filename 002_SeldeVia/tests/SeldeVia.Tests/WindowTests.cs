@@ -119,6 +119,27 @@ public class WindowTests
         finally { window.Close(); }
     }
 
+    /// <summary>Step by step lists, and so runs, the ticked steps in the page's order.</summary>
+    [AvaloniaFact]
+    public void StepByStepRunsTheTickedStepsInThePagesOrder()
+    {
+        var window = OpenWindow();
+        try
+        {
+            window.Open("scenario-install");
+            Dispatcher.UIThread.RunJobs();
+            foreach (var box in window.GetVisualDescendants().OfType<CheckBox>())
+                box.IsChecked = box.Content is TextBlock { Text: "Passenger" or "PowerShell 7" or "Git" };
+            window.GetVisualDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "УСТАНОВИТЬ ВЫБРАННОЕ ПО ПОРЯДКУ")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            var confirm = window.OwnedWindows.Single();
+            Assert.EndsWith("\n\nPowerShell 7\nGit\nPassenger", confirm.GetVisualDescendants().OfType<TextBlock>().First().Text);
+            confirm.Close();
+        }
+        finally { window.Close(); }
+    }
+
     /// <summary>Pages built before a switch follow it both ways: plain contents, texts a page translated itself,
     /// and the provider guide's buttons built after the switch.</summary>
     [AvaloniaFact]
