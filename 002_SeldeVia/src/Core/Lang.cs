@@ -34,7 +34,7 @@ public static class Lang
             _language = value;
             foreach (var weak in Followed.ToArray())
                 if (weak.TryGetTarget(out var target) && Sources.TryGetValue(target, out var texts))
-                    foreach (var (property, source) in texts.ToArray()) Show(target, property, source);
+                    foreach (var (property, source) in texts.ToArray()) Show(target, texts, property, source);
                 else Followed.Remove(weak);
             // Every view follows the switch, even when another one fails; the first failure is raised after.
             Exception? failed = null;
@@ -77,19 +77,19 @@ public static class Lang
             target.PropertyChanged += (_, e) =>
             {
                 if (_setting || !texts.ContainsKey(e.Property)) return;
-                if (e.NewValue is string changed) Show(target, e.Property, changed);
-                else if (e.Property == TextBlock.TextProperty) Show(target, e.Property, "");
+                if (e.NewValue is string changed) Show(target, texts, e.Property, changed);
+                else if (e.Property == TextBlock.TextProperty) Show(target, texts, e.Property, "");
                 else texts.Remove(e.Property);
             };
         }
         // A property already followed shows what it shows from its kept source.
-        Show(target, property, texts.TryGetValue(property, out var source) ? source : text);
+        Show(target, texts, property, texts.TryGetValue(property, out var source) ? source : text);
     }
 
-    private static void Show(AvaloniaObject target, AvaloniaProperty property, string source)
+    private static void Show(AvaloniaObject target, Dictionary<AvaloniaProperty, string> texts, AvaloniaProperty property, string source)
     {
         if (!English.ContainsKey(source)) source = Russian.GetValueOrDefault(source, source);
-        Sources.GetOrCreateValue(target)[property] = source;
+        texts[property] = source;
         _setting = true;
         try { target.SetValue(property, T(source)); }
         finally { _setting = false; }
