@@ -81,17 +81,17 @@ public static class Versions
             var age = DateTime.Now - _cache.Checked;
             var suffix = _cache.Answered ? TimeSpan.FromHours(6) : TimeSpan.FromMinutes(15);
             // An empty cache is always refreshed, whatever its age.
-            if (!force && age < suffix && _cache.Known.Count > 0)
+            if (force || age >= suffix || _cache.Known.Count == 0)
             {
-                // Listeners are still notified so they can redraw from the cached data.
-                Changed?.Invoke();
-                return Task.CompletedTask;
+                // Concurrent callers share one running check; the first caller's token cancels it for
+                // all.
+                if (_running is { IsCompleted: false }) return _running;
+                return _running = RunAsync(cancel);
             }
-            // Concurrent callers share one running check; the first caller's token cancels it for
-            // all.
-            if (_running is { IsCompleted: false }) return _running;
-            return _running = RunAsync(cancel);
         }
+        // Listeners are still notified so they can redraw from the cached data; outside the lock, as in Put.
+        Changed?.Invoke();
+        return Task.CompletedTask;
     }
 
     private static async Task RunAsync(CancellationToken cancel)
@@ -117,6 +117,7 @@ public static class Versions
             // A failing source becomes null instead of faulting WhenAll, so the other sources
             // still land.
             try { return (id: j.id, latest: await j.ask(cancel)); }
+            catch (OperationCanceledException) when (cancel.IsCancellationRequested) { throw; }
             catch (Exception ex)
             { Log.Warn(Lang.F("{0}: версия не узнана ({1})", j.id, ex.Message)); return (id: j.id, latest: (Latest?)null); }
         }));

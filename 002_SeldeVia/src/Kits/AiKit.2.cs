@@ -306,7 +306,10 @@ public static class AiKit {
         var exe = FindExe(a);
         if (exe.Length == 0) return;
         Log.Step(Lang.F("{0}: выход — {1} {2}", a.Name, a.ExeName, a.Logout));
-        var r = await Exec.RunAsync(exe, a.Logout,
+        // A .cmd wrapper goes through cmd /d /c, as in VersionOf.
+        var wrapper = exe.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase);
+        var r = await Exec.RunAsync(wrapper ? Path.Combine(Environment.SystemDirectory, "cmd.exe") : exe,
+            wrapper ? "/d /c \"\"" + exe + "\" " + a.Logout + "\"" : a.Logout,
             onLine: line => { if (Clean(line) is { Length: > 0 } c) Log.Raw("   " + c); },
             cancel: cancel, encoding: System.Text.Encoding.UTF8, workingDirectory: Home, timeoutMs: 60_000);
         if (r.Code == 0) Log.Ok(Lang.F("{0}: выход выполнен", a.Name));

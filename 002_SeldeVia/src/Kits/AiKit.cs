@@ -351,7 +351,10 @@ namespace SeldeVia.Kits
             // Agents with an empty Logout are skipped without a log entry.
             if (exe.Length == 0 || a.Logout.Length == 0) return;
             Log.Step(Lang.F("{0}: выход — {1} {2}", a.Name, a.ExeName, a.Logout));
-            var result = await Exec.RunAsync(exe, a.Logout,
+            // A .cmd wrapper goes through cmd /d /c, as in VersionOf.
+            var wrapper = exe.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase);
+            var result = await Exec.RunAsync(wrapper ? Path.Combine(Environment.SystemDirectory, "cmd.exe") : exe,
+                wrapper ? "/d /c \"\"" + exe + "\" " + a.Logout + "\"" : a.Logout,
                 line => { var c = Clean(line); if (c.Length > 0) Log.Raw("   " + c); }, cancel, Encoding.UTF8, null, Home, timeoutMs: 60000);
             if (result.Code == 0) Log.Ok(Lang.F("{0}: выход выполнен", a.Name));
             else Log.Warn(Lang.F("   {0} {1} вернул код {2}", a.ExeName, a.Logout, result.Code));

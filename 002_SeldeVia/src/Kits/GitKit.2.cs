@@ -328,16 +328,16 @@ public static class GitKit
         {
             string line = raw.Trim();
             if (line.Length == 0 || line.StartsWith('#') || line.StartsWith(';')) continue;
-            // Accepts [section] and [section "sub"]; the subsection keeps its case while the whole
-            // key is lowercased below.
+            // Accepts [section] and [section "sub"]; the subsection keeps its case while the section
+            // and key names are lowercased.
             Match header = Regex.Match(line, "^\\[([^\\]\\s\"]+)(?:\\s+\"([^\"]*)\")?\\]$");
             if (header.Success) { section = header.Groups[2].Success
-                ? header.Groups[1].Value + "." + header.Groups[2].Value : header.Groups[1].Value; continue; }
+                ? header.Groups[1].Value.ToLowerInvariant() + "." + header.Groups[2].Value : header.Groups[1].Value.ToLowerInvariant(); continue; }
             int equals = line.IndexOf('=');
             // Lines before any section header, and lines without "=" or starting with it, are
             // ignored.
             if (equals > 0 && section.Length > 0)
-                keys.Add((section + "." + line[..equals].Trim() is { } name ? name.ToLowerInvariant() : "",
+                keys.Add((section + "." + line[..equals].Trim().ToLowerInvariant(),
                     line[(equals + 1)..].Trim().Trim('"')));
         }
         return keys;

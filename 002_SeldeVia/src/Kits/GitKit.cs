@@ -267,13 +267,14 @@ public static class GitKit
             var m = Regex.Match(line, @"^\[([^\]\s""]+)(?:\s+""([^""]*)"")?\]$");
             // "[remote \"origin\"]" sets the section to "remote.origin". A bare "[core]" sets it
             // to "core".
-            if (m.Success) { section = m.Groups[2].Success ? m.Groups[1].Value + "." + m.Groups[2].Value : m.Groups[1].Value; continue; }
+            if (m.Success) { section = m.Groups[2].Success ? m.Groups[1].Value.ToLowerInvariant() + "." + m.Groups[2].Value : m.Groups[1].Value.ToLowerInvariant(); continue; }
             var eq = line.IndexOf('=');
             // A key with no '=' (a bare boolean), a line starting with '=', and any key before the
             // first section header are all skipped.
             if (eq <= 0 || section.Length == 0) continue;
-            // Keys are lowercased whole, and a value loses surrounding spaces and double quotes.
-            keys.Add(((section + "." + line[..eq].Trim()).ToLowerInvariant(), line[(eq + 1)..].Trim().Trim('"')));
+            // Section and key names are lowercased, as git prints them; the subsection keeps its case.
+            // A value loses surrounding spaces and double quotes.
+            keys.Add((section + "." + line[..eq].Trim().ToLowerInvariant(), line[(eq + 1)..].Trim().Trim('"')));
         }
         return keys;
     }

@@ -215,7 +215,7 @@ public static class PythonKit
         if (have is not null && !force)
         {
             var current = Kit.FileVersion(Path.Combine(have.Path, "python.exe"));
-            if (current.Length == 0 || !Net.IsNewer(version, current))
+            if (current.Length > 0 && !Net.IsNewer(version, current))
             {
                 Log.Ok(Lang.F("Python {0} уже установлен: {1}", current.Length > 0 ? current : Line, have.Path));
                 await AfterInstallAsync(s, Path.Combine(have.Path, "python.exe"), cancel);
@@ -244,14 +244,14 @@ public static class PythonKit
             throw new InvalidOperationException(Lang.F("установщик вернул код {0} — Python не установлен. Подробности: {1}", code, log));
         }
 
-        // Код 0 — ещё не доказательство: проверяю, что python.exe на месте.
-        var exe = Path.Combine(target, "python.exe");
+        // Код 0 — ещё не доказательство: проверяю, что python.exe на месте (обновление линии — в её папке).
+        var exe = Path.Combine(have?.Path ?? target, "python.exe");
         if (!File.Exists(exe))
             throw new InvalidOperationException(Lang.F("установщик отработал, но {0} не появился", exe));
         Log.Ok(Lang.F("поставлен: {0}", exe));
 
         await AfterInstallAsync(s, exe, cancel);
-        Log.Ok(Lang.F("Готово. Python {0} стоит в {1}", Kit.FileVersion(exe), target));
+        Log.Ok(Lang.F("Готово. Python {0} стоит в {1}", Kit.FileVersion(exe), Path.GetDirectoryName(exe)));
         Log.Info(Lang.T("В уже открытых окнах PATH прежний — новые консоли увидят его сразу. Окружение под задачу: py -3.12 -m venv .venv"));
     }
 

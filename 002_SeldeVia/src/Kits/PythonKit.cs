@@ -40,10 +40,10 @@ public static class PythonKit
     ];
 
     /// <summary>линия выбранной кнопкой; неизвестное значение — свежая.</summary>
-    public static string Line(Settings s) => Lines.Contains(s.PythonLine) ? s.PythonLine : Lines[0];
+    public static string Line(Settings s) => Lines.Contains(s.PythonLine) ? s.PythonLine : Lines[^1];
 
     /// <summary>основная линия, которая попадает в PATH; неизвестное значение — свежая, как и у кнопки.</summary>
-    public static string PrimaryLine(Settings s) => Lines.Contains(s.PythonPrimary) ? s.PythonPrimary : Lines[0];
+    public static string PrimaryLine(Settings s) => Lines.Contains(s.PythonPrimary) ? s.PythonPrimary : Lines[^1];
 
     /// <summary>PATH правится только у основной линии:
     /// поставить Python 3.12 поверх основной 3.14 не должно его переставлять.</summary>
@@ -208,7 +208,7 @@ public static class PythonKit
         if (existing != null && !force)
         {
             string installed = Kit.FileVersion(Path.Combine(existing.Path, "python.exe"));
-            if (installed.Length == 0 || !Net.IsNewer(wanted, installed))
+            if (installed.Length > 0 && !Net.IsNewer(wanted, installed))
             {
                 Log.Ok(Lang.F("Python {0} уже установлен: {1}", installed.Length > 0 ? installed : line, existing.Path));
                 await AfterInstallAsync(s, Path.Combine(existing.Path, "python.exe"), cancel);
@@ -233,11 +233,12 @@ public static class PythonKit
                 Log.Raw(line2);
             throw new InvalidOperationException(Lang.F("установщик вернул код {0} — Python не установлен. Подробности: {1}", code, log));
         }
-        string exe = Path.Combine(target, "python.exe");
+        // An upgrade of the same line stays in the folder that line already has.
+        string exe = Path.Combine(existing?.Path ?? target, "python.exe");
         if (!File.Exists(exe)) throw new InvalidOperationException(Lang.F("установщик отработал, но {0} не появился", exe));
         Log.Ok(Lang.F("поставлен: {0}", exe));
         await AfterInstallAsync(s, exe, cancel);
-        Log.Ok(Lang.F("Готово. Python {0} стоит в {1}", Kit.FileVersion(exe), target));
+        Log.Ok(Lang.F("Готово. Python {0} стоит в {1}", Kit.FileVersion(exe), Path.GetDirectoryName(exe)));
         Log.Info(Lang.F("В уже открытых окнах PATH прежний — новые консоли увидят его сразу. Окружение под задачу: py -{0} -m venv .venv", line));
     }
 

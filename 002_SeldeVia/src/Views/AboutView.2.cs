@@ -54,7 +54,7 @@ public sealed class AboutView : UserControl
     private static Bitmap? Load(string name)
     {
         // A missing or unreadable asset gives null, leaving the image empty instead of throwing.
-        try { return new Bitmap(AssetLoader.Open(new Uri("avares://SeldeVia/Assets/brand/" + name))); }
+        try { using var stream = AssetLoader.Open(new Uri("avares://SeldeVia/Assets/brand/" + name)); return new Bitmap(stream); }
         catch { return null; }
     }
 

@@ -172,8 +172,9 @@ public sealed class AboutView : UserControl
     /// <summary>Null when the logo cannot be loaded: a missing logo must not take the About screen down.</summary>
     private static Bitmap? Load(string name)
     {
-        // Any failure to open or decode the asset yields null, which leaves the Image blank.
-        try { return new Bitmap(AssetLoader.Open(new Uri($"avares://SeldeVia/Assets/brand/{name}"))); }
+        // Any failure to open or decode the asset yields null, which leaves the Image blank. The bitmap is
+        // decoded at once, so the asset stream is closed after it.
+        try { using var stream = AssetLoader.Open(new Uri($"avares://SeldeVia/Assets/brand/{name}")); return new Bitmap(stream); }
         catch { return null; }
     }
 }

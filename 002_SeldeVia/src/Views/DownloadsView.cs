@@ -119,9 +119,10 @@ public sealed class DownloadsView : UserControl
             return;
         // the list is taken in full before any file moves, so enumeration never runs over a folder
         // that is changing; only top-level files go, and subfolders stay
-        foreach (var f in Directory.EnumerateFiles(Paths.Downloads).ToList())
-            Exec.ToRecycleBin(f);
-        Session.Notify(Lang.T("Папка Download очищена: файлы в Корзине."), Level.Ok);
+        var failed = Directory.EnumerateFiles(Paths.Downloads).ToList().Where(f => !Exec.ToRecycleBin(f)).Select(Path.GetFileName).ToList();
+        if (failed.Count > 0)
+            Session.Notify(Lang.F("Не удалось переместить в Корзину: {0}", string.Join(", ", failed)), Level.Bad);
+        else Session.Notify(Lang.T("Папка Download очищена: файлы в Корзине."), Level.Ok);
         Session.Changed();
         Refresh();
     }

@@ -177,10 +177,11 @@ public static class Ui
     /// <summary>Меняет подпись кнопки, сохраняя значок, если он есть.</summary>
     public static void SetLabel(ContentControl button, string text)
     {
-        // В панели со значком меняется только текстовая часть.
+        // В панели со значком меняется только текстовая часть; у двухстрочной кнопки — в её
+        // первой строке, над подсказкой.
         if (button.Content is TextBlock tb) tb.Text = text;
         else if (button.Content is Panel panel
-            && panel.Children.OfType<TextBlock>().FirstOrDefault() is { } inner)
+            && (panel.Children.FirstOrDefault() as Panel ?? panel).Children.OfType<TextBlock>().FirstOrDefault() is { } inner)
             inner.Text = text;
         else button.Content = text;
         // The automation name always follows the new text, without its icon prefix.

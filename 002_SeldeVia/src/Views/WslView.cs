@@ -384,9 +384,9 @@ Task Selected(string title,Func<WslKit.Distro,CancellationToken,Task>work,string
 var found=WslKit.Distros().FirstOrDefault(d=>d.Name==_distro.SelectedItem as string);
 if(found is null){Session.Notify(Lang.T("Выбери установленный дистрибутив."),Level.Note);return Task.CompletedTask;}
 // Without a prompt the work starts at once. With one, the distribution name is added to the
-// question.
+// translated question.
 return prompt is null?Run(title,ct=>work(found,ct))
-:Confirm(title,prompt+"\n"+found.Name,ct=>work(found,ct));
+:Confirm(title,Lang.T(prompt)+"\n"+found.Name,ct=>work(found,ct));
 }
 
 async Task Confirm(string title,string prompt,Func<CancellationToken,Task>action)
