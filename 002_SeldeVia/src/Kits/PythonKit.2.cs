@@ -244,8 +244,8 @@ public static class PythonKit
             throw new InvalidOperationException(Lang.F("установщик вернул код {0} — Python не установлен. Подробности: {1}", code, log));
         }
 
-        // Код 0 — ещё не доказательство: проверяю, что python.exe на месте (обновление линии — в её папке).
-        var exe = Path.Combine(have?.Path ?? target, "python.exe");
+        // Код 0 — ещё не доказательство: проверяю, что python.exe на месте (папка линии — заново из реестра: обновление остаётся в ней).
+        var exe = Path.Combine(Pythons().FirstOrDefault(p => p.Version == Line)?.Path ?? target, "python.exe");
         if (!File.Exists(exe))
             throw new InvalidOperationException(Lang.F("установщик отработал, но {0} не появился", exe));
         Log.Ok(Lang.F("поставлен: {0}", exe));

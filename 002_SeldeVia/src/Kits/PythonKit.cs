@@ -233,8 +233,8 @@ public static class PythonKit
                 Log.Raw(line2);
             throw new InvalidOperationException(Lang.F("установщик вернул код {0} — Python не установлен. Подробности: {1}", code, log));
         }
-        // An upgrade of the same line stays in the folder that line already has.
-        string exe = Path.Combine(existing?.Path ?? target, "python.exe");
+        // The line's folder is read again: an upgrade of the same line stays where that line already was.
+        string exe = Path.Combine(Pythons().FirstOrDefault(p => p.Version == line)?.Path ?? target, "python.exe");
         if (!File.Exists(exe)) throw new InvalidOperationException(Lang.F("установщик отработал, но {0} не появился", exe));
         Log.Ok(Lang.F("поставлен: {0}", exe));
         await AfterInstallAsync(s, exe, cancel);

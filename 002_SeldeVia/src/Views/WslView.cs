@@ -335,8 +335,8 @@ if(exit!=0&&exit!=3010){throw new InvalidOperationException(Lang.F("WSL заве
 Log.Info(Lang.T("Перезагрузи Windows и повтори восстановление WSL."));
 return;
 }
-// A false result from the update stops the restore before any disk is registered.
-if(update&&!await WslKit.UpdateAsync(progress,stop,ct)){return;}
+// A false result from the update stops the restore, as a failure, before any disk is registered.
+if(update&&!await WslKit.UpdateAsync(progress,stop,ct)){throw new InvalidOperationException(Lang.T("WSL не обновлён."));}
 // Disks are registered before the saved host config is restored.
 await WslKit.RegisterAsync(_settings,plan,ct);
 await WslKit.RestoreHostConfigAsync(_settings,ct);
@@ -356,7 +356,7 @@ return Task.CompletedTask;
 });
 
 Task UpdateAsync()=>Session.RunAsync(Lang.T("ОБНОВИТЬ WSL"),
-async(progress,stop,ct)=>await WslKit.UpdateAsync(progress,stop,ct));
+async(progress,stop,ct)=>{if(!await WslKit.UpdateAsync(progress,stop,ct)){throw new InvalidOperationException(Lang.T("WSL не обновлён."));}});
 
 static Task<int> EnableEngineAsync()
 =>Exec.RunElevatedAsync(Path.Combine(Environment.SystemDirectory,"wsl.exe"),"--install --no-distribution");

@@ -1,6 +1,13 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Xunit;
 using SeldeVia.Core;
 using SeldeVia.Kits;
+using SeldeVia.Views;
 
 namespace SeldeVia.Tests;
 
@@ -123,5 +130,40 @@ public sealed class WslKitTests
     {
         var encoding = args[0] == "-d" ? null : System.Text.Encoding.Unicode;
         return (await Exec.RunAsync(Exec.Which("wsl.exe")!, args, encoding: encoding)).Out;
+    }
+}
+
+/// <summary>The WSL engine page with a wsl.exe that fails, first on PATH (so it runs alone).</summary>
+[Collection(AloneCollection.Name)]
+public sealed class WslViewTests
+{
+    [AvaloniaFact]
+    public async Task AFailedUpdateEndsAsAFailureNotAsDone()
+    {
+        var dir = Directory.CreateTempSubdirectory("wsl-fails-").FullName;
+        var wsl = Path.Combine(dir, "wsl.exe");
+        File.WriteAllText(wsl, "#!/bin/sh\nexit 1\n");
+        File.SetUnixFileMode(wsl, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+        var notices = new List<(string Text, Level Level)>();
+        void Note(string text, Level level) => notices.Add((text, level));
+        Session.Notice += Note;
+        try
+        {
+            var window = new Window { Content = new WslView("engine") };
+            window.Show();
+            window.GetVisualDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "ОБНОВИТЬ WSL")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            while (Session.Busy) { await Task.Delay(50, TestContext.Current.CancellationToken); Dispatcher.UIThread.RunJobs(); }
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(("ОБНОВИТЬ WSL: WSL не обновлён.", Level.Bad), notices.Last());
+            window.Close();
+        }
+        finally
+        {
+            Session.Notice -= Note;
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 }
