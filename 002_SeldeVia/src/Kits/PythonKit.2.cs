@@ -217,7 +217,7 @@ public static class PythonKit
             var current = Kit.FileVersion(Path.Combine(have.Path, "python.exe"));
             if (current.Length > 0 && !Net.IsNewer(version, current))
             {
-                Log.Ok(Lang.F("Python {0} уже установлен: {1}", current.Length > 0 ? current : Line, have.Path));
+                Log.Ok(Lang.F("Python {0} уже установлен: {1}", current, have.Path));
                 await AfterInstallAsync(s, Path.Combine(have.Path, "python.exe"), cancel);
                 return;
             }

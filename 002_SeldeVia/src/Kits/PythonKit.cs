@@ -210,7 +210,7 @@ public static class PythonKit
             string installed = Kit.FileVersion(Path.Combine(existing.Path, "python.exe"));
             if (installed.Length > 0 && !Net.IsNewer(wanted, installed))
             {
-                Log.Ok(Lang.F("Python {0} уже установлен: {1}", installed.Length > 0 ? installed : line, existing.Path));
+                Log.Ok(Lang.F("Python {0} уже установлен: {1}", installed, existing.Path));
                 await AfterInstallAsync(s, Path.Combine(existing.Path, "python.exe"), cancel);
                 return;
             }
