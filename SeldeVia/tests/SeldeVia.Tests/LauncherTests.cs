@@ -9,7 +9,7 @@ public class LauncherTests
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
         {
-            var start = Path.Combine(dir.FullName, "001_part", "src", "bin", "Debug", "net48", "Start.exe");
+            var start = Path.Combine(dir.FullName, "Start", "src", "bin", "Debug", "net48", "Start.exe");
             if (File.Exists(start)) return start;
         }
         throw new FileNotFoundException("Start.exe: build the solution first");
