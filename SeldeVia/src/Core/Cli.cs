@@ -394,10 +394,3 @@ public static class Cli
         { Log.Error(e.Message); return 1; }
     }
 }
-public sealed record ExecResult(int Code, string Out, bool TimedOut)
-{
-    /// <summary>
-    /// A zero code after a timeout still counts as failure.
-    /// </summary>
-    public bool Ok => Code == 0 && !TimedOut;
-}

@@ -104,5 +104,3 @@ public sealed class Settings
 
     private static readonly JsonSerializerOptions Options_ = new() { WriteIndented = true };
 }
-
-public sealed record Latest(string Version, string Url = "", string Sha256 = "");
