@@ -9,12 +9,12 @@ internal static class StartLauncher
     [STAThread]
     private static int Main(string[] args)
     {
-        string launcherDirectory = AppDomain.CurrentDomain.BaseDirectory;
+        string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         // BaseDirectory usually ends with a separator; trimming gives a bare folder path for the
         // working directory.
-        string startDirectoryOnly = launcherDirectory.TrimEnd(
+        string launcherDirectory = baseDirectory.TrimEnd(
             Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        string appPath = Path.Combine(Path.Combine(startDirectoryOnly, "App"), "SeldeVia.exe");
+        string appPath = Path.Combine(Path.Combine(launcherDirectory, "App"), "SeldeVia.exe");
 
         if (args.Length == 1 && String.Equals(args[0], "--self-test", StringComparison.OrdinalIgnoreCase)) {
             // Self-test only checks that the file exists: 0 if present, 1 if missing.
@@ -34,7 +34,7 @@ internal static class StartLauncher
             var startInfo = new ProcessStartInfo();
             startInfo.FileName = appPath;
             // The working directory is the launcher's folder, not the App subfolder.
-            startInfo.WorkingDirectory = startDirectoryOnly;
+            startInfo.WorkingDirectory = launcherDirectory;
             startInfo.UseShellExecute = true;
             // Disposing only releases the process handle; the launcher does not wait for the app
             // to exit.
@@ -42,11 +42,10 @@ internal static class StartLauncher
             return 0;
         }
         catch (Exception ex) {
-            var win32 = ex as Win32Exception;
             // 1223 is the Win32 ERROR_CANCELLED code, raised when the user declines the start,
             // such as at an elevation prompt, so no error box is shown, but the exit code is still
             // 1.
-            if (win32 == null || win32.NativeErrorCode != 1223) {
+            if ((ex as Win32Exception)?.NativeErrorCode != 1223) {
                 ShowError("Could not start Briterel System Manager.\r\n\r\n" +
                     "Не удалось запустить Briterel System Manager.\r\n\r\n" + ex.Message);
             }
