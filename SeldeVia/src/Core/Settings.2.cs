@@ -66,13 +66,13 @@ public sealed class Settings {
         _ => system.TwoLetterISOLanguageName.Equals("ru", StringComparison.OrdinalIgnoreCase) ? "ru" : "en",
     };
 
-    private static string File_ => Path.Combine(Paths.Config, "settings.json");
-    private static readonly JsonSerializerOptions Options_ = new() { WriteIndented = true };
+    private static string SettingsFile => Path.Combine(Paths.Config, "settings.json");
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     public static Settings Load() {
         // An unreadable or corrupt file gives defaults instead of an error; a JSON null also
         // yields new settings.
-        try { if (System.IO.File.Exists(File_)) return JsonSerializer.Deserialize<Settings>(System.IO.File.ReadAllText(File_)) ?? new(); }
+        try { if (System.IO.File.Exists(SettingsFile)) return JsonSerializer.Deserialize<Settings>(System.IO.File.ReadAllText(SettingsFile)) ?? new(); }
         catch { }
         return new Settings();
     }
@@ -80,7 +80,7 @@ public sealed class Settings {
     public void Save() {
         // A write failure is only logged, so the in-memory settings can differ from the file until
         // the next successful save.
-        try { SafeFile.WriteAllText(File_, JsonSerializer.Serialize(this, Options_)); }
+        try { SafeFile.WriteAllText(SettingsFile, JsonSerializer.Serialize(this, JsonOptions)); }
         catch (Exception e) { Log.Warn("settings: " + e.Message); }
     }
 }

@@ -84,13 +84,13 @@ public sealed class Settings
     /// <summary>
     /// Reading this creates the config folder.
     /// </summary>
-    private static string File_ => Path.Combine(Paths.Config, "settings.json");
+    private static string SettingsFile => Path.Combine(Paths.Config, "settings.json");
 
     public static Settings Load()
     {
         // A missing, unreadable or malformed file gives defaults, and the next Save overwrites it.
         // Properties absent from the file keep their initializer values.
-        try { if (File.Exists(File_)) return JsonSerializer.Deserialize<Settings>(File.ReadAllText(File_)) ?? new Settings(); }
+        try { if (File.Exists(SettingsFile)) return JsonSerializer.Deserialize<Settings>(File.ReadAllText(SettingsFile)) ?? new Settings(); }
         catch { }
         return new Settings();
     }
@@ -98,9 +98,9 @@ public sealed class Settings
     public void Save()
     {
         // A failed save is logged and does not throw.
-        try { SafeFile.WriteAllText(File_, JsonSerializer.Serialize(this, Options_)); }
+        try { SafeFile.WriteAllText(SettingsFile, JsonSerializer.Serialize(this, JsonOptions)); }
         catch (System.Exception exception) { Log.Warn("settings: " + exception.Message); }
     }
 
-    private static readonly JsonSerializerOptions Options_ = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 }
