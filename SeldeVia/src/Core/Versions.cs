@@ -16,7 +16,7 @@ public static class Versions
     /// </summary>
     private static Cache _cache = Load();
 
-    private static string File_ => Path.Combine(Paths.State, "updates.json");
+    private static string CacheFile => Path.Combine(Paths.State, "updates.json");
 
     /// <summary>
     /// An unreadable or corrupt file gives an empty cache, so the next CheckAsync asks every
@@ -26,8 +26,8 @@ public static class Versions
     {
         try
         {
-            if (System.IO.File.Exists(File_))
-                return JsonSerializer.Deserialize<Cache>(System.IO.File.ReadAllText(File_)) ?? new();
+            if (System.IO.File.Exists(CacheFile))
+                return JsonSerializer.Deserialize<Cache>(System.IO.File.ReadAllText(CacheFile)) ?? new();
         }
         catch { /* пустой кэш — спросим заново */ }
         return new Cache();
@@ -65,7 +65,7 @@ public static class Versions
     /// </summary>
     private static void Save()
     {
-        try { SafeFile.WriteAllText(File_, JsonSerializer.Serialize(_cache)); }
+        try { SafeFile.WriteAllText(CacheFile, JsonSerializer.Serialize(_cache)); }
         catch { }
     }
 
