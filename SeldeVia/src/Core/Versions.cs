@@ -79,9 +79,9 @@ public static class Versions
             // Example: checked at 09:00 with every source answering, so the cache is fresh until
             // 15:00; if any source failed, only until 09:15.
             var age = DateTime.Now - _cache.Checked;
-            var suffix = _cache.Answered ? TimeSpan.FromHours(6) : TimeSpan.FromMinutes(15);
+            var maxAge = _cache.Answered ? TimeSpan.FromHours(6) : TimeSpan.FromMinutes(15);
             // An empty cache is always refreshed, whatever its age.
-            if (force || age >= suffix || _cache.Known.Count == 0)
+            if (force || age >= maxAge || _cache.Known.Count == 0)
             {
                 // Concurrent callers share one running check; the first caller's token cancels it for
                 // all.
