@@ -39,8 +39,7 @@ public static class PythonPath
     {
         // "\"C:/Python312/\"" → "C:\Python312". Variables are expanded, so "%ProgramFiles%\X"
         // matches its expanded form.
-        var folder = Environment.ExpandEnvironmentVariables(value.Trim().Trim('"')).TrimEnd('\\', '/').Replace('/', '\\');
-        return folder;
+        return Environment.ExpandEnvironmentVariables(value.Trim().Trim('"')).TrimEnd('\\', '/').Replace('/', '\\');
     }
 
     public static bool Same(string a, string b) => string.Equals(Comparable(a), Comparable(b), StringComparison.OrdinalIgnoreCase);
