@@ -13,8 +13,8 @@ public static class SafeFile
         if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
         // Writing to .tmp and then moving it over the target keeps the old file whole if the write
         // fails.
-        var buffer = path + ".tmp";
-        File.WriteAllText(buffer, text, Utf8);
-        File.Move(buffer, path, overwrite: true);
+        var tmp = path + ".tmp";
+        File.WriteAllText(tmp, text, Utf8);
+        File.Move(tmp, path, overwrite: true);
     }
 }
