@@ -23,8 +23,8 @@ internal class Program
         if (args is ["--basalt-worker", "--at-logon"]) return BasaltServerKit.RunWorkerAsync(true).GetAwaiter().GetResult();
         // These hidden modes never build the GUI and never claim the single-instance mutex, so
         // they can run while a window of the same install is open.
-        if (args is ["--apply-python-path", var pathArg]) return PythonPath.ApplyForMachine(pathArg);
-        if (args is ["--hypervisor", var hvArg]) return HypervisorKit.ChangeAsync(hvArg).GetAwaiter().GetResult();
+        if (args is ["--apply-python-path", var line]) return PythonPath.ApplyForMachine(line);
+        if (args is ["--hypervisor", var action]) return HypervisorKit.ChangeAsync(action).GetAwaiter().GetResult();
         // This runs after the hidden modes, so their exact argument lists never reach it.
         if (Cli.TryRun(args, out var cliCode)) return cliCode;
         // The bound stops one short of the end, so a trailing "--shots" with no folder is ignored;
