@@ -102,13 +102,12 @@ public partial class App : Avalonia.Application
             ("RimField",           "BorderSoft",    "InputBg"),
             ("RimKey",             "BorderSoft",    "HeaderBg"),
         };
-        foreach (var (rimKey, urKey, fromKey) in rims)
+        foreach (var (rimKey, inkKey, bgKey) in rims)
         {
             // A missing or non-solid ink or background brush skips this rim, and any earlier value
             // for it is kept.
-            if (!app.TryGetResource(urKey, theme, out var urObj) || urObj is not ISolidColorBrush ur) continue;
-            if (!app.TryGetResource(fromKey, theme, out var fromObj) || fromObj is not ISolidColorBrush from) continue;
-            var color = (ur.Color, from.Color);
+            if (!app.TryGetResource(inkKey, theme, out var inkObj) || inkObj is not ISolidColorBrush ink) continue;
+            if (!app.TryGetResource(bgKey, theme, out var bgObj) || bgObj is not ISolidColorBrush bg) continue;
             // Pick and active update rims blend halfway between the shared amount and full
             // background. With mute 0.5 that is (1 + 0.5) / 2 = 0.75.
             var amount = rimKey is "RimPick" or "RimUpdateAct" ? (1 + mute) / 2 : mute;
@@ -118,7 +117,7 @@ public partial class App : Avalonia.Application
             static byte Mix(byte a, byte b, double m) => (byte)Math.Round(a + (b - a) * m, MidpointRounding.AwayFromZero);
             // FromRgb makes the rim opaque, so any alpha in the source brushes is dropped.
             app.Resources[rimKey] = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(
-                Color.FromRgb(Mix(color.Item1.R, color.Item2.R, amount), Mix(color.Item1.G, color.Item2.G, amount), Mix(color.Item1.B, color.Item2.B, amount)));
+                Color.FromRgb(Mix(ink.Color.R, bg.Color.R, amount), Mix(ink.Color.G, bg.Color.G, amount), Mix(ink.Color.B, bg.Color.B, amount)));
         }
     }
 
