@@ -47,9 +47,9 @@ public partial class App : Avalonia.Application
             // resource they keep their fill.
             if (dot.Parent is ContentControl { Name: "PART_ToggleIconPresenter" }
                 && ((Avalonia.Application.Current?.TryGetResource(
-                        "Tangerine", Avalonia.Application.Current.ActualThemeVariant, out var theme) ?? false)
-                    && theme is IBrush themeBrush))
-                dot.Fill = themeBrush;
+                        "Tangerine", Avalonia.Application.Current.ActualThemeVariant, out var tangerine) ?? false)
+                    && tangerine is IBrush brush))
+                dot.Fill = brush;
         });
     }
 
