@@ -128,8 +128,7 @@ public partial class App : Avalonia.Application
         if (sender is not Control control) return;
         var top = TopLevel.GetTopLevel(control);
         if (top is null) return;
-        var screens = top.Screens;
-        var screen = screens?.ScreenFromVisual(control);
+        var screen = top.Screens?.ScreenFromVisual(control);
         if (screen is null || control.Bounds.Height > TipBigArea)
         {
             // Clearing, rather than leaving the last choice, lets a control that has grown tall or
