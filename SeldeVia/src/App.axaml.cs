@@ -54,7 +54,7 @@ public partial class App : Avalonia.Application
     }
 
     // Controls taller than this keep the default tip placement.
-    private const double TipBigArea = 120d;
+    private const double TipMaxControlHeight = 120d;
 
     // Room a tip needs on a side of its control, in device-independent pixels.
     private const double TipRoom = 340d;
@@ -129,7 +129,7 @@ public partial class App : Avalonia.Application
         var top = TopLevel.GetTopLevel(control);
         if (top is null) return;
         var screen = top.Screens?.ScreenFromVisual(control);
-        if (screen is null || control.Bounds.Height > TipBigArea)
+        if (screen is null || control.Bounds.Height > TipMaxControlHeight)
         {
             // Clearing, rather than leaving the last choice, lets a control that has grown tall or
             // left every screen go back to the default placement.
