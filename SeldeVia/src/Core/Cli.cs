@@ -95,7 +95,7 @@ public static class Cli
                 SafeFile.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new
                 {
                     data = storage?.Folder ?? "",
-                    chat = 8081,
+                    chat = BasaltKit.Port,
                     api = 8080,
                     models = BasaltKit.Models.Select(model => new
                     { model.Name, model.File, model.Context, prompt = model.ExpertTiers }),
