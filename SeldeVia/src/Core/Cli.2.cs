@@ -102,10 +102,10 @@ public static class Cli
             {
                 // Settings are reloaded for each pair, so the mode forced for one line does not
                 // carry into the next.
-                var full = Settings.Load();
-                full.Modes[k] = m;
+                var settings = Settings.Load();
+                settings.Modes[k] = m;
                 // Any section other than the four named ones here is vscode, the last of the list.
-                var s = k switch { "pwsh" => PowerShellKit.State(full), "terminal" => TerminalKit.State(full), "python" => PythonKit.State(full), "git" => GitKit.State(full), _ => VsCodeKit.State(full) };
+                var s = k switch { "pwsh" => PowerShellKit.State(settings), "terminal" => TerminalKit.State(settings), "python" => PythonKit.State(settings), "git" => GitKit.State(settings), _ => VsCodeKit.State(settings) };
                 Say($"{k,-9} {m,-9} installed={(s.Installed ? s.Version : "-"),-14} latest={(s.Latest.Length > 0 ? s.Latest : "?"),-14} downloaded={(s.Downloaded.Length > 0 ? Path.GetFileName(s.Downloaded) : "-")}  {s.Where}");
             }
         foreach (var s in AiKit.States())
