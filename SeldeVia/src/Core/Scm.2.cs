@@ -61,15 +61,15 @@ public static class Scm {
         var manager = OpenSCManagerW(null, null, ManagerConnect);
         if (manager == IntPtr.Zero) return "UNKNOWN";
         try {
-            var item = OpenServiceW(manager, service, ServiceQueryStatus);
+            var handle = OpenServiceW(manager, service, ServiceQueryStatus);
             // GetLastWin32Error works here because the import sets SetLastError and is called
             // before any other P/Invoke.
-            if (item == IntPtr.Zero) return Marshal.GetLastWin32Error() == ErrorServiceDoesNotExist ? "" : "UNKNOWN";
+            if (handle == IntPtr.Zero) return Marshal.GetLastWin32Error() == ErrorServiceDoesNotExist ? "" : "UNKNOWN";
             try {
                 // The handles are closed in reverse order of opening: the service in the inner
                 // finally, the manager in the outer one.
-                return QueryServiceStatus(item, out var status) ? Name(status.CurrentState) : "UNKNOWN";
-            } finally { CloseServiceHandle(item); }
+                return QueryServiceStatus(handle, out var status) ? Name(status.CurrentState) : "UNKNOWN";
+            } finally { CloseServiceHandle(handle); }
         } finally { CloseServiceHandle(manager); }
     }
 }
