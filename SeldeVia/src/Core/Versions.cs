@@ -16,7 +16,7 @@ public static class Versions
     /// </summary>
     private static Cache _cache = Load();
 
-    private static string File_ => Path.Combine(Paths.State, "updates.json");
+    private static string CacheFile => Path.Combine(Paths.State, "updates.json");
 
     /// <summary>
     /// An unreadable or corrupt file gives an empty cache, so the next CheckAsync asks every
@@ -26,8 +26,8 @@ public static class Versions
     {
         try
         {
-            if (System.IO.File.Exists(File_))
-                return JsonSerializer.Deserialize<Cache>(System.IO.File.ReadAllText(File_)) ?? new();
+            if (System.IO.File.Exists(CacheFile))
+                return JsonSerializer.Deserialize<Cache>(System.IO.File.ReadAllText(CacheFile)) ?? new();
         }
         catch { /* пустой кэш — спросим заново */ }
         return new Cache();
@@ -65,7 +65,7 @@ public static class Versions
     /// </summary>
     private static void Save()
     {
-        try { SafeFile.WriteAllText(File_, JsonSerializer.Serialize(_cache)); }
+        try { SafeFile.WriteAllText(CacheFile, JsonSerializer.Serialize(_cache)); }
         catch { }
     }
 
@@ -79,9 +79,9 @@ public static class Versions
             // Example: checked at 09:00 with every source answering, so the cache is fresh until
             // 15:00; if any source failed, only until 09:15.
             var age = DateTime.Now - _cache.Checked;
-            var suffix = _cache.Answered ? TimeSpan.FromHours(6) : TimeSpan.FromMinutes(15);
+            var maxAge = _cache.Answered ? TimeSpan.FromHours(6) : TimeSpan.FromMinutes(15);
             // An empty cache is always refreshed, whatever its age.
-            if (force || age >= suffix || _cache.Known.Count == 0)
+            if (force || age >= maxAge || _cache.Known.Count == 0)
             {
                 // Concurrent callers share one running check; the first caller's token cancels it for
                 // all.
