@@ -103,9 +103,8 @@ public static class Kit
         Log.Info(url);
         await Net.DownloadAsync(url, target,
             (done, total) => progress("download", done, total), cancel, sha256);
-        var whole = target;
         // Recording the hash lets later runs detect a changed file even without a published sum.
-        Remember(whole, await Net.Sha256Async(target, cancel));
+        Remember(target, await Net.Sha256Async(target, cancel));
         Log.Ok(Lang.F("Скачан: {0} ({1})", name, Size(new FileInfo(target).Length)));
 
         // Older downloads matching the pattern are deleted only after the new one is complete.
