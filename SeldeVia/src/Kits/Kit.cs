@@ -251,8 +251,8 @@ public static class Kit
 
             if (Directory.Exists(target)) {
                 try { Directory.Move(target, previous); }
-                catch (Exception existing) when (existing is IOException or UnauthorizedAccessException) {
-                    throw new IOException(Lang.F("папку {0} не переименовать — в ней открыт файл или запущена программа; закройте и повторите ({1})", target, existing.Message), existing);
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
+                    throw new IOException(Lang.F("папку {0} не переименовать — в ней открыт файл или запущена программа; закройте и повторите ({1})", target, ex.Message), ex);
                 }
                 swapped = true;
                 // Entries listed in keep are carried from the old build into the new one,
