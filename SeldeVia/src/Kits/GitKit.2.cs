@@ -274,7 +274,7 @@ public static class GitKit
         // process started from this folder stops the deployment.
         var running = Exec.RunningFrom(dir, "git", "bash", "mintty", "git-bash");
         if (running.Count > 0) throw new InvalidOperationException(
-            Lang.F("портативный Git запущен (PID {0}) — закройте его и повторите", running[0].Item1));
+            Lang.F("портативный Git запущен (PID {0}) — закройте его и повторите", running[0].Id));
 
         string archive = await Kit.TakeOrDownloadAsync(Pattern("portable"), Versions.Of(Id),
             () => DownloadAsync("portable", progress, cancel));

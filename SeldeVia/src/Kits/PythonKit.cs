@@ -140,7 +140,7 @@ public static class PythonKit
         string version = exe.Length > 0 ? Kit.FileVersion(exe) : "";
         var downloaded = Kit.Downloaded(Pattern(kind, Line(s))).FirstOrDefault();
         return new(Id, mode, version.Length > 0, version, version.Length > 0 ? exe : "",
-            Versions.Of(VersionKey(kind, Line(s))), downloaded.Item1 ?? "", downloaded.Item2 ?? "");
+            Versions.Of(VersionKey(kind, Line(s))), downloaded.Path ?? "", downloaded.Version ?? "");
     }
 
     /// <summary>свежая версия линии: версии из списка python.org по убыванию, берём первую,
@@ -403,7 +403,7 @@ public static class PythonKit
         string? blocker = Kit.FolderProblem(dir, "python.exe");
         if (blocker != null) throw new InvalidOperationException(blocker);
         var busy = Exec.RunningFrom(dir, Id, "pythonw");
-        if (busy.Count > 0) throw new InvalidOperationException(Lang.F("портативный Python запущен (PID {0}) — закройте его и повторите", busy[0].Item1));
+        if (busy.Count > 0) throw new InvalidOperationException(Lang.F("портативный Python запущен (PID {0}) — закройте его и повторите", busy[0].Id));
         string archive = await Kit.TakeOrDownloadAsync(Pattern("zip", line), Versions.Of(VersionKey("zip", line)),
             () => DownloadAsync(s, "zip", progress, cancel));
         Kit.RefuseOlder("Python", Kit.FileVersion(Path.Combine(dir, "python.exe")), Net.Number(Path.GetFileName(archive)));

@@ -242,7 +242,7 @@ public static class TerminalKit
         // before any download.
         var running = Exec.RunningFrom(dir, new[] { "WindowsTerminal", "OpenConsole" });
         if (running.Count > 0)
-            throw new InvalidOperationException(Lang.F("портативный Windows Terminal запущен (PID {0}) — закройте его и повторите", running[0].Item1));
+            throw new InvalidOperationException(Lang.F("портативный Windows Terminal запущен (PID {0}) — закройте его и повторите", running[0].Id));
         var archive = await Kit.TakeOrDownloadAsync(Pattern, Versions.Of(Id), () => DownloadAsync(progress, cancel));
         // The version is read from the archive name, since the archive may be an older file
         // already on disk rather than the latest download.

@@ -320,7 +320,7 @@ public static class TerminalKit
         // it must be closed first.
         var busy = Exec.RunningFrom(dir, "WindowsTerminal", "OpenConsole");
         if (busy.Count > 0) throw new InvalidOperationException(
-            Lang.F("портативный Windows Terminal запущен (PID {0}) — закройте его и повторите", busy[0].Item1));
+            Lang.F("портативный Windows Terminal запущен (PID {0}) — закройте его и повторите", busy[0].Id));
 
         string archive = await Kit.TakeOrDownloadAsync(Pattern, Versions.Of(Id), () => DownloadAsync(progress, cancel));
         string release = Net.Number(Path.GetFileName(archive));
