@@ -101,10 +101,10 @@ public static class TerminalKit
             version = Packages().FirstOrDefault(p => !p.Preview).Version ?? "";
             path = version.Length > 0 ? Lang.T("Магазин Windows") : "";
         }
-        var pack = Kit.Downloaded(Pattern).FirstOrDefault();
+        var downloaded = Kit.Downloaded(Pattern).FirstOrDefault();
         return new KitState(Id, mode, version.Length > 0, version, path, Versions.Of(Id),
-            mode == "portable" ? pack.Version ?? "" : "",
-            mode == "portable" ? pack.File ?? "" : "");
+            mode == "portable" ? downloaded.Version ?? "" : "",
+            mode == "portable" ? downloaded.File ?? "" : "");
     }
 
     public static async Task<Latest?> LatestAsync(CancellationToken cancel)

@@ -126,12 +126,12 @@ public static class TerminalKit
             current = Packages().FirstOrDefault(p => !p.Preview).Version ?? "";
             location = current.Length > 0 ? Lang.T("Магазин Windows") : "";
         }
-        var inbox = Kit.Downloaded(Pattern).FirstOrDefault();
+        var downloaded = Kit.Downloaded(Pattern).FirstOrDefault();
         // Portable mode compares against the GitHub release; Store mode compares against the
         // version WinGet reported.
         string version = mode == "portable" ? Versions.Of(Id) : Versions.Of(WingetKey);
         return new KitState(Id, mode, current.Length > 0, current, location, version,
-            mode == "portable" ? inbox.Path ?? "" : "", mode == "portable" ? inbox.Version ?? "" : "");
+            mode == "portable" ? downloaded.Path ?? "" : "", mode == "portable" ? downloaded.Version ?? "" : "");
     }
 
     // ── определение свежей версии ────────────────────────────────────────────
@@ -304,7 +304,7 @@ public static class TerminalKit
         Versions.Put(Id, latest);
         string asset = AssetName(latest.Version);
         Log.Info(Lang.F("свежая версия: {0}, файл: {1}", latest.Version, asset));
-        // The tag is rebuilt as "v" plus the cleaned version. The font download at 407 uses the
+        // The tag is rebuilt as "v" plus the cleaned version. The font download uses the
         // raw tag instead.
         return await Kit.FetchAsync($"https://github.com/{Repo}/releases/download/v{latest.Version}/{asset}",
             asset, Pattern, "", progress, cancel);
