@@ -229,8 +229,8 @@ public static class PythonKit
         if (code == -1223) throw new InvalidOperationException(Lang.T("права администратора не даны: ничего не установлено"));
         if (code != 0)
         {
-            foreach (string line2 in Kit.LogErrors(log, 6))
-                Log.Raw(line2);
+            foreach (string logLine in Kit.LogErrors(log, 6))
+                Log.Raw(logLine);
             throw new InvalidOperationException(Lang.F("установщик вернул код {0} — Python не установлен. Подробности: {1}", code, log));
         }
         // The line's folder is read again: an upgrade of the same line stays where that line already was.
@@ -331,8 +331,8 @@ public static class PythonKit
         }
         Log.Step(Lang.F("Обновляю pip: {0} (сейчас {1})", exe, before));
         int code;
-        string langDir = Path.GetDirectoryName(exe)!;
-        if (Writable(Path.Combine(langDir, "Lib", "site-packages")))
+        string pythonDir = Path.GetDirectoryName(exe)!;
+        if (Writable(Path.Combine(pythonDir, "Lib", "site-packages")))
         {
             code = (await Exec.RunAsync(exe, "-m pip install --upgrade pip --disable-pip-version-check --no-warn-script-location",
                 line => Log.Raw("   " + line), cancel, null, Utf8, null, 0)).Code;
