@@ -307,10 +307,10 @@ public static class PythonKit
         }
         else Log.Warn(Lang.T("   py.exe не найден — проверьте установку"));
 
-        var (path, seen) = PythonInPath();
+        var (path, stub) = PythonInPath();
         if (path is not null)
         {
-            if (seen) Log.Warn(Lang.F("   python: {0} — всё ещё заглушка!", path));
+            if (stub) Log.Warn(Lang.F("   python: {0} — всё ещё заглушка!", path));
             else Log.Info(Lang.F("   python: {0}", path));
         }
         if (Wanted(s, "pip")) await UpgradePipAsync(exe, cancel);
