@@ -103,9 +103,8 @@ public static class Kit
         Log.Info(url);
         await Net.DownloadAsync(url, target,
             (done, total) => progress("download", done, total), cancel, sha256);
-        var whole = target;
         // Recording the hash lets later runs detect a changed file even without a published sum.
-        Remember(whole, await Net.Sha256Async(target, cancel));
+        Remember(target, await Net.Sha256Async(target, cancel));
         Log.Ok(Lang.F("Скачан: {0} ({1})", name, Size(new FileInfo(target).Length)));
 
         // Older downloads matching the pattern are deleted only after the new one is complete.
@@ -252,8 +251,8 @@ public static class Kit
 
             if (Directory.Exists(target)) {
                 try { Directory.Move(target, previous); }
-                catch (Exception existing) when (existing is IOException or UnauthorizedAccessException) {
-                    throw new IOException(Lang.F("папку {0} не переименовать — в ней открыт файл или запущена программа; закройте и повторите ({1})", target, existing.Message), existing);
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
+                    throw new IOException(Lang.F("папку {0} не переименовать — в ней открыт файл или запущена программа; закройте и повторите ({1})", target, ex.Message), ex);
                 }
                 swapped = true;
                 // Entries listed in keep are carried from the old build into the new one,

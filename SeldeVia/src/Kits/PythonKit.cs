@@ -140,7 +140,7 @@ public static class PythonKit
         string version = exe.Length > 0 ? Kit.FileVersion(exe) : "";
         var downloaded = Kit.Downloaded(Pattern(kind, Line(s))).FirstOrDefault();
         return new(Id, mode, version.Length > 0, version, version.Length > 0 ? exe : "",
-            Versions.Of(VersionKey(kind, Line(s))), downloaded.Item1 ?? "", downloaded.Item2 ?? "");
+            Versions.Of(VersionKey(kind, Line(s))), downloaded.Path ?? "", downloaded.Version ?? "");
     }
 
     /// <summary>свежая версия линии: версии из списка python.org по убыванию, берём первую,
@@ -229,8 +229,8 @@ public static class PythonKit
         if (code == -1223) throw new InvalidOperationException(Lang.T("права администратора не даны: ничего не установлено"));
         if (code != 0)
         {
-            foreach (string line2 in Kit.LogErrors(log, 6))
-                Log.Raw(line2);
+            foreach (string logLine in Kit.LogErrors(log, 6))
+                Log.Raw(logLine);
             throw new InvalidOperationException(Lang.F("установщик вернул код {0} — Python не установлен. Подробности: {1}", code, log));
         }
         // The line's folder is read again: an upgrade of the same line stays where that line already was.
@@ -331,8 +331,8 @@ public static class PythonKit
         }
         Log.Step(Lang.F("Обновляю pip: {0} (сейчас {1})", exe, before));
         int code;
-        string langDir = Path.GetDirectoryName(exe)!;
-        if (Writable(Path.Combine(langDir, "Lib", "site-packages")))
+        string pythonDir = Path.GetDirectoryName(exe)!;
+        if (Writable(Path.Combine(pythonDir, "Lib", "site-packages")))
         {
             code = (await Exec.RunAsync(exe, "-m pip install --upgrade pip --disable-pip-version-check --no-warn-script-location",
                 line => Log.Raw("   " + line), cancel, null, Utf8, null, 0)).Code;
@@ -403,7 +403,7 @@ public static class PythonKit
         string? blocker = Kit.FolderProblem(dir, "python.exe");
         if (blocker != null) throw new InvalidOperationException(blocker);
         var busy = Exec.RunningFrom(dir, Id, "pythonw");
-        if (busy.Count > 0) throw new InvalidOperationException(Lang.F("портативный Python запущен (PID {0}) — закройте его и повторите", busy[0].Item1));
+        if (busy.Count > 0) throw new InvalidOperationException(Lang.F("портативный Python запущен (PID {0}) — закройте его и повторите", busy[0].Id));
         string archive = await Kit.TakeOrDownloadAsync(Pattern("zip", line), Versions.Of(VersionKey("zip", line)),
             () => DownloadAsync(s, "zip", progress, cancel));
         Kit.RefuseOlder("Python", Kit.FileVersion(Path.Combine(dir, "python.exe")), Net.Number(Path.GetFileName(archive)));

@@ -101,10 +101,10 @@ public static class TerminalKit
             version = Packages().FirstOrDefault(p => !p.Preview).Version ?? "";
             path = version.Length > 0 ? Lang.T("Магазин Windows") : "";
         }
-        var pack = Kit.Downloaded(Pattern).FirstOrDefault();
+        var downloaded = Kit.Downloaded(Pattern).FirstOrDefault();
         return new KitState(Id, mode, version.Length > 0, version, path, Versions.Of(Id),
-            mode == "portable" ? pack.Version ?? "" : "",
-            mode == "portable" ? pack.File ?? "" : "");
+            mode == "portable" ? downloaded.Version ?? "" : "",
+            mode == "portable" ? downloaded.File ?? "" : "");
     }
 
     public static async Task<Latest?> LatestAsync(CancellationToken cancel)
@@ -242,7 +242,7 @@ public static class TerminalKit
         // before any download.
         var running = Exec.RunningFrom(dir, new[] { "WindowsTerminal", "OpenConsole" });
         if (running.Count > 0)
-            throw new InvalidOperationException(Lang.F("портативный Windows Terminal запущен (PID {0}) — закройте его и повторите", running[0].Item1));
+            throw new InvalidOperationException(Lang.F("портативный Windows Terminal запущен (PID {0}) — закройте его и повторите", running[0].Id));
         var archive = await Kit.TakeOrDownloadAsync(Pattern, Versions.Of(Id), () => DownloadAsync(progress, cancel));
         // The version is read from the archive name, since the archive may be an older file
         // already on disk rather than the latest download.
