@@ -31,13 +31,13 @@ public static class VsCodeKit
   private static string Pattern(string kind) => kind switch { "user" => @"^VSCodeUserSetup-x64-(\d+\.\d+\.\d+)\.exe$", "zip" => @"^VSCode-win32-x64-(\d+\.\d+\.\d+)\.zip$", _ => @"^VSCodeSetup-x64-(\d+\.\d+\.\d+)\.exe$" };
 
   /// <summary>Задача установщика: название, подпись и пояснение.</summary>
-  public sealed record Task_(string Id, string Label, string Tip);
+  public sealed record SetupTask(string Id, string Label, string Tip);
 
   /// <summary>
   /// Задачи установщика; по умолчанию все включены.
   /// Выбор сохраняется по НАЗВАНИЮ задачи: оно не меняется между версиями, в отличие от номеров.
   /// </summary>
-  public static readonly Task_[] Tasks =
+  public static readonly SetupTask[] Tasks =
   [
     new("addcontextmenufiles", "МЕНЮ ФАЙЛОВ", "«Открыть с помощью Code» в контекстном меню файлов (задача addcontextmenufiles)."),
     new("addcontextmenufolders", "МЕНЮ ПАПОК", "«Открыть с помощью Code» в контекстном меню папок и их фона (задача addcontextmenufolders)."),
@@ -245,7 +245,7 @@ public static class VsCodeKit
       List<string> tasks = ["!runcode"]; // не запускать VS Code после установки
       // Every task is passed explicitly, on or "!" off, so the installer's own defaults or earlier
       // choices cannot turn on something that is unchecked here.
-      foreach (Task_ t in Tasks) tasks.Add(TaskOn(s, t.Id) ? t.Id : $"!{t.Id}");
+      foreach (SetupTask t in Tasks) tasks.Add(TaskOn(s, t.Id) ? t.Id : $"!{t.Id}");
       string log = Paths.InstallerLog("vscode-setup");
       string argument = $"/VERYSILENT /NORESTART /SP- /MERGETASKS=\"{string.Join(',', tasks)}\" /LOG=\"{log}\"";
       Log.Step(Lang.F("Ставлю VS Code {0}", version)); Log.Info("/MERGETASKS=" + string.Join(',', tasks));

@@ -51,10 +51,10 @@ public static class VsCodeKit
     });
 
     /// <summary>Задача установщика VS Code: id для /MERGETASKS, подпись и подсказка.</summary>
-    public sealed record Task_(string Id, string Label, string Tip);
+    public sealed record SetupTask(string Id, string Label, string Tip);
 
     /// <summary>Задачи установщика VS Code (передаются через /MERGETASKS).</summary>
-    public static readonly Task_[] Tasks =
+    public static readonly SetupTask[] Tasks =
     [
         new("addcontextmenufiles", "МЕНЮ ФАЙЛОВ", "«Открыть с помощью Code» в контекстном меню файлов (задача addcontextmenufiles)."),
         new("addcontextmenufolders", "МЕНЮ ПАПОК", "«Открыть с помощью Code» в контекстном меню папок и их фона (задача addcontextmenufolders)."),
