@@ -212,8 +212,8 @@ public static class VsCodeKit
         // When nothing is installed, the kind follows the user's choice, and anything other than
         // "user" means "system".
         var kind = mode == "portable" ? "zip" : exe.Length > 0 ? InstalledKind(exe) : s.VsCodeKind == "user" ? "user" : "system";
-        var packet = Kit.Downloaded(Pattern(kind)).FirstOrDefault();
-        return new KitState(Id, mode, ver.Length > 0, ver, ver.Length > 0 ? exe : "", Core.Versions.Of("vscode." + kind), packet.Path ?? "", packet.Version ?? "");
+        var downloaded = Kit.Downloaded(Pattern(kind)).FirstOrDefault();
+        return new KitState(Id, mode, ver.Length > 0, ver, ver.Length > 0 ? exe : "", Core.Versions.Of("vscode." + kind), downloaded.Path ?? "", downloaded.Version ?? "");
     }
 
     /// <summary>Меню «Открыть с помощью Code»: меню Windows 11 (PackagedCom) или классическое — для всех или для пользователя.</summary>
