@@ -583,8 +583,8 @@ public static class VsCodeKit
     public static async Task DeployAsync(Core.Settings s, Progress progress, CancellationToken cancel)
     {
         var dir = PortableDir(s);
-        var apply = Kit.FolderProblem(dir, "Code.exe");
-        if (apply != null) throw new InvalidOperationException(apply);
+        var problem = Kit.FolderProblem(dir, "Code.exe");
+        if (problem != null) throw new InvalidOperationException(problem);
         var locked = Core.Exec.RunningFrom(dir, ["Code"]);
         if (locked.Count > 0) throw new InvalidOperationException(Core.Lang.F("портативный VS Code запущен (PID {0}) — закройте его и повторите", locked[0].Id));
         var update = IsUpdate(s);   // после разворачивания состояние уже от новой версии
