@@ -306,22 +306,22 @@ public static class VsCodeKit
         string kind = Kind(s); bool machine = kind == "system";
         // Logged only when the existing install's kind differs from the user's choice.
         if (SystemExe() != null && kind != (s.VsCodeKind == "user" ? "user" : "system")) Core.Log.Info(machine ? Core.Lang.T("VS Code стоит на всю машину: обновляю его установщиком для машины") : Core.Lang.T("VS Code стоит в профиле: обновляю его установщиком в профиль"));
-        var was = SystemExe(); var oldH = was != null ? Kit.FileVersion(was) : "";
+        var was = SystemExe(); var oldVersion = was != null ? Kit.FileVersion(was) : "";
         var latest = Core.Versions.Of("vscode." + kind);
         // Both checks use the cached fresh version. If the installed version is older, only the
         // program is updated and settings and extensions stay as they are. If it is the same or
         // newer, no installer runs and only configuration is applied. If either version is
         // unknown, a full install runs.
-        bool update = !force && oldH.Length > 0 && latest.Length > 0 && Core.Net.IsNewer(latest, oldH);
-        if (!force && oldH.Length > 0 && latest.Length > 0 && !Core.Net.IsNewer(latest, oldH))
-        { Core.Log.Ok(Core.Lang.F("VS Code {0} уже стоит: установщик не нужен, кладу настройки и расширения.", oldH)); await ConfigureAsync(s, false, true, true, progress, cancel, true); Core.Log.Ok(Core.Lang.T("Готово. Про доверие к папкам редактор больше не спросит: security.workspace.trust.enabled выключен.")); return; }
+        bool update = !force && oldVersion.Length > 0 && latest.Length > 0 && Core.Net.IsNewer(latest, oldVersion);
+        if (!force && oldVersion.Length > 0 && latest.Length > 0 && !Core.Net.IsNewer(latest, oldVersion))
+        { Core.Log.Ok(Core.Lang.F("VS Code {0} уже стоит: установщик не нужен, кладу настройки и расширения.", oldVersion)); await ConfigureAsync(s, false, true, true, progress, cancel, true); Core.Log.Ok(Core.Lang.T("Готово. Про доверие к папкам редактор больше не спросит: security.workspace.trust.enabled выключен.")); return; }
         var installer = await Kit.TakeOrDownloadAsync(Pattern(kind), latest, () => DownloadAsync(kind, progress, cancel));
         string version = Core.Net.Number(Path.GetFileName(installer)); Core.Log.Step(Core.Lang.F("VS Code: установщик {0}, ставится {1}", Path.GetFileName(installer), machine ? Core.Lang.T("на всю машину") : Core.Lang.T("в профиль пользователя")));
         // Re-read after the download, because the installer's own version can differ from the
         // cached one. An installed version at least as new skips the installer.
-        var was2 = SystemExe(); var oldH2 = was2 != null ? Kit.FileVersion(was2) : "";
-        Core.Log.Info(oldH2.Length > 0 ? Core.Lang.F("установлен: VS Code {0} — {1}", oldH2, was2) : Core.Lang.T("VS Code не установлен"));
-        if (oldH2.Length > 0 && Core.Net.Compare(oldH2, version) >= 0 && !force) { Core.Log.Ok(Core.Lang.F("VS Code {0} уже стоит: установщик не нужен, кладу настройки и расширения.", oldH2)); }
+        var was2 = SystemExe(); var oldVersion2 = was2 != null ? Kit.FileVersion(was2) : "";
+        Core.Log.Info(oldVersion2.Length > 0 ? Core.Lang.F("установлен: VS Code {0} — {1}", oldVersion2, was2) : Core.Lang.T("VS Code не установлен"));
+        if (oldVersion2.Length > 0 && Core.Net.Compare(oldVersion2, version) >= 0 && !force) { Core.Log.Ok(Core.Lang.F("VS Code {0} уже стоит: установщик не нужен, кладу настройки и расширения.", oldVersion2)); }
         else
         {
             // The installer replaces files in use, so any Code process from that folder stops the
