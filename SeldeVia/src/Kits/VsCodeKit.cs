@@ -227,10 +227,10 @@ public static class VsCodeKit
             if (k?.GetSubKeyNames().FirstOrDefault(n => n.Contains("VisualStudioCode", StringComparison.OrdinalIgnoreCase)) != null) return Core.Lang.T("есть (меню Windows 11)");
             foreach (var root in new[] { Microsoft.Win32.Registry.LocalMachine, Microsoft.Win32.Registry.CurrentUser })
             {
-                using var s = root.OpenSubKey(@"SOFTWARE\Classes\Directory\shell\VSCode");
+                using var key = root.OpenSubKey(@"SOFTWARE\Classes\Directory\shell\VSCode");
                 // HKLM is checked first, so a machine-wide menu is reported even when a per-user
                 // one also exists.
-                if (s != null) return root == Microsoft.Win32.Registry.LocalMachine ? Core.Lang.T("есть, для всех") : Core.Lang.T("есть, для пользователя");
+                if (key != null) return root == Microsoft.Win32.Registry.LocalMachine ? Core.Lang.T("есть, для всех") : Core.Lang.T("есть, для пользователя");
             }
         }
         catch { }
