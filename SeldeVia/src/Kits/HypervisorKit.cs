@@ -84,10 +84,10 @@ public static class HypervisorKit
                 return 0;
             }
 
-            var enum_ = await Command("bcdedit.exe", "/enum", "{current}");
+            var bootEntry = await Command("bcdedit.exe", "/enum", "{current}");
             // Without a match, Launch is saved as empty, and restore then removes the setting
             // instead of writing one.
-            var launch = Regex.Match(enum_, @"(?im)^\s*hypervisorlaunchtype\s+(Auto|Off)\s*$");
+            var launch = Regex.Match(bootEntry, @"(?im)^\s*hypervisorlaunchtype\s+(Auto|Off)\s*$");
             var components = new Dictionary<string, bool>();
             foreach (var item in Features)
             {
