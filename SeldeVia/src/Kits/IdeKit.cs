@@ -142,10 +142,10 @@ public static class IdeKit
         var name = Path.GetFileName(new Uri(release.Url).AbsolutePath);
         // Path.GetExtension would return only .gz, so the double extension is kept whole.
         var extension = name.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase) ? ".tar.gz" : Path.GetExtension(name);
-        var carry = $"{id}-{release.Version}-{name}";
+        var storedName = $"{id}-{release.Version}-{name}";
         // For id zed and extension .exe this is ^zed-(\d+(?:\.\d+)+)-.*\.exe$.
-        var justified = "^" + Regex.Escape(id) + "-(\\d+(?:\\.\\d+)+)-.*" + Regex.Escape(extension) + "$";
-        return Kit.FetchAsync(release.Url, carry, justified, release.Sha256, progress, cancel);
+        var pattern = "^" + Regex.Escape(id) + "-(\\d+(?:\\.\\d+)+)-.*" + Regex.Escape(extension) + "$";
+        return Kit.FetchAsync(release.Url, storedName, pattern, release.Sha256, progress, cancel);
     }
 
     public static async Task InstallAsync(Product product, bool portable, Progress progress, Action<bool> stoppable, CancellationToken cancel)
