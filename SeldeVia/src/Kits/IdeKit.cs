@@ -123,8 +123,8 @@ public static class IdeKit
         if (product.Portable.Length > 0)
         {
             var key2 = VersionKey(product, true);
-            var archive = await PackageAsync(product, true, cancel);
-            Versions.Put(key2, archive);
+            var portable = await PackageAsync(product, true, cancel);
+            Versions.Put(key2, portable);
         }
     }
 
