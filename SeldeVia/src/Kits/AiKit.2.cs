@@ -69,7 +69,7 @@ public static class AiKit {
 
     /// Версия exe не запускается заново на каждый показ экрана —
     /// кэшируем по файлу и его дате изменения.
-    private static readonly ConcurrentDictionary<string, (DateTime written, string raw)> Known =
+    private static readonly ConcurrentDictionary<string, (DateTime written, string version)> Known =
         new(StringComparer.OrdinalIgnoreCase);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -93,7 +93,7 @@ public static class AiKit {
         var written = File.GetLastWriteTimeUtc(exe);
         // A hit only counts while the file's write time is unchanged, so an update that replaces
         // the exe forces a fresh run. An empty result is cached as well.
-        if (Known.TryGetValue(exe, out var hit) && hit.written == written) return hit.raw;
+        if (Known.TryGetValue(exe, out var hit) && hit.written == written) return hit.version;
         // A .cmd file can't be started directly, so it runs through cmd.exe. /d skips AutoRun. cmd
         // /c strips the outer pair of quotes, which leaves the quoted path intact.
         var run = exe.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase)
@@ -105,9 +105,9 @@ public static class AiKit {
         // This blocks the calling thread for up to 20 s per uncached exe.
         var result = Exec.RunAsync(run.exe, run.arguments, timeoutMs: 20000)
             .GetAwaiter().GetResult();
-        var raw = Net.Number(result.Out);
-        Known[exe] = (written, raw);
-        return raw;
+        var version = Net.Number(result.Out);
+        Known[exe] = (written, version);
+        return version;
     }
 
     public sealed record AgentState(Agent Agent, string Exe, string Version, string Latest, bool SignedIn) {
@@ -204,13 +204,13 @@ public static class AiKit {
     /// <summary>Ставит программу или обновляет её.</summary>
     public static async Task InstallAsync(Agent a, bool force, CancellationToken cancel) {
         var exe = FindExe(a);
-        var raw = VersionOf(exe);
+        var version = VersionOf(exe);
         var latest = Versions.Of("ai." + a.Id);
         // The agent is skipped only when it is installed, not forced, and the latest version is
         // known and not newer. An unknown latest version ("") falls through to an update. PATH is
         // still ensured on the skip path.
-        if (exe.Length > 0 && !force && latest.Length > 0 && !Net.IsNewer(latest, raw)) {
-            Log.Ok(Lang.F("{0} {1} — последняя версия.", a.Name, raw));
+        if (exe.Length > 0 && !force && latest.Length > 0 && !Net.IsNewer(latest, version)) {
+            Log.Ok(Lang.F("{0} {1} — последняя версия.", a.Name, version));
             EnsureInUserPath(Path.GetDirectoryName(exe));
             return;
         }
@@ -218,7 +218,7 @@ public static class AiKit {
         // non-empty. Codex has an empty Update, so it always goes through the script. A failure
         // here only warns; the check after the install decides.
         if (exe.Length > 0 && a.Update.Length > 0) {
-            Log.Step(Lang.F("{0} {1}: обновляю его собственной командой", a.Name, raw));
+            Log.Step(Lang.F("{0} {1}: обновляю его собственной командой", a.Name, version));
             Log.Info($"{a.ExeName} {a.Update}");
             var r = await Exec.RunAsync(exe, a.Update,
                 onLine: line => { if (Clean(line) is { Length: > 0 } c) Log.Raw("   " + c); },
@@ -226,7 +226,7 @@ public static class AiKit {
                 timeoutMs: 20 * 60 * 1000);
             if (r.Code != 0) Log.Warn(Lang.F("   {0} {1} вернул код {2}", a.ExeName, a.Update, r.Code));
         } else {
-            Log.Step(exe.Length > 0 ? Lang.F("{0} {1}: обновляю установщиком авторов", a.Name, raw)
+            Log.Step(exe.Length > 0 ? Lang.F("{0} {1}: обновляю установщиком авторов", a.Name, version)
                                     : Lang.F("{0}: ставлю установщиком авторов", a.Name));
             var code = await RunScriptAsync(a, cancel);
             // Unlike the update command, a failing script aborts the install.
