@@ -117,14 +117,12 @@ public static class IdeKit
 
     public static async Task CheckAsync(Product product, CancellationToken cancel)
     {
-        var key = VersionKey(product, false);
         var plain = await PackageAsync(product, false, cancel);
-        Versions.Put(key, plain);
+        Versions.Put(VersionKey(product, false), plain);
         if (product.Portable.Length > 0)
         {
-            var key2 = VersionKey(product, true);
             var portable = await PackageAsync(product, true, cancel);
-            Versions.Put(key2, portable);
+            Versions.Put(VersionKey(product, true), portable);
         }
     }
 
