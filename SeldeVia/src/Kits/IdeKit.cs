@@ -117,14 +117,12 @@ public static class IdeKit
 
     public static async Task CheckAsync(Product product, CancellationToken cancel)
     {
-        var key = VersionKey(product, false);
         var plain = await PackageAsync(product, false, cancel);
-        Versions.Put(key, plain);
+        Versions.Put(VersionKey(product, false), plain);
         if (product.Portable.Length > 0)
         {
-            var key2 = VersionKey(product, true);
-            var archive = await PackageAsync(product, true, cancel);
-            Versions.Put(key2, archive);
+            var portable = await PackageAsync(product, true, cancel);
+            Versions.Put(VersionKey(product, true), portable);
         }
     }
 
@@ -142,10 +140,10 @@ public static class IdeKit
         var name = Path.GetFileName(new Uri(release.Url).AbsolutePath);
         // Path.GetExtension would return only .gz, so the double extension is kept whole.
         var extension = name.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase) ? ".tar.gz" : Path.GetExtension(name);
-        var carry = $"{id}-{release.Version}-{name}";
+        var storedName = $"{id}-{release.Version}-{name}";
         // For id zed and extension .exe this is ^zed-(\d+(?:\.\d+)+)-.*\.exe$.
-        var justified = "^" + Regex.Escape(id) + "-(\\d+(?:\\.\\d+)+)-.*" + Regex.Escape(extension) + "$";
-        return Kit.FetchAsync(release.Url, carry, justified, release.Sha256, progress, cancel);
+        var pattern = "^" + Regex.Escape(id) + "-(\\d+(?:\\.\\d+)+)-.*" + Regex.Escape(extension) + "$";
+        return Kit.FetchAsync(release.Url, storedName, pattern, release.Sha256, progress, cancel);
     }
 
     public static async Task InstallAsync(Product product, bool portable, Progress progress, Action<bool> stoppable, CancellationToken cancel)

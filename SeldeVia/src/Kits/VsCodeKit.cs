@@ -51,10 +51,10 @@ public static class VsCodeKit
     });
 
     /// <summary>Задача установщика VS Code: id для /MERGETASKS, подпись и подсказка.</summary>
-    public sealed record Task_(string Id, string Label, string Tip);
+    public sealed record SetupTask(string Id, string Label, string Tip);
 
     /// <summary>Задачи установщика VS Code (передаются через /MERGETASKS).</summary>
-    public static readonly Task_[] Tasks =
+    public static readonly SetupTask[] Tasks =
     [
         new("addcontextmenufiles", "МЕНЮ ФАЙЛОВ", "«Открыть с помощью Code» в контекстном меню файлов (задача addcontextmenufiles)."),
         new("addcontextmenufolders", "МЕНЮ ПАПОК", "«Открыть с помощью Code» в контекстном меню папок и их фона (задача addcontextmenufolders)."),
@@ -212,8 +212,8 @@ public static class VsCodeKit
         // When nothing is installed, the kind follows the user's choice, and anything other than
         // "user" means "system".
         var kind = mode == "portable" ? "zip" : exe.Length > 0 ? InstalledKind(exe) : s.VsCodeKind == "user" ? "user" : "system";
-        var packet = Kit.Downloaded(Pattern(kind)).FirstOrDefault();
-        return new KitState(Id, mode, ver.Length > 0, ver, ver.Length > 0 ? exe : "", Core.Versions.Of("vscode." + kind), packet.Path ?? "", packet.Version ?? "");
+        var downloaded = Kit.Downloaded(Pattern(kind)).FirstOrDefault();
+        return new KitState(Id, mode, ver.Length > 0, ver, ver.Length > 0 ? exe : "", Core.Versions.Of("vscode." + kind), downloaded.Path ?? "", downloaded.Version ?? "");
     }
 
     /// <summary>Меню «Открыть с помощью Code»: меню Windows 11 (PackagedCom) или классическое — для всех или для пользователя.</summary>
@@ -227,10 +227,10 @@ public static class VsCodeKit
             if (k?.GetSubKeyNames().FirstOrDefault(n => n.Contains("VisualStudioCode", StringComparison.OrdinalIgnoreCase)) != null) return Core.Lang.T("есть (меню Windows 11)");
             foreach (var root in new[] { Microsoft.Win32.Registry.LocalMachine, Microsoft.Win32.Registry.CurrentUser })
             {
-                using var s = root.OpenSubKey(@"SOFTWARE\Classes\Directory\shell\VSCode");
+                using var key = root.OpenSubKey(@"SOFTWARE\Classes\Directory\shell\VSCode");
                 // HKLM is checked first, so a machine-wide menu is reported even when a per-user
                 // one also exists.
-                if (s != null) return root == Microsoft.Win32.Registry.LocalMachine ? Core.Lang.T("есть, для всех") : Core.Lang.T("есть, для пользователя");
+                if (key != null) return root == Microsoft.Win32.Registry.LocalMachine ? Core.Lang.T("есть, для всех") : Core.Lang.T("есть, для пользователя");
             }
         }
         catch { }
@@ -306,22 +306,22 @@ public static class VsCodeKit
         string kind = Kind(s); bool machine = kind == "system";
         // Logged only when the existing install's kind differs from the user's choice.
         if (SystemExe() != null && kind != (s.VsCodeKind == "user" ? "user" : "system")) Core.Log.Info(machine ? Core.Lang.T("VS Code стоит на всю машину: обновляю его установщиком для машины") : Core.Lang.T("VS Code стоит в профиле: обновляю его установщиком в профиль"));
-        var was = SystemExe(); var oldH = was != null ? Kit.FileVersion(was) : "";
-        var present = Core.Versions.Of("vscode." + kind);
+        var was = SystemExe(); var oldVersion = was != null ? Kit.FileVersion(was) : "";
+        var latest = Core.Versions.Of("vscode." + kind);
         // Both checks use the cached fresh version. If the installed version is older, only the
         // program is updated and settings and extensions stay as they are. If it is the same or
         // newer, no installer runs and only configuration is applied. If either version is
         // unknown, a full install runs.
-        bool update = !force && oldH.Length > 0 && present.Length > 0 && Core.Net.IsNewer(present, oldH);
-        if (!force && oldH.Length > 0 && present.Length > 0 && !Core.Net.IsNewer(present, oldH))
-        { Core.Log.Ok(Core.Lang.F("VS Code {0} уже стоит: установщик не нужен, кладу настройки и расширения.", oldH)); await ConfigureAsync(s, false, true, true, progress, cancel, true); Core.Log.Ok(Core.Lang.T("Готово. Про доверие к папкам редактор больше не спросит: security.workspace.trust.enabled выключен.")); return; }
-        var installer = await Kit.TakeOrDownloadAsync(Pattern(kind), present, () => DownloadAsync(kind, progress, cancel));
+        bool update = !force && oldVersion.Length > 0 && latest.Length > 0 && Core.Net.IsNewer(latest, oldVersion);
+        if (!force && oldVersion.Length > 0 && latest.Length > 0 && !Core.Net.IsNewer(latest, oldVersion))
+        { Core.Log.Ok(Core.Lang.F("VS Code {0} уже стоит: установщик не нужен, кладу настройки и расширения.", oldVersion)); await ConfigureAsync(s, false, true, true, progress, cancel, true); Core.Log.Ok(Core.Lang.T("Готово. Про доверие к папкам редактор больше не спросит: security.workspace.trust.enabled выключен.")); return; }
+        var installer = await Kit.TakeOrDownloadAsync(Pattern(kind), latest, () => DownloadAsync(kind, progress, cancel));
         string version = Core.Net.Number(Path.GetFileName(installer)); Core.Log.Step(Core.Lang.F("VS Code: установщик {0}, ставится {1}", Path.GetFileName(installer), machine ? Core.Lang.T("на всю машину") : Core.Lang.T("в профиль пользователя")));
         // Re-read after the download, because the installer's own version can differ from the
         // cached one. An installed version at least as new skips the installer.
-        var was2 = SystemExe(); var oldH2 = was2 != null ? Kit.FileVersion(was2) : "";
-        Core.Log.Info(oldH2.Length > 0 ? Core.Lang.F("установлен: VS Code {0} — {1}", oldH2, was2) : Core.Lang.T("VS Code не установлен"));
-        if (oldH2.Length > 0 && Core.Net.Compare(oldH2, version) >= 0 && !force) { Core.Log.Ok(Core.Lang.F("VS Code {0} уже стоит: установщик не нужен, кладу настройки и расширения.", oldH2)); }
+        var was2 = SystemExe(); var oldVersion2 = was2 != null ? Kit.FileVersion(was2) : "";
+        Core.Log.Info(oldVersion2.Length > 0 ? Core.Lang.F("установлен: VS Code {0} — {1}", oldVersion2, was2) : Core.Lang.T("VS Code не установлен"));
+        if (oldVersion2.Length > 0 && Core.Net.Compare(oldVersion2, version) >= 0 && !force) { Core.Log.Ok(Core.Lang.F("VS Code {0} уже стоит: установщик не нужен, кладу настройки и расширения.", oldVersion2)); }
         else
         {
             // The installer replaces files in use, so any Code process from that folder stops the
@@ -583,8 +583,8 @@ public static class VsCodeKit
     public static async Task DeployAsync(Core.Settings s, Progress progress, CancellationToken cancel)
     {
         var dir = PortableDir(s);
-        var apply = Kit.FolderProblem(dir, "Code.exe");
-        if (apply != null) throw new InvalidOperationException(apply);
+        var problem = Kit.FolderProblem(dir, "Code.exe");
+        if (problem != null) throw new InvalidOperationException(problem);
         var locked = Core.Exec.RunningFrom(dir, ["Code"]);
         if (locked.Count > 0) throw new InvalidOperationException(Core.Lang.F("портативный VS Code запущен (PID {0}) — закройте его и повторите", locked[0].Id));
         var update = IsUpdate(s);   // после разворачивания состояние уже от новой версии
