@@ -56,7 +56,7 @@ public static class Ui
         // An explicit icon wins over the table, but an "icon:", "brand:" or "logo:" prefix in the
         // text overrides both.
         var b = new Button { Content = BuildContent(text, icon ?? Auto(text)) };
-        AutomationProperties(b, LabelOf(text));
+        SetAutomationName(b, LabelOf(text));
         if (classes != null)
             foreach (var cls in classes.Split(' ')) b.Classes.Add(cls);
         if (tip != null) ToolTip.SetTip(b, tip);
@@ -92,7 +92,7 @@ public static class Ui
     }
 
     /// <summary>Имя элемента для автоматики — видимая подпись.</summary>
-    static void AutomationProperties(Control c, string name) => Avalonia.Automation.AutomationProperties.SetName(c, name);
+    static void SetAutomationName(Control c, string name) => Avalonia.Automation.AutomationProperties.SetName(c, name);
 
     /// <summary>Переключатель-чип (класс switch; pick — вариант выбора).</summary>
     public static ToggleButton Chip(string text, string? tip = null, bool pick = false)
@@ -100,7 +100,7 @@ public static class Ui
         var b = new ToggleButton { Content = BuildContent(text, null) };
         b.Classes.Add("switch");
         if (pick) b.Classes.Add("pick");
-        AutomationProperties(b, LabelOf(text));
+        SetAutomationName(b, LabelOf(text));
         if (tip != null) ToolTip.SetTip(b, tip);
         return b;
     }
@@ -185,7 +185,7 @@ public static class Ui
             inner.Text = text;
         else button.Content = text;
         // The automation name always follows the new text, without its icon prefix.
-        AutomationProperties(button, LabelOf(text));
+        SetAutomationName(button, LabelOf(text));
     }
 
     /// <summary>Линейный значок Lucide в поле 24×24, скруглённые концы и углы.
@@ -329,7 +329,7 @@ public static class Ui
         if (classes != null)
             foreach (var cls in classes.Split(' ')) b.Classes.Add(cls);
         // With no text, the icon name is what assistive tools read.
-        AutomationProperties(b, icon);
+        SetAutomationName(b, icon);
         if (tip != null) ToolTip.SetTip(b, tip);
         b.Click += (_, _) => click();
         return b;
