@@ -176,11 +176,11 @@ public abstract class KitView : UserControl
     }
 
     /// <summary>Строка ссылок; не влезает — переносится.</summary>
-    protected static Control Links(params (string Text, string Url, string? Subtitle, string Tip)[] links)
+    protected static Control Links(params (string Text, string Url, string? Tip, string Lead)[] links)
     {
         var row = new WrapPanel();
-        foreach (var (text, url, subtitle, tip) in links)
-            row.Children.Add(Ui.Btn(text, () => Exec.Open(url), "small link", subtitle, tip));
+        foreach (var (text, url, tip, lead) in links)
+            row.Children.Add(Ui.Btn(text, () => Exec.Open(url), "small link", tip, lead));
         return row;
     }
 
@@ -206,8 +206,8 @@ public abstract class KitView : UserControl
         field.LostFocus += (_, _) => Apply();
         async Task PickAsync()
         {
-            var folder = Session.Owner is { } firstOwner
-                ? await Dialogs.PickFolder(firstOwner, Lang.T("Папка портативной сборки"))
+            var folder = Session.Owner is { } owner
+                ? await Dialogs.PickFolder(owner, Lang.T("Папка портативной сборки"))
                 : null;
             if (folder == null) return;
             field.Text = folder;
