@@ -83,8 +83,7 @@ public abstract class KitView : UserControl
 
     private ToggleButton ModeButton(string icon, string name, string hint, string tip, string mode)
     {
-        ToggleButton button;
-        button = new ToggleButton
+        var button = new ToggleButton
         {
             Classes = { "mode", "twoline", KitId },
             Name = $"Mode_{KitId}_{mode}",
