@@ -60,14 +60,12 @@ public sealed class PowerShellView : KitView
         var chips = new WrapPanel();
         foreach (var o in PowerShellKit.Options)
         {
-            // Copied into a local so each chip's lambdas keep their own option.
-            var option = o;
             // The chip reads _snap lazily: before the first snapshot arrives it shows unchecked
             // rather than guessing. The default passed to SetOption falls back to an empty
             // recorded set when no snapshot exists yet.
             var chip = OptionChip(o.Label, o.Tip,
-                () => _snap is not null && PowerShellKit.Wanted(s, option, _snap.Recorded),
-                on => s.SetOption($"pwsh.{option.Id}", on, PowerShellKit.DefaultOf(option, _snap?.Recorded ?? [])));
+                () => _snap is not null && PowerShellKit.Wanted(s, o, _snap.Recorded),
+                on => s.SetOption($"pwsh.{o.Id}", on, PowerShellKit.DefaultOf(o, _snap?.Recorded ?? [])));
             _chips[o.Id] = chip; chips.Children.Add(chip);
         }
 

@@ -69,10 +69,9 @@ public sealed class PowerShellView : KitView
         var chips = new WrapPanel();
         foreach (var o in PowerShellKit.Options)
         {
-            var option = o;
             var chip = OptionChip(o.Label, o.Tip,
-                () => _snap is not null && PowerShellKit.Wanted(s, option, _snap.Recorded),
-                v => s.SetOption("pwsh." + option.Id, v, PowerShellKit.DefaultOf(option, _snap?.Recorded ?? new())));
+                () => _snap is not null && PowerShellKit.Wanted(s, o, _snap.Recorded),
+                v => s.SetOption("pwsh." + o.Id, v, PowerShellKit.DefaultOf(o, _snap?.Recorded ?? new())));
             _chips[o.Id] = chip;
             // The path chip is still registered in _chips so Show updates it, but it is placed in
             // the PATH card rather than in this wrap.
