@@ -147,15 +147,15 @@ public sealed class PowerShellView : KitView
         var sys = PowerShellKit.State(Clone(s, "system"));
         var por = PowerShellKit.State(Clone(s, "portable"));
 
-        // Despite its name, this local holds the machine profile path, not the preset's.
-        var preset = PowerShellKit.ProfilePath;
+        // The machine profile path, not the preset's.
+        var profilePath = PowerShellKit.ProfilePath;
         // The profile counts as matching only when both files exist and their full text is equal;
         // a missing preset or a missing machine profile both give false.
-        var presetSame = File.Exists(PowerShellKit.PresetProfile) && File.Exists(preset)
-                         && File.ReadAllText(preset) == File.ReadAllText(PowerShellKit.PresetProfile);
-        var profile = File.Exists(preset)
-            ? F("{0} · {1}, изменён {2:dd.MM.yyyy HH:mm}", preset, Kit.Size(new FileInfo(preset).Length), File.GetLastWriteTime(preset))
-            : F("нет: {0}", preset);
+        var presetSame = File.Exists(PowerShellKit.PresetProfile) && File.Exists(profilePath)
+                         && File.ReadAllText(profilePath) == File.ReadAllText(PowerShellKit.PresetProfile);
+        var profile = File.Exists(profilePath)
+            ? F("{0} · {1}, изменён {2:dd.MM.yyyy HH:mm}", profilePath, Kit.Size(new FileInfo(profilePath).Length), File.GetLastWriteTime(profilePath))
+            : F("нет: {0}", profilePath);
 
         // Enabled is what the installer last wrote on this machine, Recorded is what Wanted
         // consults as the fallback; both are captured here so Show works from one consistent read.
