@@ -166,10 +166,10 @@ public sealed class TerminalView : KitView
         // record's parameters.
         var (sys, portable, preview, others, portSettings, marker, text, def, fnf, fpl) = (Snapshot)snapshot;
         var s = Session.Settings;
-        Dot(_sysInstalled, VersionInk(sys),
+        SetLight(_sysInstalled, VersionInk(sys),
             InstalledText(sys, "не установлен") + (preview ? Lang.T(" · есть и Preview") : ""));
         // An empty Latest means no answer has come back yet, so it shows the dim ink.
-        Dot(_sysLatest, sys.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(sys, "WinGet"));
+        SetLight(_sysLatest, sys.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(sys, "WinGet"));
         _summary.Text = text;
         // The target rows are rebuilt on every Show. Lang.Walk runs afterwards so the fresh rows
         // are passed through it too.
@@ -189,8 +189,8 @@ public sealed class TerminalView : KitView
         // unknown latest version never offers an update.
         _winget.IsVisible = !sys.Installed || sys.Newer == true;
 
-        Dot(_porInstalled, VersionInk(portable), InstalledText(portable, "не развёрнут"));
-        Dot(_porLatest, portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(portable, "GitHub"));
+        SetLight(_porInstalled, VersionInk(portable), InstalledText(portable, "не развёрнут"));
+        SetLight(_porLatest, portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(portable, "GitHub"));
         _porFile.Text = DownloadedText(portable);
         _porMarker.Text = !portable.Installed ? "—"
             : marker ? Lang.T("портативный: файл .portable на месте") : Lang.T("файла .portable нет — настройки уйдут в профиль");
@@ -240,7 +240,7 @@ public sealed class TerminalView : KitView
         return button;
     }
 
-    internal static void Dot((Ellipse light, TextBlock note) target, string ink, string text)
+    internal static void SetLight((Ellipse light, TextBlock note) target, string ink, string text)
     {
         Ui.SetDot(target.light, ink);
         target.note.Text = text;
