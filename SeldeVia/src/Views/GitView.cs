@@ -84,18 +84,18 @@ public sealed class GitView : KitView
 		// Show only ever receives what Read returned, so the cast is expected to hold.
 		var s = (Snapshot)snapshot!;
 		var set = Session.Settings;
-		dot(_sysInstalled, VersionInk(s.System), InstalledText(s.System, "не установлен"));
+		SetLight(_sysInstalled, VersionInk(s.System), InstalledText(s.System, "не установлен"));
 		// An empty Latest means no answer from GitHub yet, shown in the neutral ink rather than as
 		// up to date.
-		dot(_sysLatest, s.System.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(s.System, "GitHub"));
+		SetLight(_sysLatest, s.System.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(s.System, "GitHub"));
 		_sysFile.Text = DownloadedText(s.System);
-		dot(_porInstalled, VersionInk(s.Portable), InstalledText(s.Portable, "не развёрнут"));
-		dot(_porLatest, s.Portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(s.Portable, "GitHub"));
+		SetLight(_porInstalled, VersionInk(s.Portable), InstalledText(s.Portable, "не развёрнут"));
+		SetLight(_porLatest, s.Portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(s.Portable, "GitHub"));
 		_porFile.Text = DownloadedText(s.Portable);
 		// Newer is null when either version is unknown; that case falls through to the neutral ink
 		// instead of claiming up to date.
 		bool? ghNewer = Versions.Newer(s.GhVersion, s.GhLatest);
-		dot(_gh,
+		SetLight(_gh,
 			s.GhExe.Length == 0 ? s.GhLatest.Length > 0 ? "UpdateInk" : "UpdateInk"
 			: ghNewer == true ? "UpdateInk"
 			: ghNewer == false ? "Run" : "CrumbInk",
@@ -103,7 +103,7 @@ public sealed class GitView : KitView
 				? s.GhLatest.Length > 0 ? Lang.F("не установлен · последняя {0}", s.GhLatest) : Lang.T("не установлен")
 				: ghNewer == true ? Lang.F("{0} → {1} — {2}", s.GhVersion, s.GhLatest, s.GhExe)
 				: Lang.F("{0} — {1}", s.GhVersion, s.GhExe));
-		dot(_ghSigned, s.GhSigned ? "Run" : "CrumbInk", s.GhSigned ? Lang.T("вход выполнен (github.com)") : Lang.T("вход не выполнен"));
+		SetLight(_ghSigned, s.GhSigned ? "Run" : "CrumbInk", s.GhSigned ? Lang.T("вход выполнен (github.com)") : Lang.T("вход не выполнен"));
 		// The label says update only when gh exists and a newer release is known; a missing gh or
 		// an unknown comparison both read as install.
 		Ui.SetLabel(_ghInstall, Lang.T(s.GhExe.Length == 0 ? "УСТАНОВИТЬ" : ghNewer == true ? "ОБНОВИТЬ" : "УСТАНОВИТЬ"));
@@ -154,7 +154,7 @@ public sealed class GitView : KitView
 		return button;
 	}
 
-	internal static void dot((Ellipse Dot, TextBlock Text) light, string ink, string text)
+	internal static void SetLight((Ellipse Dot, TextBlock Text) light, string ink, string text)
 	{
 		Ui.SetDot(light.Dot, ink);
 		light.Text.Text = text;
