@@ -30,7 +30,7 @@ public sealed class VsCodeView : KitView
     readonly Ui.ChipGroup _kind;
 
     /// <summary>
-    /// Each pair is a status dot and its text, updated together through Light.
+    /// Each pair is a status dot and its text, updated together through SetLight.
     /// </summary>
     readonly (Ellipse Light, TextBlock Text) _sysInstalled = Light();
     readonly (Ellipse Light, TextBlock Text) _sysLatest = Light();
@@ -309,15 +309,15 @@ public sealed class VsCodeView : KitView
         // The machine-wide or profile suffix is only added when the editor is installed, and it is
         // judged from where it was found.
         string mode = system.Installed ? (VsCodeKit.MachineWide(system.Where) ? Lang.T(" (на всю машину)") : Lang.T(" (в профиль)")) : "";
-        Light(_sysInstalled, VersionInk(system), InstalledText(system, "не установлен") + mode);
+        SetLight(_sysInstalled, VersionInk(system), InstalledText(system, "не установлен") + mode);
         // An empty Latest means no version answer is known yet, so the light shows the neutral
         // ink.
-        Light(_sysLatest, system.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(system, "Microsoft"));
+        SetLight(_sysLatest, system.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(system, "Microsoft"));
         _sysFile.Text = DownloadedText(system);
         _menus.Text = menus;
         _trust.Text = TrustText(trust);
-        Light(_porInstalled, VersionInk(portable), InstalledText(portable, "не развёрнут"));
-        Light(_porLatest, portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(portable, "Microsoft"));
+        SetLight(_porInstalled, VersionInk(portable), InstalledText(portable, "не развёрнут"));
+        SetLight(_porLatest, portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(portable, "Microsoft"));
         _porFile.Text = DownloadedText(portable);
         // There are three states. A dash means nothing is deployed. "Present" means settings stay
         // in the folder. "Missing" means the editor will write to the profile.
@@ -405,7 +405,7 @@ public sealed class VsCodeView : KitView
         return button;
     }
 
-    internal static void Light((Ellipse Light, TextBlock Text) light, string ink, string text)
+    internal static void SetLight((Ellipse Light, TextBlock Text) light, string ink, string text)
     {
         Ui.SetDot(light.Light, ink);
         light.Text.Text = text;
