@@ -36,20 +36,20 @@ public sealed class TerminalView : KitView
         Control links = Links(("РЕЛИЗЫ", "https://github.com/microsoft/terminal/releases", "Релизы Windows Terminal на GitHub.", "brand:github"));
 
         _sysStart = Ui.Btn("ЗАПУСТИТЬ", () => Actions.Start(Id), "small", "Открыть установленный Windows Terminal.");
-        _winget = Course("УСТАНОВИТЬ", () => WingetAsync(), "small",
+        _winget = BusyButton("УСТАНОВИТЬ", () => WingetAsync(), "small",
             "Поставить Windows Terminal через WinGet (тот же пакет, что в Магазине; для пользователя, без прав администратора) или обновить его, если вышла новая версия.");
         SystemPanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
             Row("Установлено:", _sysInstalled.Light, _sysInstalled.Out, _sysStart, _winget),
             Row("Последняя:", _sysLatest.Light, _sysLatest.Out, check)),
             "Windows Terminal из Магазина: какая версия стоит и какая последняя на GitHub. Обновляет его Магазин; кнопка рядом ставит или обновляет его через WinGet.", links));
 
-        _apply = Course("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Windows Terminal: перенос настроек"), TerminalKit.ApplySystem), "run",
+        _apply = BusyButton("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Windows Terminal: перенос настроек"), TerminalKit.ApplySystem), "run",
             "Кладёт файл настроек Briterel во все найденные терминалы — из Магазина и распакованный. Прежние настройки откладываются рядом с датой в имени: вернуть их можно обычным копированием. Сначала файл проверяется на правильность JSON: подложить сломанный — значит получить терминал с настройками по умолчанию и не понять почему.");
         // The click does nothing if the preset file is missing, so Notepad is never opened on a
         // file that does not exist.
         Button open = Ui.Btn("ОТКРЫТЬ ФАЙЛ", () => { if (File.Exists(TerminalKit.Preset)) Exec.OpenText(TerminalKit.Preset); }, "small",
             "Открыть файл настроек Briterel (Presets\\Terminal\\settings.json) в Блокноте: что в нём, то и переносится.");
-        _capture = Course("ВЗЯТЬ С МАШИНЫ", () => Session.Quick(Lang.T("Windows Terminal: беру настройки с машины"), TerminalKit.Capture), "small",
+        _capture = BusyButton("ВЗЯТЬ С МАШИНЫ", () => Session.Quick(Lang.T("Windows Terminal: беру настройки с машины"), TerminalKit.Capture), "small",
             "Настройки Windows Terminal этой машины (из Магазина, иначе распакованного) становятся набором — так набор не отстаёт от того, что поменяли в самом терминале. Прежний набор откладывается рядом с датой в имени.");
         SystemPanel.Children.Add(Ui.Card("НАСТРОЙКИ BRITEREL", Ui.VStack(8,
             Ui.HStack(10, Ui.Text("В файле:", "caption"), _summary, open),
@@ -74,19 +74,19 @@ public sealed class TerminalView : KitView
         _porStart = Ui.Btn("ЗАПУСТИТЬ", () => Actions.Start(Id), "small", "Открыть портативный Windows Terminal.");
         Button check2 = Ui.Btn("ПРОВЕРИТЬ", () => Versions.CheckAsync(true), "small", "Спросить GitHub, какая версия последняя.");
         // The download starts only when Portable is true; otherwise the click does nothing.
-        Button download = Course("СКАЧАТЬ ZIP", () => { if (Portable) Actions.DownloadAsync(Id); }, "small", "Скачать zip последней версии (x64) с GitHub в папку Download.");
+        Button download = BusyButton("СКАЧАТЬ ZIP", () => { if (Portable) Actions.DownloadAsync(Id); }, "small", "Скачать zip последней версии (x64) с GitHub в папку Download.");
         Button downloads = Ui.Btn("ПАПКА ЗАГРУЗОК", () => Exec.Open(Paths.Downloads), "small", "Открыть папку Download.");
 
         _preset = OptionChip("НАСТРОЙКИ BRITEREL",
             "Класть настройки Briterel в портативный терминал при развёртывании (в settings\\settings.json рядом с ним). Выключено — терминал заведёт свои по умолчанию.",
             () => s.Option("terminal.preset", true), on => s.SetOption("terminal.preset", on));
-        _deploy = Course("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, false), "run",
+        _deploy = BusyButton("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, false), "run",
             "Распаковывает самый свежий zip из Download (нет его — сначала скачивает) в папку выше и включает портативный режим (файл .portable). settings\\ и .portable при обновлении остаются.");
-        _applyPortable = Course("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Портативный Windows Terminal: перенос настроек"), () => TerminalKit.ApplyPortable(s)), "small",
+        _applyPortable = BusyButton("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Портативный Windows Terminal: перенос настроек"), () => TerminalKit.ApplyPortable(s)), "small",
             "Положить настройки Briterel в портативный терминал сейчас; прежние откладываются рядом с датой в имени.");
         // The exe name and process names are passed so the folder removal can recognise the
         // terminal folder and the running processes inside it.
-        _remove = Course("В КОРЗИНУ", () => RemoveFolderAsync(TerminalKit.PortableDir(s), "WindowsTerminal.exe", ["WindowsTerminal", "OpenConsole"]), "danger",
+        _remove = BusyButton("В КОРЗИНУ", () => RemoveFolderAsync(TerminalKit.PortableDir(s), "WindowsTerminal.exe", ["WindowsTerminal", "OpenConsole"]), "danger",
             "Переместить папку портативного Windows Terminal в Корзину вместе с его настройками.");
 
         PortablePanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
@@ -100,7 +100,7 @@ public sealed class TerminalView : KitView
             "Портативный Windows Terminal в папке выше: версия, портативный режим, его настройки и zip в Download.",
             Links(("РЕЛИЗЫ", "https://github.com/microsoft/terminal/releases", "Релизы Windows Terminal на GitHub.", "brand:github"))));
 
-        _fontInstall = Course("УСТАНОВИТЬ ШРИФТ", () => Session.RunAsync(Lang.T("Шрифт Cascadia: установить"),
+        _fontInstall = BusyButton("УСТАНОВИТЬ ШРИФТ", () => Session.RunAsync(Lang.T("Шрифт Cascadia: установить"),
             async (progress, _, cancel) => await TerminalKit.InstallFontAsync(progress, cancel)), "run",
             "Скачивает последний релиз Cascadia с GitHub и ставит для пользователя (без прав администратора) Cascadia Code и Cascadia Mono с вариантами NF (Nerd Font — значки в строке приглашения и списках файлов) и PL (Powerline). Начертание, которое уже есть в Windows (в Windows 11 — Cascadia Mono), не трогается; те же файлы повторно не ставятся.");
         SharedPanel.Children.Add(Ui.Card("ШРИФТ", Ui.VStack(8, Row("Cascadia NF:", _font.Light, _font.Out, _fontInstall)),
@@ -206,7 +206,7 @@ public sealed class TerminalView : KitView
         _porMarker.Text = !st.Portable.Installed ? "—" : st.Marker ? Lang.T("портативный: файл .portable на месте") : Lang.T("файла .portable нет — настройки уйдут в профиль");
         _porSettings.Text = !st.Portable.Installed ? "—" : Describe(st.PortableSettings);
 
-        // First every Course button gets the common busy state; the lines below then narrow some
+        // First every BusyButton button gets the common busy state; the lines below then narrow some
         // of them by their own condition. Reversing this order would re-enable buttons that should
         // stay off.
         foreach (Button b in _busyButtons) b.IsEnabled = Free;
@@ -240,7 +240,7 @@ public sealed class TerminalView : KitView
     /// Builds a button that is disabled while another job runs. Only buttons made here go into
     /// _busyButtons, so any Ui.Btn made directly stays active during work.
     /// </summary>
-    Button Course(string text, Action click, string classes, string? tip = null)
+    Button BusyButton(string text, Action click, string classes, string? tip = null)
     {
         Button b = Ui.Btn(text, click, classes, tip);
         _busyButtons.Add(b);

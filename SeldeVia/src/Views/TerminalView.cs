@@ -26,21 +26,21 @@ public sealed class TerminalView : KitView
         var links = Links(("РЕЛИЗЫ", "https://github.com/microsoft/terminal/releases", "Релизы Windows Terminal на GitHub.", "brand:github"));
 
         _sysStart = Ui.Btn("ЗАПУСТИТЬ", () => Actions.Start(Id), "small", "Открыть установленный Windows Terminal.");
-        _winget = Run("УСТАНОВИТЬ", () => WingetAsync(), "small", "Поставить Windows Terminal через WinGet (тот же пакет, что в Магазине; для пользователя, без прав администратора) или обновить его, если вышла новая версия.");
+        _winget = BusyButton("УСТАНОВИТЬ", () => WingetAsync(), "small", "Поставить Windows Terminal через WinGet (тот же пакет, что в Магазине; для пользователя, без прав администратора) или обновить его, если вышла новая версия.");
         SystemPanel.Children.Add(Ui.Card("СОСТОЯНИЕ",
             Ui.VStack(8,
                 Row("Установлено:", _sysInstalled.light, _sysInstalled.note, _sysStart, _winget),
                 Row("Последняя:", _sysLatest.light, _sysLatest.note, check)),
             "Windows Terminal из Магазина: какая версия стоит и какая последняя в WinGet. Обновляет его Магазин; кнопка рядом ставит или обновляет его через WinGet.", links));
 
-        _apply = Run("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Windows Terminal: перенос настроек"), TerminalKit.ApplySystem), "run",
+        _apply = BusyButton("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Windows Terminal: перенос настроек"), TerminalKit.ApplySystem), "run",
             "Кладёт файл настроек Briterel во все найденные терминалы — из Магазина и распакованный. Прежние настройки откладываются рядом с датой в имени: вернуть их можно обычным копированием. Сначала файл проверяется на правильность JSON: подложить сломанный — значит получить терминал с настройками по умолчанию и не понять почему.");
         var edit = Ui.Btn("ОТКРЫТЬ ФАЙЛ", () =>
         {
             // If the preset file is missing, the button silently does nothing.
             if (File.Exists(TerminalKit.Preset)) Exec.OpenText(TerminalKit.Preset);
         }, "small", "Открыть файл настроек Briterel (Presets\\Terminal\\settings.json) в Блокноте: что в нём, то и переносится.");
-        _capture = Run("ВЗЯТЬ С МАШИНЫ", () => Session.Quick(Lang.T("Windows Terminal: беру настройки с машины"), TerminalKit.Capture), "small",
+        _capture = BusyButton("ВЗЯТЬ С МАШИНЫ", () => Session.Quick(Lang.T("Windows Terminal: беру настройки с машины"), TerminalKit.Capture), "small",
             "Настройки Windows Terminal этой машины (из Магазина, иначе распакованного) становятся набором — так набор не отстаёт от того, что поменяли в самом терминале. Прежний набор откладывается рядом с датой в имени.");
         _presetSystem = SettingsBox("Настройки автора: схема, клавиши и шрифт Briterel", PresetTip,
             () => s.Option("terminal.preset", true), on => s.SetOption("terminal.preset", on, true));
@@ -69,16 +69,16 @@ public sealed class TerminalView : KitView
         _porStart = Ui.Btn("ЗАПУСТИТЬ", () => Actions.Start(Id), "small", "Открыть портативный Windows Terminal.");
         var porCheck = Ui.Btn("ПРОВЕРИТЬ", () => Versions.CheckAsync(force: true), "small", "Спросить GitHub, какая версия последняя.");
         // Downloading happens only when Portable is true. Otherwise the click is a no-op.
-        var zip = Run("СКАЧАТЬ ZIP", () => { if (Portable) Actions.DownloadAsync(Id); }, "small", "Скачать zip последней версии (x64) с GitHub в папку Download.");
+        var zip = BusyButton("СКАЧАТЬ ZIP", () => { if (Portable) Actions.DownloadAsync(Id); }, "small", "Скачать zip последней версии (x64) с GitHub в папку Download.");
         var folder = Ui.Btn("ПАПКА ЗАГРУЗОК", () => Exec.Open(Paths.Downloads), "small", "Открыть папку Download.");
         _preset = SettingsBox("Настройки автора: схема, клавиши и шрифт Briterel", PresetTip,
             () => s.Option("terminal.preset", true), on => s.SetOption("terminal.preset", on, true));
 
-        _deploy = Run("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, false), "run",
+        _deploy = BusyButton("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, false), "run",
             "Распаковывает самый свежий zip из Download (нет его — сначала скачивает) в папку выше и включает портативный режим (файл .portable). settings\\ и .portable при обновлении остаются.");
-        _applyPortable = Run("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Портативный Windows Terminal: перенос настроек"), () => TerminalKit.ApplyPortable(s)), "small",
+        _applyPortable = BusyButton("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Портативный Windows Terminal: перенос настроек"), () => TerminalKit.ApplyPortable(s)), "small",
             "Положить настройки Briterel в портативный терминал сейчас; прежние откладываются рядом с датой в имени.");
-        _remove = Run("В КОРЗИНУ", () => RemoveFolderAsync(TerminalKit.PortableDir(s), "WindowsTerminal.exe", "WindowsTerminal", "OpenConsole"), "danger",
+        _remove = BusyButton("В КОРЗИНУ", () => RemoveFolderAsync(TerminalKit.PortableDir(s), "WindowsTerminal.exe", "WindowsTerminal", "OpenConsole"), "danger",
             "Переместить папку портативного Windows Terminal в Корзину вместе с его настройками.");
 
         PortablePanel.Children.Add(Ui.Card("СОСТОЯНИЕ",
@@ -92,7 +92,7 @@ public sealed class TerminalView : KitView
             Links(("РЕЛИЗЫ", "https://github.com/microsoft/terminal/releases", "Релизы Windows Terminal на GitHub.", "brand:github"))));
         PortablePanel.Children.Add(DeployCard(_preset, Ui.Wrap(_deploy, _remove)));
 
-        _fontInstall = Run("УСТАНОВИТЬ ШРИФТ", () => Session.RunAsync(Lang.T("Шрифт Cascadia: установить"),
+        _fontInstall = BusyButton("УСТАНОВИТЬ ШРИФТ", () => Session.RunAsync(Lang.T("Шрифт Cascadia: установить"),
                 async (progress, _, cancel) => await TerminalKit.InstallFontAsync(progress, cancel)), "run",
             "Скачивает последний релиз Cascadia с GitHub и ставит для пользователя (без прав администратора) Cascadia Code и Cascadia Mono с вариантами NF (Nerd Font — значки в строке приглашения и списках файлов) и PL (Powerline). Начертание, которое уже есть в Windows (в Windows 11 — Cascadia Mono), не трогается; те же файлы повторно не ставятся.");
         SharedPanel.Children.Add(Ui.Card("ШРИФТ",
@@ -233,7 +233,7 @@ public sealed class TerminalView : KitView
     }
 
     /// <summary>A button that is disabled while a job is running.</summary>
-    private Button Run(string text, Action click, string classes, string tip)
+    private Button BusyButton(string text, Action click, string classes, string tip)
     {
         var button = Ui.Btn(text, click, classes, tip);
         _busyButtons.Add(button);
