@@ -52,9 +52,9 @@ public sealed class TerminalView : KitView
                 Ui.Wrap(_apply, _capture)),
             "Файл Presets\\Terminal\\settings.json: схема Briterel (оранжевый курсор #FF9807), русский интерфейс, три сочетания клавиш, профиль PowerShell по умолчанию. Шрифт — Cascadia Mono, как в самом терминале. Терминал держит настройки в разных местах в зависимости от того, откуда он поставлен; файл кладётся во все найденные.")));
 
-        // Chips are built from items 1, 2 and 5 of each Defaults entry. The current registry
+        // Chips are built from the Id, Name and Note of each Defaults entry. The current registry
         // choice preselects one.
-        _default = new Ui.ChipGroup(TerminalKit.Defaults.Select(d => (d.Item1, d.Item2, d.Item5)), TerminalKit.DefaultTerminal(), true);
+        _default = new Ui.ChipGroup(TerminalKit.Defaults.Select(d => (d.Id, d.Name, d.Note)), TerminalKit.DefaultTerminal(), true);
         // Every user change writes the registry immediately as a quick job.
         _default.Changed += id => Session.Quick(Lang.T("Терминал по умолчанию"), () => TerminalKit.SetDefaultTerminal(id));
         SystemPanel.Children.Add(Ui.Card("ТЕРМИНАЛ ПО УМОЛЧАНИЮ",
@@ -141,9 +141,9 @@ public sealed class TerminalView : KitView
         var sys = TerminalKit.State(PowerShellView.Clone(s, "system"));
         var portable = TerminalKit.State(PowerShellView.Clone(s, "portable"));
         var others = TerminalKit.Targets().Select(t => Look(t.Name, t.Path)).ToList();
-        // Preview is true if any package entry has Item1 set. It only adds a suffix to the
+        // Preview is true if any package entry has Preview set. It only adds a suffix to the
         // installed text.
-        var preview = TerminalKit.Packages().Any(p => p.Item1);
+        var preview = TerminalKit.Packages().Any(p => p.Preview);
         var portSettings = TerminalKit.PortableSettings(s);
         // The .portable marker is checked on disk each time. Without it, the terminal writes its
         // settings into the user profile.
