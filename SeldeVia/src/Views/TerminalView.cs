@@ -140,7 +140,7 @@ public sealed class TerminalView : KitView
         // copy is checked on its own terms.
         var sys = TerminalKit.State(PowerShellView.Clone(s, "system"));
         var portable = TerminalKit.State(PowerShellView.Clone(s, "portable"));
-        var others = TerminalKit.Targets().Select(t => Look(t.Name, t.Path)).ToList();
+        var targets = TerminalKit.Targets().Select(t => Look(t.Name, t.Path)).ToList();
         // Preview is true if any package entry has Preview set. It only adds a suffix to the
         // installed text.
         var preview = TerminalKit.Packages().Any(p => p.Preview);
@@ -150,9 +150,9 @@ public sealed class TerminalView : KitView
         var portMarker = File.Exists(Path.Combine(TerminalKit.PortableDir(s), ".portable"));
         var text = TerminalKit.PresetSummary();
         var def = TerminalKit.DefaultTerminal();
-        var fnf = TerminalKit.FontInstalled("Cascadia Code NF");
-        var fpl = TerminalKit.FontInstalled("Cascadia Code PL");
-        return new Snapshot(sys, portable, preview, others, Look("Портативный", portSettings), portMarker, text, def, fnf, fpl);
+        var fontNf = TerminalKit.FontInstalled("Cascadia Code NF");
+        var fontPl = TerminalKit.FontInstalled("Cascadia Code PL");
+        return new Snapshot(sys, portable, preview, targets, Look("Портативный", portSettings), portMarker, text, def, fontNf, fontPl);
     }
 
     private static string Describe(Target t) => t.Exists
@@ -164,7 +164,7 @@ public sealed class TerminalView : KitView
     {
         // The deconstruction is positional, so this order must stay the same as the Snapshot
         // record's parameters.
-        var (sys, portable, preview, others, portSettings, marker, text, def, fnf, fpl) = (Snapshot)snapshot;
+        var (sys, portable, preview, targets, portSettings, marker, text, def, fontNf, fontPl) = (Snapshot)snapshot;
         var s = Session.Settings;
         SetLight(_sysInstalled, VersionInk(sys),
             InstalledText(sys, "не установлен") + (preview ? Lang.T(" · есть и Preview") : ""));
@@ -176,9 +176,9 @@ public sealed class TerminalView : KitView
         _targets.Children.Clear();
         // No targets means no terminal was found at all. That is different from a found terminal
         // that has no settings file yet.
-        if (others.Count == 0)
+        if (targets.Count == 0)
             _targets.Children.Add(Ui.Note("Windows Terminal не найден: поставьте его кнопкой УСТАНОВИТЬ выше."));
-        foreach (var t in others)
+        foreach (var t in targets)
             _targets.Children.Add(Row(Lang.T(t.Kind) + ":", Ui.Dot(t.Exists ? "Run" : "CrumbInk", 9),
                 Ui.Text(Describe(t)),
                 Ui.Btn("ПАПКА", () => Exec.Open(Path.GetDirectoryName(t.Path)!), "small", t.Path)));
@@ -205,7 +205,7 @@ public sealed class TerminalView : KitView
         _sysStart.IsEnabled = sys.Installed;
         // Applying needs only a found terminal, because a missing settings file is simply created.
         // Capturing below needs at least one file that actually exists.
-        _apply.IsEnabled = Free && others.Count > 0;
+        _apply.IsEnabled = Free && targets.Count > 0;
         _porStart.IsEnabled = portable.Installed;
         _applyPortable.IsEnabled = Free && portable.Installed;
         // This checks only that the folder exists, so a half-deployed or foreign folder can still
@@ -224,12 +224,12 @@ public sealed class TerminalView : KitView
         _default.SetEnabled(Free);
         _defaultNote.Text = def.Length > 0 ? "" : Lang.T("Сейчас выбран другой терминал (например, Windows Terminal Preview).");
         _defaultNote.IsVisible = _defaultNote.Text.Length > 0;
-        _capture.IsEnabled = Free && others.Any(t => t.Exists);
-        Ui.SetDot(_font.light, fnf ? "Run" : "CrumbInk");
+        _capture.IsEnabled = Free && targets.Any(t => t.Exists);
+        Ui.SetDot(_font.light, fontNf ? "Run" : "CrumbInk");
         // NF decides installed or not. PL only adds to the text, so PL without NF still reads "not
         // installed".
-        _font.note.Text = fnf ? fpl ? Lang.T("установлен (NF и PL)") : Lang.T("установлен") : Lang.T("не установлен");
-        Ui.SetLabel(_fontInstall, Lang.T(fnf ? "ОБНОВИТЬ" : "УСТАНОВИТЬ ШРИФТ"));
+        _font.note.Text = fontNf ? fontPl ? Lang.T("установлен (NF и PL)") : Lang.T("установлен") : Lang.T("не установлен");
+        Ui.SetLabel(_fontInstall, Lang.T(fontNf ? "ОБНОВИТЬ" : "УСТАНОВИТЬ ШРИФТ"));
     }
 
     /// <summary>A button that is disabled while a job is running.</summary>
