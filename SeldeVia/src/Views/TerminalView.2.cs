@@ -39,8 +39,8 @@ public sealed class TerminalView : KitView
         _winget = BusyButton("УСТАНОВИТЬ", () => WingetAsync(), "small",
             "Поставить Windows Terminal через WinGet (тот же пакет, что в Магазине; для пользователя, без прав администратора) или обновить его, если вышла новая версия.");
         SystemPanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
-            Row("Установлено:", _sysInstalled.Light, _sysInstalled.Out, _sysStart, _winget),
-            Row("Последняя:", _sysLatest.Light, _sysLatest.Out, check)),
+            Row("Установлено:", _sysInstalled.Light, _sysInstalled.Note, _sysStart, _winget),
+            Row("Последняя:", _sysLatest.Light, _sysLatest.Note, check)),
             "Windows Terminal из Магазина: какая версия стоит и какая последняя на GitHub. Обновляет его Магазин; кнопка рядом ставит или обновляет его через WinGet.", links));
 
         _apply = BusyButton("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Windows Terminal: перенос настроек"), TerminalKit.ApplySystem), "run",
@@ -90,10 +90,10 @@ public sealed class TerminalView : KitView
             "Переместить папку портативного Windows Terminal в Корзину вместе с его настройками.");
 
         PortablePanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
-            Row("Развёрнуто:", _porInstalled.Light, _porInstalled.Out, _porStart),
+            Row("Развёрнуто:", _porInstalled.Light, _porInstalled.Note, _porStart),
             Row("Режим:", null, _porMarker),
             Row("Настройки:", null, _porSettings, _applyPortable),
-            Row("Последняя:", _porLatest.Light, _porLatest.Out, check2),
+            Row("Последняя:", _porLatest.Light, _porLatest.Note, check2),
             Row("Загрузки:", null, _porFile, download, downloads),
             Ui.Wrap(_preset),
             Ui.Wrap(_deploy, _remove)),
@@ -103,7 +103,7 @@ public sealed class TerminalView : KitView
         _fontInstall = BusyButton("УСТАНОВИТЬ ШРИФТ", () => Session.RunAsync(Lang.T("Шрифт Cascadia: установить"),
             async (progress, _, cancel) => await TerminalKit.InstallFontAsync(progress, cancel)), "run",
             "Скачивает последний релиз Cascadia с GitHub и ставит для пользователя (без прав администратора) Cascadia Code и Cascadia Mono с вариантами NF (Nerd Font — значки в строке приглашения и списках файлов) и PL (Powerline). Начертание, которое уже есть в Windows (в Windows 11 — Cascadia Mono), не трогается; те же файлы повторно не ставятся.");
-        SharedPanel.Children.Add(Ui.Card("ШРИФТ", Ui.VStack(8, Row("Cascadia NF:", _font.Light, _font.Out, _fontInstall)),
+        SharedPanel.Children.Add(Ui.Card("ШРИФТ", Ui.VStack(8, Row("Cascadia NF:", _font.Light, _font.Note, _fontInstall)),
             "Шрифт терминала со значками: Cascadia Code NF и Cascadia Mono NF от Microsoft. Выбирается в профиле Windows Terminal (Шрифт) или в его настройках.",
             Links(("РЕЛИЗЫ", "https://github.com/microsoft/cascadia-code/releases", "Релизы Cascadia на GitHub.", "brand:github"))));
     }
@@ -119,12 +119,12 @@ public sealed class TerminalView : KitView
     readonly ToggleButton _preset;
     readonly Ui.ChipGroup _default;
     readonly Button _fontInstall, _capture;
-    readonly (Ellipse Light, TextBlock Out) _sysInstalled = Light(), _sysLatest = Light();
-    readonly (Ellipse Light, TextBlock Out) _porInstalled = Light(), _porLatest = Light();
+    readonly (Ellipse Light, TextBlock Note) _sysInstalled = Light(), _sysLatest = Light();
+    readonly (Ellipse Light, TextBlock Note) _porInstalled = Light(), _porLatest = Light();
     readonly TextBlock _porFile = Ui.Text(""), _summary = Ui.Note(""), _porMarker = Ui.Text(""), _porSettings = Ui.Text("");
     readonly StackPanel _targets = new() { Spacing = 4 };
     readonly TextBlock _defaultNote = Ui.Note("");
-    readonly (Ellipse Light, TextBlock Out) _font = Light();
+    readonly (Ellipse Light, TextBlock Note) _font = Light();
 
     /// <summary>
     /// One settings file to show. Kind is shown translated through Lang.T, and Backups counts the
@@ -232,7 +232,7 @@ public sealed class TerminalView : KitView
         // The light and label follow only the NF variant. PL changes just the wording, so having
         // PL without NF still reads as not installed.
         Ui.SetDot(_font.Light, st.FontNf ? "Run" : "CrumbInk");
-        _font.Out.Text = st.FontNf ? (st.FontPl ? Lang.T("установлен (NF и PL)") : Lang.T("установлен")) : Lang.T("не установлен");
+        _font.Note.Text = st.FontNf ? (st.FontPl ? Lang.T("установлен (NF и PL)") : Lang.T("установлен")) : Lang.T("не установлен");
         Ui.SetLabel(_fontInstall, Lang.T(st.FontNf ? "ОБНОВИТЬ" : "УСТАНОВИТЬ ШРИФТ"));
     }
 
@@ -247,10 +247,10 @@ public sealed class TerminalView : KitView
         return b;
     }
 
-    internal static void SetLight((Ellipse Light, TextBlock Out) light, string ink, string text)
+    internal static void SetLight((Ellipse Light, TextBlock Note) light, string ink, string text)
     {
         Ui.SetDot(light.Light, ink);
-        light.Out.Text = text;
+        light.Note.Text = text;
     }
 
     /// <summary>Снимок для Show: состояния обоих терминалов, найденные файлы настроек,
