@@ -16,10 +16,10 @@ namespace SeldeVia.Views;
 /// <summary>Python: установка нескольких версий рядом, основной выбирается явно.</summary>
 public sealed class PythonView : KitView
 {
-    readonly (Ellipse Ink, TextBlock Text) _sysInstalled = KitView.Light();
-    readonly (Ellipse Ink, TextBlock Text) _sysLatest = KitView.Light();
-    readonly (Ellipse Ink, TextBlock Text) _porInstalled = KitView.Light();
-    readonly (Ellipse Ink, TextBlock Text) _porLatest = KitView.Light();
+    readonly (Ellipse Dot, TextBlock Text) _sysInstalled = KitView.Light();
+    readonly (Ellipse Dot, TextBlock Text) _sysLatest = KitView.Light();
+    readonly (Ellipse Dot, TextBlock Text) _porInstalled = KitView.Light();
+    readonly (Ellipse Dot, TextBlock Text) _porLatest = KitView.Light();
     readonly TextBlock _sysFile = Ui.Text("", null);
     readonly TextBlock _porFile = Ui.Text("", null);
     readonly TextBlock _launcher = Ui.Text("", null);
@@ -91,8 +91,8 @@ public sealed class PythonView : KitView
 
         SystemPanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
             Lines(),
-            KitView.Row("Установлено:", _sysInstalled.Ink, _sysInstalled.Text, _sysStart),
-            KitView.Row("Последняя:", _sysLatest.Ink, _sysLatest.Text, check),
+            KitView.Row("Установлено:", _sysInstalled.Dot, _sysInstalled.Text, _sysStart),
+            KitView.Row("Последняя:", _sysLatest.Dot, _sysLatest.Text, check),
             KitView.Row("Загрузки:", null, _sysFile, download, downloads)),
             "Python выбранной версии на машине, последний её выпуск с установщиком на python.org и установщик в Download.", links, null));
 
@@ -212,8 +212,8 @@ public sealed class PythonView : KitView
 
         PortablePanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
             Lines(),
-            KitView.Row("Развёрнуто:", _porInstalled.Ink, _porInstalled.Text, _porStart, _pipPortable),
-            KitView.Row("Последняя:", _porLatest.Ink, _porLatest.Text, checkZip),
+            KitView.Row("Развёрнуто:", _porInstalled.Dot, _porInstalled.Text, _porStart, _pipPortable),
+            KitView.Row("Последняя:", _porLatest.Dot, _porLatest.Text, checkZip),
             KitView.Row("Загрузки:", null, _porFile, downloadZip, portableDownloads)),
             "Портативный Python выбранной версии в его папке выше, последний её выпуск с архивом на python.org и архив в Download.",
             Links([("PYTHON.ORG", "https://www.python.org/downloads/windows/", "Python для Windows на python.org.", "external-link")]), null));
@@ -484,9 +484,9 @@ public sealed class PythonView : KitView
     /// This sets a status light's dot color and text together. It is internal static, so other
     /// views can reuse it.
     /// </summary>
-    internal static void SetLight((Ellipse Ink, TextBlock Text) light, string ink, string text)
+    internal static void SetLight((Ellipse Dot, TextBlock Text) light, string ink, string text)
     {
-        Ui.SetDot(light.Ink, ink);
+        Ui.SetDot(light.Dot, ink);
         light.Text.Text = text;
     }
 }
