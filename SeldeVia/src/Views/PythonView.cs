@@ -129,9 +129,8 @@ public sealed class PythonView : KitView
         {
             // Each lambda captures its own line, so every field reads and writes the key of that
             // line.
-            var l2 = l;
-            var target = FolderField(PythonKit.TargetKey(l2), () => s.Folder(PythonKit.TargetKey(l2), PythonKit.TargetDefault(l2)),
-                PythonKit.TargetDefault(l2),
+            var target = FolderField(PythonKit.TargetKey(l), () => s.Folder(PythonKit.TargetKey(l), PythonKit.TargetDefault(l)),
+                PythonKit.TargetDefault(l),
                 "Куда ставить Python этой версии. По умолчанию — C:\\Python и номер версии без точки (C:\\Python314), " +
                 "а не Program Files: в Program Files каждый pip install упирается в запрос прав, в своей папке — нет.");
             _targets[l] = target;
@@ -169,9 +168,8 @@ public sealed class PythonView : KitView
         foreach (var l in PythonKit.Lines)
         {
             // Each card captures its own line, the same as the install targets above.
-            var l2 = l;
-            var fld = FolderCard(PythonKit.PortableKey(l2), () => s.Folder(PythonKit.PortableKey(l2), PythonKit.PortableDefault(l2)),
-                PythonKit.PortableDefault(l2),
+            var fld = FolderCard(PythonKit.PortableKey(l), () => s.Folder(PythonKit.PortableKey(l), PythonKit.PortableDefault(l)),
+                PythonKit.PortableDefault(l),
                 "Папка портативного Python этой версии. Подходит пустая папка или папка, где он уже развёрнут. " +
                 "Пусто — Portable\\Python (3.12) или Portable\\Python и номер версии без точки (Portable\\Python314) рядом с программой.");
             _portables[l] = fld;
