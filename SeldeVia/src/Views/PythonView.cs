@@ -101,9 +101,9 @@ public sealed class PythonView : KitView
             KitView.Row("Лаунчер py:", null, _launcher),
             Ui.Wrap(_pipAll)), null, null, null));
 
-        var path = PythonKit.Options.First(o => o.Id == "path");
+        var pathOption = PythonKit.Options.First(o => o.Id == "path");
         // The PATH chip is built once and kept in _chips, so Show enables it with the other chips.
-        var pathChip = OptionChip(path.Label, path.Tip, () => PythonKit.Wanted(s, "path"), on => s.SetOption("python.path", on, path.OnByDefault));
+        var pathChip = OptionChip(pathOption.Label, pathOption.Tip, () => PythonKit.Wanted(s, "path"), on => s.SetOption("python.path", on, pathOption.OnByDefault));
         _chips.Add(pathChip);
 
         _primaryChoice.SelectedItem = PythonKit.PrimaryLine(s);
@@ -137,13 +137,13 @@ public sealed class PythonView : KitView
             targets.Children.Add(target);
         }
 
-        var options2 = new WrapPanel();
+        var options = new WrapPanel();
         // The "path" option is left out here because its chip sits in the primary-version card.
         foreach (var option in PythonKit.Options.Where(option => option.Id != "path"))
         {
             var chip = OptionChip(option.Label, option.Tip, () => PythonKit.Wanted(s, option.Id), on => s.SetOption("python." + option.Id, on, option.OnByDefault));
             _chips.Add(chip);
-            options2.Children.Add(chip);
+            options.Children.Add(chip);
         }
 
         _install = BusyButton("УСТАНОВИТЬ", () => Actions.InstallAsync(Id, force: false), "run",
@@ -157,7 +157,7 @@ public sealed class PythonView : KitView
 
         SystemPanel.Children.Add(Right(Ui.Card("УСТАНОВКА", Ui.VStack(8,
             targets,
-            options2,
+            options,
             Ui.Wrap(_install, _reinstall)),
             "Ключи установщика python.org. Выпуск не прошит: берётся самый свежий установщик выбранной версии из Download.", null, null)));
 
@@ -168,12 +168,12 @@ public sealed class PythonView : KitView
         foreach (var l in PythonKit.Lines)
         {
             // Each card captures its own line, the same as the install targets above.
-            var fld = FolderCard(PythonKit.PortableKey(l), () => s.Folder(PythonKit.PortableKey(l), PythonKit.PortableDefault(l)),
+            var card = FolderCard(PythonKit.PortableKey(l), () => s.Folder(PythonKit.PortableKey(l), PythonKit.PortableDefault(l)),
                 PythonKit.PortableDefault(l),
                 "Папка портативного Python этой версии. Подходит пустая папка или папка, где он уже развёрнут. " +
                 "Пусто — Portable\\Python (3.12) или Portable\\Python и номер версии без точки (Portable\\Python314) рядом с программой.");
-            _portables[l] = fld;
-            folders.Children.Add(fld);
+            _portables[l] = card;
+            folders.Children.Add(card);
         }
         PortablePanel.Children.Add(Right(folders));
 
