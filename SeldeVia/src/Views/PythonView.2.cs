@@ -81,11 +81,8 @@ public sealed class PythonView : KitView
         var options = new WrapPanel();
         foreach (var option in PythonKit.Options)
         {
-            // A separate local per iteration, so each chip's getter and setter keep their own
-            // option.
-            var o = option;
             var chip = OptionChip(option.Label, option.Tip,
-                () => PythonKit.Wanted(s, o.Id), v => s.SetOption("python." + o.Id, v, o.OnByDefault));
+                () => PythonKit.Wanted(s, option.Id), v => s.SetOption("python." + option.Id, v, option.OnByDefault));
             _chips.Add(chip);
             options.Children.Add(chip);
         }
