@@ -209,37 +209,37 @@ public sealed class PythonView : KitView
 
     protected override void Show(object snapshot)
     {
-        var view = (Snapshot)snapshot;
+        var snap = (Snapshot)snapshot;
         var s = Session.Settings;
 
-        SetLight(_sysInstalled, VersionInk(view.System), InstalledText(view.System, "не установлен"));
+        SetLight(_sysInstalled, VersionInk(snap.System), InstalledText(snap.System, "не установлен"));
         // An empty Latest means no version is known yet (nothing checked or nothing found), and
         // the dot stays in the neutral ink.
-        SetLight(_sysLatest, view.System.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(view.System, "python.org"));
-        _sysFile.Text = DownloadedText(view.System);
+        SetLight(_sysLatest, snap.System.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(snap.System, "python.org"));
+        _sysFile.Text = DownloadedText(snap.System);
 
         // The list is rebuilt from scratch on every Show, so a Python that has disappeared also
         // disappears from the list.
         _pythons.Children.Clear();
-        if (view.Pythons.Count == 0) _pythons.Children.Add(Ui.Note("Установленного Python нет."));
-        foreach (var it in view.Pythons)
+        if (snap.Pythons.Count == 0) _pythons.Children.Add(Ui.Note("Установленного Python нет."));
+        foreach (var it in snap.Pythons)
             _pythons.Children.Add(Row($"Python {it.Version}:", Ui.Dot(it.Version == "3.12" ? "Run" : "CrumbInk", 9),
                 Ui.Text(F("{0} — {1}", T(it.Scope), it.Path))));
         // Walk runs over the rebuilt rows so the new children get the same treatment as the rest
         // of the view.
         Walk(_pythons);
 
-        _launcher.Text = view.Launcher ?? T("нет");
+        _launcher.Text = snap.Launcher ?? T("нет");
         // No python answering gives "нет" and the neutral dot; a Store stub answering is shown by
         // name with its own ink, so it is never taken for a real install.
-        _inPath.Text = view.InPath == null ? T("нет")
-            : view.Stub ? view.InPath + T(" — это заглушка Магазина") : view.InPath;
-        Ui.SetDot(_inPathDot, view.InPath == null ? "CrumbInk" : view.Stub ? "UpdateInk" : "Run");
-        _stubs.Text = view.Stubs.Count == 0 ? T("нет") : string.Join(", ", view.Stubs.Select(Path.GetFileName));
+        _inPath.Text = snap.InPath == null ? T("нет")
+            : snap.Stub ? snap.InPath + T(" — это заглушка Магазина") : snap.InPath;
+        Ui.SetDot(_inPathDot, snap.InPath == null ? "CrumbInk" : snap.Stub ? "UpdateInk" : "Run");
+        _stubs.Text = snap.Stubs.Count == 0 ? T("нет") : string.Join(", ", snap.Stubs.Select(Path.GetFileName));
 
-        SetLight(_porInstalled, VersionInk(view.Portable), InstalledText(view.Portable, "не развёрнут"));
-        SetLight(_porLatest, view.Portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(view.Portable, "python.org"));
-        _porFile.Text = DownloadedText(view.Portable);
+        SetLight(_porInstalled, VersionInk(snap.Portable), InstalledText(snap.Portable, "не развёрнут"));
+        SetLight(_porLatest, snap.Portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(snap.Portable, "python.org"));
+        _porFile.Text = DownloadedText(snap.Portable);
 
         // Busy buttons and option chips all follow Free, so nothing can start a second action or
         // change an installer option while one is running.
@@ -247,20 +247,20 @@ public sealed class PythonView : KitView
         foreach (var c in _chips) c.IsEnabled = Free;
         // The start buttons depend only on an install existing, not on Free, so Python can be
         // opened even while another action runs.
-        _sysStart.IsEnabled = view.System.Installed;
+        _sysStart.IsEnabled = snap.System.Installed;
         // Upgrading pip for everyone goes through the py launcher, so the button stays disabled
         // while no launcher was found.
-        _pipAll.IsEnabled = Free && view.Launcher != null;
-        _porStart.IsEnabled = view.Portable.Installed;
-        _pipPortable.IsEnabled = Free && view.Portable.Installed;
+        _pipAll.IsEnabled = Free && snap.Launcher != null;
+        _porStart.IsEnabled = snap.Portable.Installed;
+        _pipPortable.IsEnabled = Free && snap.Portable.Installed;
         // Removal is checked against the folder on disk rather than Installed, so a folder without
         // a deployed Python can still be sent to the Recycle Bin.
         _remove.IsEnabled = Free && Directory.Exists(PythonKit.PortableDir(s));
 
         // Newer is a nullable bool; only a confirmed true gives the upgrade label, while null (no
         // latest version known) keeps the plain label.
-        Ui.SetLabel(_install, T(!view.System.Installed ? "УСТАНОВИТЬ" : view.System.Newer == true ? "ОБНОВИТЬ" : "УСТАНОВИТЬ"));
-        Ui.SetLabel(_deploy, T(!view.Portable.Installed ? "РАЗВЕРНУТЬ" : view.Portable.Newer == true ? "ОБНОВИТЬ" : "РАЗВЕРНУТЬ ЗАНОВО"));
+        Ui.SetLabel(_install, T(!snap.System.Installed ? "УСТАНОВИТЬ" : snap.System.Newer == true ? "ОБНОВИТЬ" : "УСТАНОВИТЬ"));
+        Ui.SetLabel(_deploy, T(!snap.Portable.Installed ? "РАЗВЕРНУТЬ" : snap.Portable.Newer == true ? "ОБНОВИТЬ" : "РАЗВЕРНУТЬ ЗАНОВО"));
     }
 
     /// <summary>A button disabled while a kit action runs, together with the kit's controls.</summary>
