@@ -54,7 +54,7 @@ public sealed class GitView : KitView
 		// running it.
 		return File.Exists(exe) ? exe
 			: File.Exists(GitKit.SystemExe) ? GitKit.SystemExe
-			: Exec.Which("git.exe") is { } onP ? onP
+			: Exec.Which("git.exe") is { } onPath ? onPath
 			: exe;
 	}
 
