@@ -283,11 +283,11 @@ public sealed class VsCodeView : KitView
         _porTrust.Text = portable.Installed ? TrustText(portableTrust) : "—";
 
         // Отметки общие для обоих режимов; каждый идентификатор считается один раз
-        var all = sections.SelectMany(x => x.Ids.Select(id => (id, x))).DistinctBy(x => x.id, StringComparer.OrdinalIgnoreCase).ToList();
+        var all = sections.SelectMany(section => section.Ids.Select(id => (id, section))).DistinctBy(x => x.id, StringComparer.OrdinalIgnoreCase).ToList();
         // DistinctBy keeps the first occurrence, so an id listed in two sections is counted once
         // and judged by the first section it appears in. With the same id in the core list and the
         // optional list, it is counted once, under the core list.
-        var chosen = all.Where(x => VsCodeKit.On(settings, x.x, x.id)).Select(x => x.id).ToList();
+        var chosen = all.Where(x => VsCodeKit.On(settings, x.section, x.id)).Select(x => x.id).ToList();
         // Counts only the chosen ids found in the installed set. With 12 chosen, 9 of them
         // installed and 15 extensions present in total, the row reads "установлено 15, из
         // отмеченных 9 из 12".
