@@ -107,13 +107,10 @@ public sealed class VsCodeView : KitView
         _kind.Changed += id => { s.VsCodeKind = id; s.Save(); Session.Changed(); };
 
         WrapPanel chips = new();
-        foreach (var t in VsCodeKit.Tasks)
+        foreach (var task in VsCodeKit.Tasks)
         {
-            // The chip's delegates capture this copy, so each chip reads and writes its own task
-            // id.
-            var task = t;
             // Wizard task options are stored under "vscode." plus the task id.
-            var chip = OptionChip(t.Label, t.Tip, () => VsCodeKit.TaskOn(s, task.Id), on => s.SetOption("vscode." + task.Id, on, true));
+            var chip = OptionChip(task.Label, task.Tip, () => VsCodeKit.TaskOn(s, task.Id), on => s.SetOption("vscode." + task.Id, on, true));
 
             _chips.Add(chip);
             chips.Children.Add(chip);
@@ -259,10 +256,6 @@ public sealed class VsCodeView : KitView
             WrapPanel wrap = new() { Orientation = Orientation.Horizontal };
             foreach (string id in section.Ids)
             {
-                // These per-iteration copies are what the Click handler captures. Each chip writes
-                // its own id and section.
-                string ext = id;
-                var sec = section;
                 // The chip is created checked. Its real state comes from the settings in Show,
                 // which runs after BuildSections.
                 ToggleButton chip = Ui.Chip(Short(id), null, true);
@@ -270,7 +263,7 @@ public sealed class VsCodeView : KitView
                 {
                     // The setting gets the chip's state after the click. Session.Changed then
                     // leads to a fresh Read and Show.
-                    VsCodeKit.Set(Session.Settings, sec, ext, chip.IsChecked == true);
+                    VsCodeKit.Set(Session.Settings, section, id, chip.IsChecked == true);
                     Session.Changed();
                 };
                 // Ids repeat across sections share one key, and the check is case-insensitive. The
