@@ -179,37 +179,37 @@ public sealed class PowerShellView : KitView
 
     protected override void Show(object snapshot)
     {
-        var w = (Snapshot)snapshot;
-        _snap = w;
+        var snap = (Snapshot)snapshot;
+        _snap = snap;
         var s = Session.Settings;
 
-        SetLight(_sysInstalled, VersionInk(w.System), InstalledText(w.System, "не установлен"));
+        SetLight(_sysInstalled, VersionInk(snap.System), InstalledText(snap.System, "не установлен"));
         // An empty Latest means no answer from GitHub yet, shown with the muted ink.
-        SetLight(_sysLatest, w.System.Latest == "" ? "CrumbInk" : "SeaInk", LatestText(w.System, "GitHub"));
-        _sysFile.Text = DownloadedText(w.System);
-        SetLight(_porInstalled, VersionInk(w.Portable), InstalledText(w.Portable, "не развёрнут"));
-        SetLight(_porLatest, w.Portable.Latest == "" ? "CrumbInk" : "SeaInk", LatestText(w.Portable, "GitHub"));
-        _porFile.Text = DownloadedText(w.Portable);
+        SetLight(_sysLatest, snap.System.Latest == "" ? "CrumbInk" : "SeaInk", LatestText(snap.System, "GitHub"));
+        _sysFile.Text = DownloadedText(snap.System);
+        SetLight(_porInstalled, VersionInk(snap.Portable), InstalledText(snap.Portable, "не развёрнут"));
+        SetLight(_porLatest, snap.Portable.Latest == "" ? "CrumbInk" : "SeaInk", LatestText(snap.Portable, "GitHub"));
+        _porFile.Text = DownloadedText(snap.Portable);
 
         var pending = new List<string>();
         foreach (var o in PowerShellKit.Options)
         {
-            var want = PowerShellKit.Wanted(s, o, w.Recorded);
+            var want = PowerShellKit.Wanted(s, o, snap.Recorded);
             // An option missing from Enabled counts as off.
-            var cur = w.Enabled.TryGetValue(o.Id, out var b) && b;
+            var cur = snap.Enabled.TryGetValue(o.Id, out var b) && b;
             _chips[o.Id].IsChecked = want;
-            ToolTip.SetTip(_chips[o.Id], T(o.Tip) + "\n\n" + (w.System.Installed
+            ToolTip.SetTip(_chips[o.Id], T(o.Tip) + "\n\n" + (snap.System.Installed
                 ? F("Сейчас: {0}.", cur ? T("включено") : T("выключено"))
                 : T("PowerShell 7 ещё не установлен.")));
             // A pending change is listed only when something is installed; with nothing installed
             // every option simply applies at install. "+" marks an option to be turned on, "−" one
             // to be turned off.
-            if (w.System.Installed && want != cur) pending.Add(T(o.Label) + (want ? " +" : " −"));
+            if (snap.System.Installed && want != cur) pending.Add(T(o.Label) + (want ? " +" : " −"));
         }
         // onCount counts enabled entries in Enabled, which can differ from the number of known
         // options; e.g. 3 of 5.
-        var onCount = w.Enabled.Count(x => x.Value);
-        _optionsNote.Text = !w.System.Installed ? T("Опции применятся при установке.") : pending.Count == 0
+        var onCount = snap.Enabled.Count(x => x.Value);
+        _optionsNote.Text = !snap.System.Installed ? T("Опции применятся при установке.") : pending.Count == 0
             ? F("Сейчас включено {0} из {1} — так, как отмечено.", onCount, PowerShellKit.Options.Length)
             : F("Сейчас включено {0} из {1}. УСТАНОВИТЬ изменит: {2}", onCount, PowerShellKit.Options.Length, string.Join(", ", pending));
 
@@ -218,21 +218,21 @@ public sealed class PowerShellView : KitView
         foreach (var btn in _busyButtons) btn.IsEnabled = Free;
         foreach (var chip in _chips.Values) chip.IsEnabled = Free;
         // Start buttons depend only on whether that side is installed, not on Free.
-        _sysStart.IsEnabled = w.System.Installed;
-        _porStart.IsEnabled = w.Portable.Installed;
+        _sysStart.IsEnabled = snap.System.Installed;
+        _porStart.IsEnabled = snap.Portable.Installed;
         // Removal needs the folder to exist as well as the page being free.
         _remove.IsEnabled = Free && Directory.Exists(PowerShellKit.PortableDir(s));
         // The install button reads ОБНОВИТЬ only when Newer is exactly true; null (latest unknown)
         // and false both keep the plain label.
-        Ui.SetLabel(_install, T(!w.System.Installed ? "УСТАНОВИТЬ" : w.System.Newer == true ? "ОБНОВИТЬ" : "УСТАНОВИТЬ"));
+        Ui.SetLabel(_install, T(!snap.System.Installed ? "УСТАНОВИТЬ" : snap.System.Newer == true ? "ОБНОВИТЬ" : "УСТАНОВИТЬ"));
         // For an existing portable copy that is not older, the label tells the user the folder
         // will be replaced.
-        Ui.SetLabel(_deploy, T(!w.Portable.Installed ? "РАЗВЕРНУТЬ" : w.Portable.Newer == true ? "ОБНОВИТЬ" : "РАЗВЕРНУТЬ ЗАНОВО"));
+        Ui.SetLabel(_deploy, T(!snap.Portable.Installed ? "РАЗВЕРНУТЬ" : snap.Portable.Newer == true ? "ОБНОВИТЬ" : "РАЗВЕРНУТЬ ЗАНОВО"));
 
-        Ui.SetDot(_profile.Item1, w.ProfileSame ? "Run" : "CrumbInk");
-        _profile.Item2.Text = w.Profile + (w.ProfileSame ? T(" · как в наборе") : "");
+        Ui.SetDot(_profile.Item1, snap.ProfileSame ? "Run" : "CrumbInk");
+        _profile.Item2.Text = snap.Profile + (snap.ProfileSame ? T(" · как в наборе") : "");
         // Applying needs a preset to copy; capturing needs a machine profile to take.
-        _profileApply.IsEnabled = Free && w.PresetThere;
+        _profileApply.IsEnabled = Free && snap.PresetThere;
         _profileCapture.IsEnabled = Free && File.Exists(PowerShellKit.ProfilePath);
     }
 
