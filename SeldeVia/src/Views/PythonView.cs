@@ -16,10 +16,10 @@ namespace SeldeVia.Views;
 /// <summary>Python: установка нескольких версий рядом, основной выбирается явно.</summary>
 public sealed class PythonView : KitView
 {
-    readonly (Ellipse Ink, TextBlock Text) _sysInstalled = KitView.Light();
-    readonly (Ellipse Ink, TextBlock Text) _sysLatest = KitView.Light();
-    readonly (Ellipse Ink, TextBlock Text) _porInstalled = KitView.Light();
-    readonly (Ellipse Ink, TextBlock Text) _porLatest = KitView.Light();
+    readonly (Ellipse Dot, TextBlock Text) _sysInstalled = KitView.Light();
+    readonly (Ellipse Dot, TextBlock Text) _sysLatest = KitView.Light();
+    readonly (Ellipse Dot, TextBlock Text) _porInstalled = KitView.Light();
+    readonly (Ellipse Dot, TextBlock Text) _porLatest = KitView.Light();
     readonly TextBlock _sysFile = Ui.Text("", null);
     readonly TextBlock _porFile = Ui.Text("", null);
     readonly TextBlock _launcher = Ui.Text("", null);
@@ -91,8 +91,8 @@ public sealed class PythonView : KitView
 
         SystemPanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
             Lines(),
-            KitView.Row("Установлено:", _sysInstalled.Ink, _sysInstalled.Text, _sysStart),
-            KitView.Row("Последняя:", _sysLatest.Ink, _sysLatest.Text, check),
+            KitView.Row("Установлено:", _sysInstalled.Dot, _sysInstalled.Text, _sysStart),
+            KitView.Row("Последняя:", _sysLatest.Dot, _sysLatest.Text, check),
             KitView.Row("Загрузки:", null, _sysFile, download, downloads)),
             "Python выбранной версии на машине, последний её выпуск с установщиком на python.org и установщик в Download.", links, null));
 
@@ -101,9 +101,9 @@ public sealed class PythonView : KitView
             KitView.Row("Лаунчер py:", null, _launcher),
             Ui.Wrap(_pipAll)), null, null, null));
 
-        var path = PythonKit.Options.First(o => o.Id == "path");
+        var pathOption = PythonKit.Options.First(o => o.Id == "path");
         // The PATH chip is built once and kept in _chips, so Show enables it with the other chips.
-        var pathChip = OptionChip(path.Label, path.Tip, () => PythonKit.Wanted(s, "path"), on => s.SetOption("python.path", on, path.OnByDefault));
+        var pathChip = OptionChip(pathOption.Label, pathOption.Tip, () => PythonKit.Wanted(s, "path"), on => s.SetOption("python.path", on, pathOption.OnByDefault));
         _chips.Add(pathChip);
 
         _primaryChoice.SelectedItem = PythonKit.PrimaryLine(s);
@@ -129,22 +129,21 @@ public sealed class PythonView : KitView
         {
             // Each lambda captures its own line, so every field reads and writes the key of that
             // line.
-            var l2 = l;
-            var target = FolderField(PythonKit.TargetKey(l2), () => s.Folder(PythonKit.TargetKey(l2), PythonKit.TargetDefault(l2)),
-                PythonKit.TargetDefault(l2),
+            var target = FolderField(PythonKit.TargetKey(l), () => s.Folder(PythonKit.TargetKey(l), PythonKit.TargetDefault(l)),
+                PythonKit.TargetDefault(l),
                 "Куда ставить Python этой версии. По умолчанию — C:\\Python и номер версии без точки (C:\\Python314), " +
                 "а не Program Files: в Program Files каждый pip install упирается в запрос прав, в своей папке — нет.");
             _targets[l] = target;
             targets.Children.Add(target);
         }
 
-        var options2 = new WrapPanel();
+        var options = new WrapPanel();
         // The "path" option is left out here because its chip sits in the primary-version card.
         foreach (var option in PythonKit.Options.Where(option => option.Id != "path"))
         {
             var chip = OptionChip(option.Label, option.Tip, () => PythonKit.Wanted(s, option.Id), on => s.SetOption("python." + option.Id, on, option.OnByDefault));
             _chips.Add(chip);
-            options2.Children.Add(chip);
+            options.Children.Add(chip);
         }
 
         _install = BusyButton("УСТАНОВИТЬ", () => Actions.InstallAsync(Id, force: false), "run",
@@ -158,7 +157,7 @@ public sealed class PythonView : KitView
 
         SystemPanel.Children.Add(Right(Ui.Card("УСТАНОВКА", Ui.VStack(8,
             targets,
-            options2,
+            options,
             Ui.Wrap(_install, _reinstall)),
             "Ключи установщика python.org. Выпуск не прошит: берётся самый свежий установщик выбранной версии из Download.", null, null)));
 
@@ -169,13 +168,12 @@ public sealed class PythonView : KitView
         foreach (var l in PythonKit.Lines)
         {
             // Each card captures its own line, the same as the install targets above.
-            var l2 = l;
-            var fld = FolderCard(PythonKit.PortableKey(l2), () => s.Folder(PythonKit.PortableKey(l2), PythonKit.PortableDefault(l2)),
-                PythonKit.PortableDefault(l2),
+            var card = FolderCard(PythonKit.PortableKey(l), () => s.Folder(PythonKit.PortableKey(l), PythonKit.PortableDefault(l)),
+                PythonKit.PortableDefault(l),
                 "Папка портативного Python этой версии. Подходит пустая папка или папка, где он уже развёрнут. " +
                 "Пусто — Portable\\Python (3.12) или Portable\\Python и номер версии без точки (Portable\\Python314) рядом с программой.");
-            _portables[l] = fld;
-            folders.Children.Add(fld);
+            _portables[l] = card;
+            folders.Children.Add(card);
         }
         PortablePanel.Children.Add(Right(folders));
 
@@ -212,8 +210,8 @@ public sealed class PythonView : KitView
 
         PortablePanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
             Lines(),
-            KitView.Row("Развёрнуто:", _porInstalled.Ink, _porInstalled.Text, _porStart, _pipPortable),
-            KitView.Row("Последняя:", _porLatest.Ink, _porLatest.Text, checkZip),
+            KitView.Row("Развёрнуто:", _porInstalled.Dot, _porInstalled.Text, _porStart, _pipPortable),
+            KitView.Row("Последняя:", _porLatest.Dot, _porLatest.Text, checkZip),
             KitView.Row("Загрузки:", null, _porFile, downloadZip, portableDownloads)),
             "Портативный Python выбранной версии в его папке выше, последний её выпуск с архивом на python.org и архив в Download.",
             Links([("PYTHON.ORG", "https://www.python.org/downloads/windows/", "Python для Windows на python.org.", "external-link")]), null));
@@ -484,9 +482,9 @@ public sealed class PythonView : KitView
     /// This sets a status light's dot color and text together. It is internal static, so other
     /// views can reuse it.
     /// </summary>
-    internal static void SetLight((Ellipse Ink, TextBlock Text) light, string ink, string text)
+    internal static void SetLight((Ellipse Dot, TextBlock Text) light, string ink, string text)
     {
-        Ui.SetDot(light.Ink, ink);
+        Ui.SetDot(light.Dot, ink);
         light.Text.Text = text;
     }
 }

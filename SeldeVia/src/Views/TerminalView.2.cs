@@ -36,20 +36,20 @@ public sealed class TerminalView : KitView
         Control links = Links(("РЕЛИЗЫ", "https://github.com/microsoft/terminal/releases", "Релизы Windows Terminal на GitHub.", "brand:github"));
 
         _sysStart = Ui.Btn("ЗАПУСТИТЬ", () => Actions.Start(Id), "small", "Открыть установленный Windows Terminal.");
-        _winget = Course("УСТАНОВИТЬ", () => WingetAsync(), "small",
+        _winget = BusyButton("УСТАНОВИТЬ", () => WingetAsync(), "small",
             "Поставить Windows Terminal через WinGet (тот же пакет, что в Магазине; для пользователя, без прав администратора) или обновить его, если вышла новая версия.");
         SystemPanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
-            Row("Установлено:", _sysInstalled.Light, _sysInstalled.Out, _sysStart, _winget),
-            Row("Последняя:", _sysLatest.Light, _sysLatest.Out, check)),
+            Row("Установлено:", _sysInstalled.Light, _sysInstalled.Note, _sysStart, _winget),
+            Row("Последняя:", _sysLatest.Light, _sysLatest.Note, check)),
             "Windows Terminal из Магазина: какая версия стоит и какая последняя на GitHub. Обновляет его Магазин; кнопка рядом ставит или обновляет его через WinGet.", links));
 
-        _apply = Course("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Windows Terminal: перенос настроек"), TerminalKit.ApplySystem), "run",
+        _apply = BusyButton("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Windows Terminal: перенос настроек"), TerminalKit.ApplySystem), "run",
             "Кладёт файл настроек Briterel во все найденные терминалы — из Магазина и распакованный. Прежние настройки откладываются рядом с датой в имени: вернуть их можно обычным копированием. Сначала файл проверяется на правильность JSON: подложить сломанный — значит получить терминал с настройками по умолчанию и не понять почему.");
         // The click does nothing if the preset file is missing, so Notepad is never opened on a
         // file that does not exist.
         Button open = Ui.Btn("ОТКРЫТЬ ФАЙЛ", () => { if (File.Exists(TerminalKit.Preset)) Exec.OpenText(TerminalKit.Preset); }, "small",
             "Открыть файл настроек Briterel (Presets\\Terminal\\settings.json) в Блокноте: что в нём, то и переносится.");
-        _capture = Course("ВЗЯТЬ С МАШИНЫ", () => Session.Quick(Lang.T("Windows Terminal: беру настройки с машины"), TerminalKit.Capture), "small",
+        _capture = BusyButton("ВЗЯТЬ С МАШИНЫ", () => Session.Quick(Lang.T("Windows Terminal: беру настройки с машины"), TerminalKit.Capture), "small",
             "Настройки Windows Terminal этой машины (из Магазина, иначе распакованного) становятся набором — так набор не отстаёт от того, что поменяли в самом терминале. Прежний набор откладывается рядом с датой в имени.");
         SystemPanel.Children.Add(Ui.Card("НАСТРОЙКИ BRITEREL", Ui.VStack(8,
             Ui.HStack(10, Ui.Text("В файле:", "caption"), _summary, open),
@@ -74,36 +74,36 @@ public sealed class TerminalView : KitView
         _porStart = Ui.Btn("ЗАПУСТИТЬ", () => Actions.Start(Id), "small", "Открыть портативный Windows Terminal.");
         Button check2 = Ui.Btn("ПРОВЕРИТЬ", () => Versions.CheckAsync(true), "small", "Спросить GitHub, какая версия последняя.");
         // The download starts only when Portable is true; otherwise the click does nothing.
-        Button download = Course("СКАЧАТЬ ZIP", () => { if (Portable) Actions.DownloadAsync(Id); }, "small", "Скачать zip последней версии (x64) с GitHub в папку Download.");
+        Button download = BusyButton("СКАЧАТЬ ZIP", () => { if (Portable) Actions.DownloadAsync(Id); }, "small", "Скачать zip последней версии (x64) с GitHub в папку Download.");
         Button downloads = Ui.Btn("ПАПКА ЗАГРУЗОК", () => Exec.Open(Paths.Downloads), "small", "Открыть папку Download.");
 
         _preset = OptionChip("НАСТРОЙКИ BRITEREL",
             "Класть настройки Briterel в портативный терминал при развёртывании (в settings\\settings.json рядом с ним). Выключено — терминал заведёт свои по умолчанию.",
             () => s.Option("terminal.preset", true), on => s.SetOption("terminal.preset", on));
-        _deploy = Course("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, false), "run",
+        _deploy = BusyButton("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, false), "run",
             "Распаковывает самый свежий zip из Download (нет его — сначала скачивает) в папку выше и включает портативный режим (файл .portable). settings\\ и .portable при обновлении остаются.");
-        _applyPortable = Course("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Портативный Windows Terminal: перенос настроек"), () => TerminalKit.ApplyPortable(s)), "small",
+        _applyPortable = BusyButton("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Портативный Windows Terminal: перенос настроек"), () => TerminalKit.ApplyPortable(s)), "small",
             "Положить настройки Briterel в портативный терминал сейчас; прежние откладываются рядом с датой в имени.");
         // The exe name and process names are passed so the folder removal can recognise the
         // terminal folder and the running processes inside it.
-        _remove = Course("В КОРЗИНУ", () => RemoveFolderAsync(TerminalKit.PortableDir(s), "WindowsTerminal.exe", ["WindowsTerminal", "OpenConsole"]), "danger",
+        _remove = BusyButton("В КОРЗИНУ", () => RemoveFolderAsync(TerminalKit.PortableDir(s), "WindowsTerminal.exe", ["WindowsTerminal", "OpenConsole"]), "danger",
             "Переместить папку портативного Windows Terminal в Корзину вместе с его настройками.");
 
         PortablePanel.Children.Add(Ui.Card("СОСТОЯНИЕ", Ui.VStack(8,
-            Row("Развёрнуто:", _porInstalled.Light, _porInstalled.Out, _porStart),
+            Row("Развёрнуто:", _porInstalled.Light, _porInstalled.Note, _porStart),
             Row("Режим:", null, _porMarker),
             Row("Настройки:", null, _porSettings, _applyPortable),
-            Row("Последняя:", _porLatest.Light, _porLatest.Out, check2),
+            Row("Последняя:", _porLatest.Light, _porLatest.Note, check2),
             Row("Загрузки:", null, _porFile, download, downloads),
             Ui.Wrap(_preset),
             Ui.Wrap(_deploy, _remove)),
             "Портативный Windows Terminal в папке выше: версия, портативный режим, его настройки и zip в Download.",
             Links(("РЕЛИЗЫ", "https://github.com/microsoft/terminal/releases", "Релизы Windows Terminal на GitHub.", "brand:github"))));
 
-        _fontInstall = Course("УСТАНОВИТЬ ШРИФТ", () => Session.RunAsync(Lang.T("Шрифт Cascadia: установить"),
+        _fontInstall = BusyButton("УСТАНОВИТЬ ШРИФТ", () => Session.RunAsync(Lang.T("Шрифт Cascadia: установить"),
             async (progress, _, cancel) => await TerminalKit.InstallFontAsync(progress, cancel)), "run",
             "Скачивает последний релиз Cascadia с GitHub и ставит для пользователя (без прав администратора) Cascadia Code и Cascadia Mono с вариантами NF (Nerd Font — значки в строке приглашения и списках файлов) и PL (Powerline). Начертание, которое уже есть в Windows (в Windows 11 — Cascadia Mono), не трогается; те же файлы повторно не ставятся.");
-        SharedPanel.Children.Add(Ui.Card("ШРИФТ", Ui.VStack(8, Row("Cascadia NF:", _font.Light, _font.Out, _fontInstall)),
+        SharedPanel.Children.Add(Ui.Card("ШРИФТ", Ui.VStack(8, Row("Cascadia NF:", _font.Light, _font.Note, _fontInstall)),
             "Шрифт терминала со значками: Cascadia Code NF и Cascadia Mono NF от Microsoft. Выбирается в профиле Windows Terminal (Шрифт) или в его настройках.",
             Links(("РЕЛИЗЫ", "https://github.com/microsoft/cascadia-code/releases", "Релизы Cascadia на GitHub.", "brand:github"))));
     }
@@ -119,12 +119,12 @@ public sealed class TerminalView : KitView
     readonly ToggleButton _preset;
     readonly Ui.ChipGroup _default;
     readonly Button _fontInstall, _capture;
-    readonly (Ellipse Light, TextBlock Out) _sysInstalled = Light(), _sysLatest = Light();
-    readonly (Ellipse Light, TextBlock Out) _porInstalled = Light(), _porLatest = Light();
+    readonly (Ellipse Light, TextBlock Note) _sysInstalled = Light(), _sysLatest = Light();
+    readonly (Ellipse Light, TextBlock Note) _porInstalled = Light(), _porLatest = Light();
     readonly TextBlock _porFile = Ui.Text(""), _summary = Ui.Note(""), _porMarker = Ui.Text(""), _porSettings = Ui.Text("");
     readonly StackPanel _targets = new() { Spacing = 4 };
     readonly TextBlock _defaultNote = Ui.Note("");
-    readonly (Ellipse Light, TextBlock Out) _font = Light();
+    readonly (Ellipse Light, TextBlock Note) _font = Light();
 
     /// <summary>
     /// One settings file to show. Kind is shown translated through Lang.T, and Backups counts the
@@ -206,7 +206,7 @@ public sealed class TerminalView : KitView
         _porMarker.Text = !st.Portable.Installed ? "—" : st.Marker ? Lang.T("портативный: файл .portable на месте") : Lang.T("файла .portable нет — настройки уйдут в профиль");
         _porSettings.Text = !st.Portable.Installed ? "—" : Describe(st.PortableSettings);
 
-        // First every Course button gets the common busy state; the lines below then narrow some
+        // First every BusyButton button gets the common busy state; the lines below then narrow some
         // of them by their own condition. Reversing this order would re-enable buttons that should
         // stay off.
         foreach (Button b in _busyButtons) b.IsEnabled = Free;
@@ -232,7 +232,7 @@ public sealed class TerminalView : KitView
         // The light and label follow only the NF variant. PL changes just the wording, so having
         // PL without NF still reads as not installed.
         Ui.SetDot(_font.Light, st.FontNf ? "Run" : "CrumbInk");
-        _font.Out.Text = st.FontNf ? (st.FontPl ? Lang.T("установлен (NF и PL)") : Lang.T("установлен")) : Lang.T("не установлен");
+        _font.Note.Text = st.FontNf ? (st.FontPl ? Lang.T("установлен (NF и PL)") : Lang.T("установлен")) : Lang.T("не установлен");
         Ui.SetLabel(_fontInstall, Lang.T(st.FontNf ? "ОБНОВИТЬ" : "УСТАНОВИТЬ ШРИФТ"));
     }
 
@@ -240,17 +240,17 @@ public sealed class TerminalView : KitView
     /// Builds a button that is disabled while another job runs. Only buttons made here go into
     /// _busyButtons, so any Ui.Btn made directly stays active during work.
     /// </summary>
-    Button Course(string text, Action click, string classes, string? tip = null)
+    Button BusyButton(string text, Action click, string classes, string? tip = null)
     {
         Button b = Ui.Btn(text, click, classes, tip);
         _busyButtons.Add(b);
         return b;
     }
 
-    internal static void SetLight((Ellipse Light, TextBlock Out) light, string ink, string text)
+    internal static void SetLight((Ellipse Light, TextBlock Note) light, string ink, string text)
     {
         Ui.SetDot(light.Light, ink);
-        light.Out.Text = text;
+        light.Note.Text = text;
     }
 
     /// <summary>Снимок для Show: состояния обоих терминалов, найденные файлы настроек,

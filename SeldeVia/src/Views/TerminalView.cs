@@ -26,21 +26,21 @@ public sealed class TerminalView : KitView
         var links = Links(("РЕЛИЗЫ", "https://github.com/microsoft/terminal/releases", "Релизы Windows Terminal на GitHub.", "brand:github"));
 
         _sysStart = Ui.Btn("ЗАПУСТИТЬ", () => Actions.Start(Id), "small", "Открыть установленный Windows Terminal.");
-        _winget = Run("УСТАНОВИТЬ", () => WingetAsync(), "small", "Поставить Windows Terminal через WinGet (тот же пакет, что в Магазине; для пользователя, без прав администратора) или обновить его, если вышла новая версия.");
+        _winget = BusyButton("УСТАНОВИТЬ", () => WingetAsync(), "small", "Поставить Windows Terminal через WinGet (тот же пакет, что в Магазине; для пользователя, без прав администратора) или обновить его, если вышла новая версия.");
         SystemPanel.Children.Add(Ui.Card("СОСТОЯНИЕ",
             Ui.VStack(8,
                 Row("Установлено:", _sysInstalled.light, _sysInstalled.note, _sysStart, _winget),
                 Row("Последняя:", _sysLatest.light, _sysLatest.note, check)),
             "Windows Terminal из Магазина: какая версия стоит и какая последняя в WinGet. Обновляет его Магазин; кнопка рядом ставит или обновляет его через WinGet.", links));
 
-        _apply = Run("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Windows Terminal: перенос настроек"), TerminalKit.ApplySystem), "run",
+        _apply = BusyButton("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Windows Terminal: перенос настроек"), TerminalKit.ApplySystem), "run",
             "Кладёт файл настроек Briterel во все найденные терминалы — из Магазина и распакованный. Прежние настройки откладываются рядом с датой в имени: вернуть их можно обычным копированием. Сначала файл проверяется на правильность JSON: подложить сломанный — значит получить терминал с настройками по умолчанию и не понять почему.");
         var edit = Ui.Btn("ОТКРЫТЬ ФАЙЛ", () =>
         {
             // If the preset file is missing, the button silently does nothing.
             if (File.Exists(TerminalKit.Preset)) Exec.OpenText(TerminalKit.Preset);
         }, "small", "Открыть файл настроек Briterel (Presets\\Terminal\\settings.json) в Блокноте: что в нём, то и переносится.");
-        _capture = Run("ВЗЯТЬ С МАШИНЫ", () => Session.Quick(Lang.T("Windows Terminal: беру настройки с машины"), TerminalKit.Capture), "small",
+        _capture = BusyButton("ВЗЯТЬ С МАШИНЫ", () => Session.Quick(Lang.T("Windows Terminal: беру настройки с машины"), TerminalKit.Capture), "small",
             "Настройки Windows Terminal этой машины (из Магазина, иначе распакованного) становятся набором — так набор не отстаёт от того, что поменяли в самом терминале. Прежний набор откладывается рядом с датой в имени.");
         _presetSystem = SettingsBox("Настройки автора: схема, клавиши и шрифт Briterel", PresetTip,
             () => s.Option("terminal.preset", true), on => s.SetOption("terminal.preset", on, true));
@@ -52,9 +52,9 @@ public sealed class TerminalView : KitView
                 Ui.Wrap(_apply, _capture)),
             "Файл Presets\\Terminal\\settings.json: схема Briterel (оранжевый курсор #FF9807), русский интерфейс, три сочетания клавиш, профиль PowerShell по умолчанию. Шрифт — Cascadia Mono, как в самом терминале. Терминал держит настройки в разных местах в зависимости от того, откуда он поставлен; файл кладётся во все найденные.")));
 
-        // Chips are built from items 1, 2 and 5 of each Defaults entry. The current registry
+        // Chips are built from the Id, Name and Note of each Defaults entry. The current registry
         // choice preselects one.
-        _default = new Ui.ChipGroup(TerminalKit.Defaults.Select(d => (d.Item1, d.Item2, d.Item5)), TerminalKit.DefaultTerminal(), true);
+        _default = new Ui.ChipGroup(TerminalKit.Defaults.Select(d => (d.Id, d.Name, d.Note)), TerminalKit.DefaultTerminal(), true);
         // Every user change writes the registry immediately as a quick job.
         _default.Changed += id => Session.Quick(Lang.T("Терминал по умолчанию"), () => TerminalKit.SetDefaultTerminal(id));
         SystemPanel.Children.Add(Ui.Card("ТЕРМИНАЛ ПО УМОЛЧАНИЮ",
@@ -69,16 +69,16 @@ public sealed class TerminalView : KitView
         _porStart = Ui.Btn("ЗАПУСТИТЬ", () => Actions.Start(Id), "small", "Открыть портативный Windows Terminal.");
         var porCheck = Ui.Btn("ПРОВЕРИТЬ", () => Versions.CheckAsync(force: true), "small", "Спросить GitHub, какая версия последняя.");
         // Downloading happens only when Portable is true. Otherwise the click is a no-op.
-        var zip = Run("СКАЧАТЬ ZIP", () => { if (Portable) Actions.DownloadAsync(Id); }, "small", "Скачать zip последней версии (x64) с GitHub в папку Download.");
+        var zip = BusyButton("СКАЧАТЬ ZIP", () => { if (Portable) Actions.DownloadAsync(Id); }, "small", "Скачать zip последней версии (x64) с GitHub в папку Download.");
         var folder = Ui.Btn("ПАПКА ЗАГРУЗОК", () => Exec.Open(Paths.Downloads), "small", "Открыть папку Download.");
         _preset = SettingsBox("Настройки автора: схема, клавиши и шрифт Briterel", PresetTip,
             () => s.Option("terminal.preset", true), on => s.SetOption("terminal.preset", on, true));
 
-        _deploy = Run("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, false), "run",
+        _deploy = BusyButton("РАЗВЕРНУТЬ", () => Actions.InstallAsync(Id, false), "run",
             "Распаковывает самый свежий zip из Download (нет его — сначала скачивает) в папку выше и включает портативный режим (файл .portable). settings\\ и .portable при обновлении остаются.");
-        _applyPortable = Run("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Портативный Windows Terminal: перенос настроек"), () => TerminalKit.ApplyPortable(s)), "small",
+        _applyPortable = BusyButton("ПЕРЕНЕСТИ НАСТРОЙКИ", () => Session.Quick(Lang.T("Портативный Windows Terminal: перенос настроек"), () => TerminalKit.ApplyPortable(s)), "small",
             "Положить настройки Briterel в портативный терминал сейчас; прежние откладываются рядом с датой в имени.");
-        _remove = Run("В КОРЗИНУ", () => RemoveFolderAsync(TerminalKit.PortableDir(s), "WindowsTerminal.exe", "WindowsTerminal", "OpenConsole"), "danger",
+        _remove = BusyButton("В КОРЗИНУ", () => RemoveFolderAsync(TerminalKit.PortableDir(s), "WindowsTerminal.exe", "WindowsTerminal", "OpenConsole"), "danger",
             "Переместить папку портативного Windows Terminal в Корзину вместе с его настройками.");
 
         PortablePanel.Children.Add(Ui.Card("СОСТОЯНИЕ",
@@ -92,7 +92,7 @@ public sealed class TerminalView : KitView
             Links(("РЕЛИЗЫ", "https://github.com/microsoft/terminal/releases", "Релизы Windows Terminal на GitHub.", "brand:github"))));
         PortablePanel.Children.Add(DeployCard(_preset, Ui.Wrap(_deploy, _remove)));
 
-        _fontInstall = Run("УСТАНОВИТЬ ШРИФТ", () => Session.RunAsync(Lang.T("Шрифт Cascadia: установить"),
+        _fontInstall = BusyButton("УСТАНОВИТЬ ШРИФТ", () => Session.RunAsync(Lang.T("Шрифт Cascadia: установить"),
                 async (progress, _, cancel) => await TerminalKit.InstallFontAsync(progress, cancel)), "run",
             "Скачивает последний релиз Cascadia с GitHub и ставит для пользователя (без прав администратора) Cascadia Code и Cascadia Mono с вариантами NF (Nerd Font — значки в строке приглашения и списках файлов) и PL (Powerline). Начертание, которое уже есть в Windows (в Windows 11 — Cascadia Mono), не трогается; те же файлы повторно не ставятся.");
         SharedPanel.Children.Add(Ui.Card("ШРИФТ",
@@ -140,19 +140,19 @@ public sealed class TerminalView : KitView
         // copy is checked on its own terms.
         var sys = TerminalKit.State(PowerShellView.Clone(s, "system"));
         var portable = TerminalKit.State(PowerShellView.Clone(s, "portable"));
-        var others = TerminalKit.Targets().Select(t => Look(t.Name, t.Path)).ToList();
-        // Preview is true if any package entry has Item1 set. It only adds a suffix to the
+        var targets = TerminalKit.Targets().Select(t => Look(t.Name, t.Path)).ToList();
+        // Preview is true if any package entry has Preview set. It only adds a suffix to the
         // installed text.
-        var preview = TerminalKit.Packages().Any(p => p.Item1);
+        var preview = TerminalKit.Packages().Any(p => p.Preview);
         var portSettings = TerminalKit.PortableSettings(s);
         // The .portable marker is checked on disk each time. Without it, the terminal writes its
         // settings into the user profile.
         var portMarker = File.Exists(Path.Combine(TerminalKit.PortableDir(s), ".portable"));
         var text = TerminalKit.PresetSummary();
         var def = TerminalKit.DefaultTerminal();
-        var fnf = TerminalKit.FontInstalled("Cascadia Code NF");
-        var fpl = TerminalKit.FontInstalled("Cascadia Code PL");
-        return new Snapshot(sys, portable, preview, others, Look("Портативный", portSettings), portMarker, text, def, fnf, fpl);
+        var fontNf = TerminalKit.FontInstalled("Cascadia Code NF");
+        var fontPl = TerminalKit.FontInstalled("Cascadia Code PL");
+        return new Snapshot(sys, portable, preview, targets, Look("Портативный", portSettings), portMarker, text, def, fontNf, fontPl);
     }
 
     private static string Describe(Target t) => t.Exists
@@ -164,21 +164,21 @@ public sealed class TerminalView : KitView
     {
         // The deconstruction is positional, so this order must stay the same as the Snapshot
         // record's parameters.
-        var (sys, portable, preview, others, portSettings, marker, text, def, fnf, fpl) = (Snapshot)snapshot;
+        var (sys, portable, preview, targets, portSettings, marker, text, def, fontNf, fontPl) = (Snapshot)snapshot;
         var s = Session.Settings;
-        Dot(_sysInstalled, VersionInk(sys),
+        SetLight(_sysInstalled, VersionInk(sys),
             InstalledText(sys, "не установлен") + (preview ? Lang.T(" · есть и Preview") : ""));
         // An empty Latest means no answer has come back yet, so it shows the dim ink.
-        Dot(_sysLatest, sys.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(sys, "WinGet"));
+        SetLight(_sysLatest, sys.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(sys, "WinGet"));
         _summary.Text = text;
         // The target rows are rebuilt on every Show. Lang.Walk runs afterwards so the fresh rows
         // are passed through it too.
         _targets.Children.Clear();
         // No targets means no terminal was found at all. That is different from a found terminal
         // that has no settings file yet.
-        if (others.Count == 0)
+        if (targets.Count == 0)
             _targets.Children.Add(Ui.Note("Windows Terminal не найден: поставьте его кнопкой УСТАНОВИТЬ выше."));
-        foreach (var t in others)
+        foreach (var t in targets)
             _targets.Children.Add(Row(Lang.T(t.Kind) + ":", Ui.Dot(t.Exists ? "Run" : "CrumbInk", 9),
                 Ui.Text(Describe(t)),
                 Ui.Btn("ПАПКА", () => Exec.Open(Path.GetDirectoryName(t.Path)!), "small", t.Path)));
@@ -189,8 +189,8 @@ public sealed class TerminalView : KitView
         // unknown latest version never offers an update.
         _winget.IsVisible = !sys.Installed || sys.Newer == true;
 
-        Dot(_porInstalled, VersionInk(portable), InstalledText(portable, "не развёрнут"));
-        Dot(_porLatest, portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(portable, "GitHub"));
+        SetLight(_porInstalled, VersionInk(portable), InstalledText(portable, "не развёрнут"));
+        SetLight(_porLatest, portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(portable, "GitHub"));
         _porFile.Text = DownloadedText(portable);
         _porMarker.Text = !portable.Installed ? "—"
             : marker ? Lang.T("портативный: файл .portable на месте") : Lang.T("файла .portable нет — настройки уйдут в профиль");
@@ -205,7 +205,7 @@ public sealed class TerminalView : KitView
         _sysStart.IsEnabled = sys.Installed;
         // Applying needs only a found terminal, because a missing settings file is simply created.
         // Capturing below needs at least one file that actually exists.
-        _apply.IsEnabled = Free && others.Count > 0;
+        _apply.IsEnabled = Free && targets.Count > 0;
         _porStart.IsEnabled = portable.Installed;
         _applyPortable.IsEnabled = Free && portable.Installed;
         // This checks only that the folder exists, so a half-deployed or foreign folder can still
@@ -224,23 +224,23 @@ public sealed class TerminalView : KitView
         _default.SetEnabled(Free);
         _defaultNote.Text = def.Length > 0 ? "" : Lang.T("Сейчас выбран другой терминал (например, Windows Terminal Preview).");
         _defaultNote.IsVisible = _defaultNote.Text.Length > 0;
-        _capture.IsEnabled = Free && others.Any(t => t.Exists);
-        Ui.SetDot(_font.light, fnf ? "Run" : "CrumbInk");
+        _capture.IsEnabled = Free && targets.Any(t => t.Exists);
+        Ui.SetDot(_font.light, fontNf ? "Run" : "CrumbInk");
         // NF decides installed or not. PL only adds to the text, so PL without NF still reads "not
         // installed".
-        _font.note.Text = fnf ? fpl ? Lang.T("установлен (NF и PL)") : Lang.T("установлен") : Lang.T("не установлен");
-        Ui.SetLabel(_fontInstall, Lang.T(fnf ? "ОБНОВИТЬ" : "УСТАНОВИТЬ ШРИФТ"));
+        _font.note.Text = fontNf ? fontPl ? Lang.T("установлен (NF и PL)") : Lang.T("установлен") : Lang.T("не установлен");
+        Ui.SetLabel(_fontInstall, Lang.T(fontNf ? "ОБНОВИТЬ" : "УСТАНОВИТЬ ШРИФТ"));
     }
 
     /// <summary>A button that is disabled while a job is running.</summary>
-    private Button Run(string text, Action click, string classes, string tip)
+    private Button BusyButton(string text, Action click, string classes, string tip)
     {
         var button = Ui.Btn(text, click, classes, tip);
         _busyButtons.Add(button);
         return button;
     }
 
-    internal static void Dot((Ellipse light, TextBlock note) target, string ink, string text)
+    internal static void SetLight((Ellipse light, TextBlock note) target, string ink, string text)
     {
         Ui.SetDot(target.light, ink);
         target.note.Text = text;

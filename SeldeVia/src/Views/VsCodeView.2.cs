@@ -30,7 +30,7 @@ public sealed class VsCodeView : KitView
     readonly Ui.ChipGroup _kind;
 
     /// <summary>
-    /// Each pair is a status dot and its text, updated together through Light.
+    /// Each pair is a status dot and its text, updated together through SetLight.
     /// </summary>
     readonly (Ellipse Light, TextBlock Text) _sysInstalled = Light();
     readonly (Ellipse Light, TextBlock Text) _sysLatest = Light();
@@ -107,13 +107,10 @@ public sealed class VsCodeView : KitView
         _kind.Changed += id => { s.VsCodeKind = id; s.Save(); Session.Changed(); };
 
         WrapPanel chips = new();
-        foreach (var t in VsCodeKit.Tasks)
+        foreach (var task in VsCodeKit.Tasks)
         {
-            // The chip's delegates capture this copy, so each chip reads and writes its own task
-            // id.
-            var task = t;
             // Wizard task options are stored under "vscode." plus the task id.
-            var chip = OptionChip(t.Label, t.Tip, () => VsCodeKit.TaskOn(s, task.Id), on => s.SetOption("vscode." + task.Id, on, true));
+            var chip = OptionChip(task.Label, task.Tip, () => VsCodeKit.TaskOn(s, task.Id), on => s.SetOption("vscode." + task.Id, on, true));
 
             _chips.Add(chip);
             chips.Children.Add(chip);
@@ -259,10 +256,6 @@ public sealed class VsCodeView : KitView
             WrapPanel wrap = new() { Orientation = Orientation.Horizontal };
             foreach (string id in section.Ids)
             {
-                // These per-iteration copies are what the Click handler captures. Each chip writes
-                // its own id and section.
-                string ext = id;
-                var sec = section;
                 // The chip is created checked. Its real state comes from the settings in Show,
                 // which runs after BuildSections.
                 ToggleButton chip = Ui.Chip(Short(id), null, true);
@@ -270,7 +263,7 @@ public sealed class VsCodeView : KitView
                 {
                     // The setting gets the chip's state after the click. Session.Changed then
                     // leads to a fresh Read and Show.
-                    VsCodeKit.Set(Session.Settings, sec, ext, chip.IsChecked == true);
+                    VsCodeKit.Set(Session.Settings, section, id, chip.IsChecked == true);
                     Session.Changed();
                 };
                 // Ids repeat across sections share one key, and the check is case-insensitive. The
@@ -309,15 +302,15 @@ public sealed class VsCodeView : KitView
         // The machine-wide or profile suffix is only added when the editor is installed, and it is
         // judged from where it was found.
         string mode = system.Installed ? (VsCodeKit.MachineWide(system.Where) ? Lang.T(" (на всю машину)") : Lang.T(" (в профиль)")) : "";
-        Light(_sysInstalled, VersionInk(system), InstalledText(system, "не установлен") + mode);
+        SetLight(_sysInstalled, VersionInk(system), InstalledText(system, "не установлен") + mode);
         // An empty Latest means no version answer is known yet, so the light shows the neutral
         // ink.
-        Light(_sysLatest, system.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(system, "Microsoft"));
+        SetLight(_sysLatest, system.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(system, "Microsoft"));
         _sysFile.Text = DownloadedText(system);
         _menus.Text = menus;
         _trust.Text = TrustText(trust);
-        Light(_porInstalled, VersionInk(portable), InstalledText(portable, "не развёрнут"));
-        Light(_porLatest, portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(portable, "Microsoft"));
+        SetLight(_porInstalled, VersionInk(portable), InstalledText(portable, "не развёрнут"));
+        SetLight(_porLatest, portable.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(portable, "Microsoft"));
         _porFile.Text = DownloadedText(portable);
         // There are three states. A dash means nothing is deployed. "Present" means settings stay
         // in the folder. "Missing" means the editor will write to the profile.
@@ -405,7 +398,7 @@ public sealed class VsCodeView : KitView
         return button;
     }
 
-    internal static void Light((Ellipse Light, TextBlock Text) light, string ink, string text)
+    internal static void SetLight((Ellipse Light, TextBlock Text) light, string ink, string text)
     {
         Ui.SetDot(light.Light, ink);
         light.Text.Text = text;
