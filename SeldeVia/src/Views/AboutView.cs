@@ -123,7 +123,7 @@ public sealed class AboutView : UserControl
             "PowerShell, Windows Terminal, Python, VS Code, Git, GitHub CLI, Cascadia и агенты в консоли скачиваются у своих авторов по вашей кнопке и ставятся со своими лицензиями; программа лишь скачивает, ставит и настраивает их.");
 
         // Settings, keys and licence go to the right column; the about card stays on the left
-        foreach (var app in new Control[] { settings, keys, license }) Columns.SetRight(app, true);
+        foreach (var card in new Control[] { settings, keys, license }) Columns.SetRight(card, true);
         // With the horizontal scroll bar disabled, the content is held to the view's width, so the
         // columns and text fit the window instead of scrolling sideways.
         Content = new ScrollViewer
