@@ -60,11 +60,11 @@ public sealed class IdeView : ScrollViewer
 
         void Update()
         {
-            var version = IdeKit.Installed(product);
+            var installed = IdeKit.Installed(product);
             // An empty version string means the product is not installed.
-            state.Text = version.version.Length == 0
+            state.Text = installed.version.Length == 0
                 ? Lang.T("не установлен")
-                : Lang.F("Установлен {0} {1}.", product.Name, version.version);
+                : Lang.F("Установлен {0} {1}.", product.Name, installed.version);
             var newest = IdeKit.LatestVersion(product, false);
             latest.Text = Lang.F("Последняя версия: {0}",
                 newest.Length == 0 ? Lang.T("не проверена") : newest);
@@ -73,8 +73,8 @@ public sealed class IdeView : ScrollViewer
             check.IsEnabled = install.IsEnabled = download.IsEnabled = !Session.Busy;
             // The label shows ОБНОВИТЬ only when a version is installed and the checked version is
             // newer. Otherwise a fresh install is offered.
-            Ui.SetLabel(install, Lang.T(version.version.Length > 0 &&
-                Net.IsNewer(newest, version.version)
+            Ui.SetLabel(install, Lang.T(installed.version.Length > 0 &&
+                Net.IsNewer(newest, installed.version)
                     ? "ОБНОВИТЬ"
                     : "УСТАНОВИТЬ"));
             if (archive is not null) archive.IsEnabled = !Session.Busy;
