@@ -70,7 +70,7 @@ public sealed class DownloadsView : UserControl
         foreach (var it in items)
         {
             // значок раздела; чужой файл — нейтральный значок файла
-            var icon = it.Kit.Length > 0 ? (Control)Actions.Icon(it.Kit, 15) : Ui.Icon("file-text", 15, ink: "TextMuted");
+            var icon = it.Kit.Length > 0 ? Actions.Icon(it.Kit, 15) : Ui.Icon("file-text", 15, ink: "TextMuted");
             var name = Ui.Text(it.Name, "mono");
             var info = Ui.Text(Lang.F("{0} · {1:dd.MM.yyyy HH:mm}", Kits.Kit.Size(it.Size), it.Changed), "caption");
             var show = Ui.Btn("ПОКАЗАТЬ", () => Exec.Reveal(it.Path), "small", "Показать файл в Проводнике.", icon: "folder-open");
