@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Local=SeldeVia.Core.Log;
 using SeldeVia.Core;
 using static SeldeVia.Core.Lang;
 using SeldeVia.Kits;
@@ -67,7 +66,7 @@ internal sealed class BasaltServerView:ScrollViewer
     /// _hasConfig and shows the saved values.
     /// </summary>
     private async Task ApplyAsync(){BasaltServerKit.Check? check;if(Owner is not{}owner||await CheckAsync()is not{}prepared)return;check=prepared;string text=_plan.Text+"\n\n"+T("Подготовить зависимости и модель, запустить Basalt и проверить генерацию?");if(check.Plan.Address.Length>0)text+="\n"+F("Брандмауэр Windows разрешит API для следующих IPv4: {0}.",string.Join(", ",check.Plan.Clients));if(!await Dialogs.Confirm(owner,text,"УСТАНОВИТЬ И ЗАПУСТИТЬ",false))return;if(await Run("УСТАНОВИТЬ И ЗАПУСТИТЬ",(progress,stoppable,ct)=>BasaltServerKit.ApplyAsync(check.Plan,Session.Settings,progress,stoppable,ct)))Load();Refresh();}
-    private async Task ExportAsync(){if(Owner is not{}owner||await Dialogs.SaveFile(owner,T("СОХРАНИТЬ MD ДЛЯ КЛИЕНТА"),"Basalt-client.md","md","Markdown")is not{}path)return;Session.Quick(T("СОХРАНИТЬ MD ДЛЯ КЛИЕНТА"),()=>{SafeFile.WriteAllText(path,BasaltServerKit.ClientMarkdown(BasaltServerKit.Saved()));Local.Ok(path);});}
+    private async Task ExportAsync(){if(Owner is not{}owner||await Dialogs.SaveFile(owner,T("СОХРАНИТЬ MD ДЛЯ КЛИЕНТА"),"Basalt-client.md","md","Markdown")is not{}path)return;Session.Quick(T("СОХРАНИТЬ MD ДЛЯ КЛИЕНТА"),()=>{SafeFile.WriteAllText(path,BasaltServerKit.ClientMarkdown(BasaltServerKit.Saved()));Log.Ok(path);});}
     /// <summary>
     /// Clipboard and key errors become notifications instead of escaping the handler.
     /// </summary>
