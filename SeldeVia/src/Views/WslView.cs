@@ -129,8 +129,8 @@ StackPanel Linux()
 {
 // These run only from the constructor. A second call to Linux() would pass the already translated
 // text through Lang.T again.
-foreach(var i in new[]{_username,_password,_extra,_mirror}){i.PlaceholderText=Lang.T(i.PlaceholderText!);}
-foreach(var x in new[]{_sudo,_defaultUser,_ipv4,_recommends}){x.Content=Lang.T((string)x.Content!);}
+foreach(var field in new[]{_username,_password,_extra,_mirror}){field.PlaceholderText=Lang.T(field.PlaceholderText!);}
+foreach(var box in new[]{_sudo,_defaultUser,_ipv4,_recommends}){box.Content=Lang.T((string)box.Content!);}
 return Ui.VStack(12,Ui.Text("НАСТРОЙКА LINUX","big"),_distro,
 
 Ui.Card("ПОЛЬЗОВАТЕЛЬ LINUX",Ui.VStack(8,
