@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 using SeldeVia.Core;
 using Microsoft.Win32;
 
-// Управление Linux Разделом Windows Через WSL.
+// Управление Linux-разделом Windows через WSL.
 namespace SeldeVia.Kits;
 
 public static class WslLinuxKit
@@ -27,8 +27,8 @@ public static class WslLinuxKit
         string shell, bool administrator, bool defaultUser, string? password,
         CancellationToken cancel)
     {
-        // Имя Пользователя И Оболочка Передаются Отдельными Параметрами,
-        // А Пароль Подается Через Стандартный Ввод: они Не Попадают В Команду.
+        // Имя пользователя и оболочка передаются отдельными параметрами,
+        // а пароль подаётся через стандартный ввод: они не попадают в команду.
         if (!IsUsername(username) || !Regex.IsMatch(shell, "^/(?:[A-Za-z0-9._-]+/)*[A-Za-z0-9._-]+$"))
             throw new ArgumentException(Lang.T("Проверь имя пользователя и путь к оболочке Linux."));
         // chpasswd reads one "user:password" entry per line, so a line break would start another
@@ -90,7 +90,7 @@ else
 fi
 mv -f -- "$tmp" "$conf"
 """, cancel, "root", username);
-        // Следующий Вход В Дистрибутив Использует Новое Значение user/default.
+        // Следующий вход в дистрибутив использует новое значение user/default.
         await WslKit.RunAsync(cancel, "--terminate", distro.Name);
     }
     public sealed record PackageOptions(
