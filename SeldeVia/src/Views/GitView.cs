@@ -96,7 +96,7 @@ public sealed class GitView : KitView
 		// instead of claiming up to date.
 		bool? ghNewer = Versions.Newer(s.GhVersion, s.GhLatest);
 		SetLight(_gh,
-			s.GhExe.Length == 0 ? s.GhLatest.Length > 0 ? "UpdateInk" : "UpdateInk"
+			s.GhExe.Length == 0 ? "UpdateInk"
 			: ghNewer == true ? "UpdateInk"
 			: ghNewer == false ? "Run" : "CrumbInk",
 			s.GhExe.Length == 0

@@ -268,8 +268,8 @@ public sealed class VsCodeView : KitView
 
         var kindText = kind.Length == 0 ? "" : kind == "system" ? Lang.T(" (на всю машину)") : Lang.T(" (в профиль)");
         SetLight(_sysInstalled, VersionInk(system), InstalledText(system, "не установлен") + kindText);
-        // An empty Latest means no version answer was received, and the dot then takes the warning
-        // colour.
+        // An empty Latest means no version answer was received, and the dot then takes the neutral
+        // ink.
         SetLight(_sysLatest, system.Latest.Length == 0 ? "CrumbInk" : "SeaInk", LatestText(system, "Microsoft"));
         _sysFile.Text = DownloadedText(system);
         _menus.Text = menus;
